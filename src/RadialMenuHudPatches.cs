@@ -14,6 +14,7 @@ namespace RunescapeMagicValheim
             // Parented under the HUD root so the menu is built once per HUD instance and follows
             // that root's visibility.
             SpellRadialMenu.Init(__instance.m_rootObject.transform);
+            TopModePlateUI.Init(__instance.m_rootObject.transform);
         }
 
         [HarmonyPatch(typeof(Player), "SetMouseLook")]

@@ -24,7 +24,7 @@ namespace RunescapeMagicValheim
         public const string WandPrefabName = "RunescapeMagicWand";
 
         /// <summary>
-        /// UnpatchSelf in OnDestroy removes only the patches made under this id.
+        /// UnpatchAll(PluginGUID) in OnDestroy removes only the patches made under this id.
         /// </summary>
         private readonly Harmony _harmony = new Harmony(PluginGUID);
 
@@ -89,7 +89,7 @@ namespace RunescapeMagicValheim
 
         private void OnDestroy()
         {
-            _harmony.UnpatchSelf();
+            _harmony.UnpatchAll(PluginGUID);
         }
 
         // Получение эффективного уровня навыка игрока (с учётом статус-эффектов)

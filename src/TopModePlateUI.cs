@@ -1,0 +1,81 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace RunescapeMagicValheim
+{
+    // Плашка режима вверху HUD: заклинание (активное или наведённое в меню) и его текущий режим
+    public class TopModePlateUI : MonoBehaviour
+    {
+        public static TopModePlateUI Instance { get; private set; }
+
+        private GameObject _plateRoot;
+        private Text _plateText;
+
+        public static void Init(Transform hudRoot)
+        {
+            // Like the radial menu, the plate is built once, under the first HUD root.
+            if (Instance != null) return;
+
+            GameObject go = new GameObject("RunescapeTopModePlate", typeof(RectTransform));
+            go.transform.SetParent(hudRoot, false);
+            Instance = go.AddComponent<TopModePlateUI>();
+            Instance.BuildUI();
+        }
+
+        private void BuildUI()
+        {
+            Text existing = Hud.instance != null ? Hud.instance.GetComponentInChildren<Text>(true) : null;
+            Font font = existing != null ? existing.font : Resources.GetBuiltinResource<Font>("Arial.ttf");
+
+            _plateRoot = new GameObject("PlateRoot", typeof(RectTransform), typeof(Image));
+            _plateRoot.transform.SetParent(transform, false);
+            RectTransform rootRect = _plateRoot.GetComponent<RectTransform>();
+            rootRect.anchorMin = new Vector2(0.5f, 1f);
+            rootRect.anchorMax = new Vector2(0.5f, 1f);
+            rootRect.pivot = new Vector2(0.5f, 1f);
+            rootRect.anchoredPosition = new Vector2(0f, -20f);
+            rootRect.sizeDelta = new Vector2(440f, 40f);
+            Image bgImg = _plateRoot.GetComponent<Image>();
+            bgImg.color = new Color(0.06f, 0.05f, 0.04f, 0.75f);
+            bgImg.raycastTarget = false;
+
+            GameObject txtGo = new GameObject("PlateText", typeof(RectTransform), typeof(Text), typeof(Shadow));
+            txtGo.transform.SetParent(_plateRoot.transform, false);
+            txtGo.GetComponent<RectTransform>().sizeDelta = new Vector2(420f, 36f);
+            _plateText = txtGo.GetComponent<Text>();
+            _plateText.font = font;
+            _plateText.fontSize = 15;
+            _plateText.fontStyle = FontStyle.Bold;
+            _plateText.alignment = TextAnchor.MiddleCenter;
+            _plateText.color = new Color(1f, 0.84f, 0.38f);
+            _plateText.supportRichText = true;
+            Shadow sh = txtGo.GetComponent<Shadow>();
+            sh.effectColor = new Color(0f, 0f, 0f, 0.95f);
+            sh.effectDistance = new Vector2(1.5f, -1.5f);
+
+            // Hidden until the local player takes the wand.
+            _plateRoot.SetActive(false);
+        }
+
+        public void OnModeChanged()
+        {
+            if (_plateText == null) return;
+            Player player = Player.m_localPlayer;
+            SpellType spell = SpellRadialMenu.GetActiveOrHoveredSpell();
+            SpellRadialMenu.SpellUIInfo info = SpellRadialMenu.GetSpellInfo(player, spell);
+            SpellModeInfo mode = SpellModeManager.GetCurrentModeInfo(player, spell);
+            _plateText.text = info.Name + "  •  <color=#FFDE59>[" + mode.Name + "]</color>";
+        }
+
+        private void Update()
+        {
+            // Shown only while the local player holds the wand; refreshed when it appears.
+            bool show = Player.m_localPlayer != null && WandInputPatches.IsHoldingMagicWand(Player.m_localPlayer);
+            if (_plateRoot != null && _plateRoot.activeSelf != show)
+            {
+                _plateRoot.SetActive(show);
+                if (show) OnModeChanged();
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Logging;
+using Example;
+using RunescapeMagicValheim;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // Starts the world through the example host for one test; the plugin and the game keep static
+    // state, so tests run one at a time and each starts clean.
+    public sealed class GameWorld : IDisposable
+    {
+        public readonly List<(LogLevel level, string text)> Log = new List<(LogLevel, string)>();
+        public readonly Player Player;
+
+        public GameWorld()
+        {
+            ManualLogSource.Logged += OnLogged;
+            RunescapeMagicPlugin.CurrentSpell = SpellType.SpectralAxe;
+            var modes = (Dictionary<SpellType, int>)typeof(SpellModeManager)
+                .GetField("_activeModes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            modes.Clear();
+            Player = GameHost.Start();
+        }
+
+        private void OnLogged(LogLevel level, string source, string text) => Log.Add((level, text));
+
+        public void Dispose()
+        {
+            var errors = Engine.Errors.ToArray();
+            Engine.Reset();
+            ManualLogSource.Logged -= OnLogged;
+            // What the engine caught in Awake/Update/coroutines would pass unseen otherwise.
+            Assert.Empty(errors);
+        }
+    }
+}
