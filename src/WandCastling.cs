@@ -119,6 +119,16 @@ namespace RunescapeMagicValheim
             // Обнуление устойчивого состояния блокирования
             __instance.m_blocking = false;
 
+            // Alt + колесо мыши переключает режим текущего заклинания, пока меню закрыто
+            if (!SpellRadialMenu.IsVisible && (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)))
+            {
+                float scroll = Input.GetAxis("Mouse ScrollWheel");
+                if (Mathf.Abs(scroll) > 0.01f)
+                {
+                    SpellModeManager.CycleMode(__instance, RunescapeMagicPlugin.CurrentSpell, scroll > 0f ? 1 : -1);
+                }
+            }
+
             // The menu is open only while the right button is held. It shows on press and hides on
             // release.
             if (Input.GetMouseButtonDown(1))
