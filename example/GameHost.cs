@@ -12,7 +12,9 @@ namespace Example
         public static Player Start()
         {
             Engine.Reset();
-            Plugin = new GameObject("BepInEx_Manager").AddComponent<RunescapeMagicPlugin>();
+            GameObject loader = new GameObject("BepInEx_Manager");
+            loader.AddComponent<SeedBed.Plugin>();
+            Plugin = loader.AddComponent<RunescapeMagicPlugin>();
 
             GameObject main = new GameObject("_GameMain");
             main.AddComponent<ZNet>();
@@ -40,6 +42,40 @@ namespace Example
             player.m_playerName = name;
             player.OnSpawned();
             return player;
+        }
+
+        public static GameObject Spawn(string prefab, Vector3 position)
+        {
+            GameObject template = ZNetScene.instance.GetPrefab(prefab);
+            return template != null ? Object.Instantiate(template, position, Quaternion.identity) : null;
+        }
+
+        public static ItemDrop.ItemData Give(Player player, string prefab, int amount = 1)
+        {
+            return player.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
+        }
+
+        public static void HoldWand(Player player)
+        {
+            ItemDrop.ItemData wand = player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == RunescapeMagicPlugin.WandPrefabName)
+                ?? Give(player, RunescapeMagicPlugin.WandPrefabName);
+            player.EquipItem(wand);
+        }
+
+        // The camera follows the player's look, so looking at a point aims every spell there.
+        public static void AimAt(Player player, Vector3 point)
+        {
+            player.SetLookDir(point - player.GetEyePoint());
+            Engine.Step();
+        }
+
+        // A mouse button pressed for one frame and released on the next.
+        public static void Click(int button)
+        {
+            Input.SetMouseButton(button, true);
+            Engine.Step();
+            Input.SetMouseButton(button, false);
+            Engine.Step();
         }
     }
 }

@@ -28,6 +28,20 @@ namespace Tests
             Player = GameHost.Start();
         }
 
+        // A left click with the spell and mode selected, then the frames the spell needs.
+        public void Cast(SpellType spell, int mode = 0, float seconds = 3f)
+        {
+            RunescapeMagicPlugin.CurrentSpell = spell;
+            for (int i = 0; i < 3 && SpellModeManager.GetCurrentMode(spell) != mode; i++) SpellModeManager.CycleMode(Player, spell, 1);
+            Assert.Equal(mode, SpellModeManager.GetCurrentMode(spell));
+            GameHost.Click(0);
+            Engine.Run(seconds);
+        }
+
+        public void SetSkill(Skills.SkillType skill, float level) => Player.GetSkills().GetSkill(skill).m_level = level;
+
+        public string LastMessage => Player.m_messages.Count > 0 ? Player.m_messages[Player.m_messages.Count - 1].text : null;
+
         private void OnLogged(LogLevel level, string source, string text) => Log.Add((level, text));
 
         public void Dispose()
