@@ -42,7 +42,7 @@ namespace RunescapeMagicValheim
                 // Keys are lower case to match the lower-cased lookup in ResolveTreePrefabForStub.
                 // When several trees share a stub, the first prefab found keeps the entry.
                 var key = tb.m_stubPrefab.name.ToLowerInvariant();
-                if (!StubToTreePrefab.TryGetValue(key, out var known) || known == null)
+                if (!StubToTreePrefab.ContainsKey(key))
                     StubToTreePrefab[key] = prefab; // first wins
             }
         }
