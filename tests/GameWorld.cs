@@ -25,6 +25,8 @@ namespace Tests
             var modes = (Dictionary<SpellType, int>)typeof(SpellModeManager)
                 .GetField("_activeModes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             modes.Clear();
+            // The cast cooldown counts from the last world's clock, which restarts with each world.
+            typeof(WandInputPatches).GetField("_lastCastTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             // The stump index outlives a world in one process; in the game the prefabs do too.
             SpellMechanics.StubToTreePrefab.Clear();
             Player = GameHost.Start();
