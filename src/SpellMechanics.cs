@@ -317,11 +317,23 @@ namespace RunescapeMagicValheim
                 return;
 
             RunescapeMagicPlugin.Instance.StartCoroutine(
-                SpectralAxeProjectileRoutine(player, sweepRadius, staminaCost)
+                SpectralAxeProjectileRoutine(player, sweepRadius, staminaCost, SpellModeManager.GetCurrentMode(SpellType.SpectralAxe))
             );
         }
 
-        private static IEnumerator SpectralAxeProjectileRoutine(Player player, float radius, float staminaCost)
+        /// <summary>
+        /// Tree-type Destructible of a collider that is not a TreeBase tree: a stump (stub = true) or
+        /// a bush, sapling or old trunk (stub = false); otherwise null.
+        /// </summary>
+        private static Destructible GetTreeDestructible(Collider col, bool stub)
+        {
+            Destructible d = col.GetComponentInParent<Destructible>();
+            if (d == null || d.GetDestructibleType() != DestructibleType.Tree || d.GetComponentInParent<TreeBase>() != null) return null;
+            string name = Utils.GetPrefabName(d.gameObject).ToLowerInvariant();
+            return (StubToTreePrefab.ContainsKey(name) || name.Contains("stub")) == stub ? d : null;
+        }
+
+        private static IEnumerator SpectralAxeProjectileRoutine(Player player, float radius, float staminaCost, int mode)
         {
             Transform camT = GameCamera.instance != null ? GameCamera.instance.transform : player.transform;
             const float travelSpeed = 12f;
@@ -342,7 +354,7 @@ namespace RunescapeMagicValheim
                 currentPos.y = launchGroundY + 1.4f;
 
             float traveled = 0f;
-            HashSet<TreeBase> hitTrees = new HashSet<TreeBase>();
+            HashSet<MonoBehaviour> hitTrees = new HashSet<MonoBehaviour>();
             bool resourcesConsumed = false;
 
             GameObject visualAxe = CreateSpectralAxeVisual(currentPos);
@@ -383,13 +395,17 @@ namespace RunescapeMagicValheim
                 {
                     if (col == null) continue;
 
-                    TreeBase tb = col.GetComponentInParent<TreeBase>();
+                    // Mode 1 (bush cutter) hits bushes, saplings and old trunks instead of trees.
+                    TreeBase tb = mode == 1 ? null : col.GetComponentInParent<TreeBase>();
+                    Destructible brush = mode == 1 ? GetTreeDestructible(col, false) : null;
+                    MonoBehaviour target = tb != null ? tb : (MonoBehaviour)brush;
+                    int tier = tb != null ? tb.m_minToolTier : brush != null ? brush.m_minToolTier : 0;
                     // Each tree is hit at most once per throw, even though the sphere overlaps it
                     // on many frames.
-                    if (tb != null && !hitTrees.Contains(tb))
+                    if (target != null && !hitTrees.Contains(target))
                     {
                         // Skip trees the player's axe can't chop (m_minToolTier).
-                        if (!HasAxe(player, tb.m_minToolTier, out _)) continue;
+                        if (!HasAxe(player, tier, out _)) continue;
 
                         if (!resourcesConsumed)
                         {
@@ -397,7 +413,7 @@ namespace RunescapeMagicValheim
                             RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, 0f);
                         }
 
-                        hitTrees.Add(tb);
+                        hitTrees.Add(target);
 
                         // High raw chop damage to guarantee breaking any tree tier
                         HitData hit = new HitData();
@@ -407,14 +423,14 @@ namespace RunescapeMagicValheim
                         hit.SetAttacker(player);
 
                         // Proportional XP: estimated number of chops with the minimal tool for this tree
-                        float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tb.m_minToolTier);
+                        float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tier);
                         // XP equals the estimated number of hits with the minimum axe for this
                         // tree tier, never less than 1. For example, 200 health at tier 2 (50
                         // damage) gives 4 XP.
-                        float estimatedChops = Mathf.Max(1f, tb.m_health / minRequiredChopDamage);
+                        float estimatedChops = Mathf.Max(1f, (tb != null ? tb.m_health : brush.m_health) / minRequiredChopDamage);
                         float totalWoodCuttingXp = estimatedChops;
 
-                        tb.Damage(hit);
+                        ((IDestructible)target).Damage(hit);
 
                         player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
                     }
@@ -427,7 +443,7 @@ namespace RunescapeMagicValheim
 
             if (hitTrees.Count == 0 && player != null)
             {
-                player.Message(MessageHud.MessageType.Center, "Призрачный топор не поразил ни одного дерева!", 0, null);
+                player.Message(MessageHud.MessageType.Center, mode == 1 ? "Призрачный топор не поразил ни одного куста!" : "Призрачный топор не поразил ни одного дерева!", 0, null);
             }
         }
 

@@ -122,6 +122,8 @@ public static partial class VanillaContent
         {
             Plant plant = Box(WorldPrefab(prefabs, p.name, "Default"), new Vector3(0.4f, 0.6f, 0.4f), s_leaf).AddComponent<Plant>();
             (plant.m_name, plant.m_grownPrefabs, plant.m_growTime) = ("$" + p.name.ToLowerInvariant(), new[] { Find(p.grown) }, p.growTime);
+            // A sapling breaks like vegetation (Tree type).
+            plant.gameObject.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         }
 
         // Five areas: four on the ground and one resting on them, so it falls when they are all gone.
