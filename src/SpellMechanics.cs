@@ -688,13 +688,23 @@ namespace RunescapeMagicValheim
             // Dynamic radius by level: below Lv 35 (10m), Lv 35 (15m), Lv 90 (25m)
             float logsRadius = skillLvl >= 90f ? 25f : (skillLvl >= 35f ? 15f : 10f);
             float simpleStaminaCost = skillLvl >= 75f ? 15f : 25f;
-            float simpleHealthCost = skillLvl >= 55f ? 0f : 10f;
+            // Mode 1 (aimed) costs no health.
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.Splinter) == 1;
+            float simpleHealthCost = aimed || skillLvl >= 55f ? 0f : 10f;
 
             if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, simpleHealthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
+                // Mode 1: only the log or stump the projectile hit.
+                if (aimed)
+                {
+                    bool consumed = false;
+                    if (hitCol == null || DamageLogsInRadius(player, impactPoint, 0f, simpleStaminaCost, 0f, ref consumed, hitCol) == 0)
+                        player.Message(MessageHud.MessageType.Center, "Под прицелом нет бревна или пня!", 0, null);
+                    return;
+                }
                 RunescapeMagicPlugin.Instance.StartCoroutine(
                     SplinterRoutine(player, impactPoint, logsRadius, simpleStaminaCost, simpleHealthCost)
                 );
@@ -721,22 +731,25 @@ namespace RunescapeMagicValheim
 
         /// <summary>
         /// The charge flag is passed by reference so the cost is taken only once across both waves,
-        /// at the first log the player's axe can chop.
+        /// at the first log the player's axe can chop. With an aimed collider only its log or stump is split.
         /// </summary>
-        private static int DamageLogsInRadius(Player player, Vector3 center, float radius, float staminaCost, float healthCost, ref bool resourcesConsumed)
+        private static int DamageLogsInRadius(Player player, Vector3 center, float radius, float staminaCost, float healthCost, ref bool resourcesConsumed, Collider aimed = null)
         {
-            Collider[] hits = Physics.OverlapSphere(center, radius);
-            HashSet<TreeLog> foundLogs = new HashSet<TreeLog>();
+            Collider[] hits = aimed != null ? new[] { aimed } : Physics.OverlapSphere(center, radius);
+            HashSet<MonoBehaviour> foundLogs = new HashSet<MonoBehaviour>();
 
             foreach (Collider col in hits)
             {
                 if (col == null) continue;
 
                 TreeLog tl = col.GetComponentInParent<TreeLog>();
-                if (tl != null && !foundLogs.Contains(tl))
+                Destructible stub = tl == null && aimed != null ? GetTreeDestructible(col, true) : null;
+                MonoBehaviour target = tl != null ? tl : (MonoBehaviour)stub;
+                int tier = tl != null ? tl.m_minToolTier : stub != null ? stub.m_minToolTier : 0;
+                if (target != null && !foundLogs.Contains(target))
                 {
                     // Skip logs the player's axe can't chop yet.
-                    if (!HasAxe(player, tl.m_minToolTier, out _)) continue;
+                    if (!HasAxe(player, tier, out _)) continue;
 
                     if (!resourcesConsumed)
                     {
@@ -744,7 +757,7 @@ namespace RunescapeMagicValheim
                         RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost);
                     }
 
-                    foundLogs.Add(tl);
+                    foundLogs.Add(target);
 
                     HitData hit = new HitData();
                     hit.m_damage.m_chop = 999f;
@@ -753,14 +766,14 @@ namespace RunescapeMagicValheim
                     hit.SetAttacker(player);
 
                     // Proportional XP calculation for the fallen log chop
-                    float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tl.m_minToolTier);
+                    float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tier);
                     // XP estimates the number of hits the minimum tool for this log's tier would
                     // need. For example, 120 health at tier 1 (40 damage) gives 3 XP. At least 1
                     // is always given.
-                    float estimatedChops = Mathf.Max(1f, tl.m_health / minRequiredChopDamage);
+                    float estimatedChops = Mathf.Max(1f, (tl != null ? tl.m_health : stub.m_health) / minRequiredChopDamage);
                     float totalWoodCuttingXp = estimatedChops;
 
-                    tl.Damage(hit);
+                    ((IDestructible)target).Damage(hit);
 
                     player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
                 }
