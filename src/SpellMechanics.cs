@@ -845,6 +845,10 @@ namespace RunescapeMagicValheim
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.Pickaxes);
             float blastRadius = skillLvl >= 75f ? 6f : (skillLvl >= 35f ? 4f : 2f);
             float simpleStaminaCost = skillLvl >= 55f ? 10f : 25f;
+            // Mode 1: half radius and half cost (rounded up); mode 2: only the struck vein (radius 0).
+            int mode = SpellModeManager.GetCurrentMode(SpellType.OreBlast);
+            if (mode == 1) { blastRadius *= 0.5f; simpleStaminaCost = Mathf.Ceil(simpleStaminaCost * 0.5f); }
+            else if (mode == 2) { blastRadius = 0f; simpleStaminaCost = skillLvl >= 55f ? 5f : 15f; }
 
             if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, 0f))
                 return;
@@ -877,7 +881,8 @@ namespace RunescapeMagicValheim
 
         private static IEnumerator OreBlastWaveRoutine(Player player, Vector3 center, float radius, float skillLevel, Collider directHitCol, float staminaCost)
         {
-            Collider[] sphereHits = Physics.OverlapSphere(center, radius);
+            // Radius 0 (pickaxe mode): only the collider the projectile struck.
+            Collider[] sphereHits = radius > 0f ? Physics.OverlapSphere(center, radius) : new Collider[0];
             List<Collider> hitCols = new List<Collider>(sphereHits);
             if (directHitCol != null && !hitCols.Contains(directHitCol)) hitCols.Add(directHitCol);
 
