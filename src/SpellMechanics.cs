@@ -317,11 +317,23 @@ namespace RunescapeMagicValheim
                 return;
 
             RunescapeMagicPlugin.Instance.StartCoroutine(
-                SpectralAxeProjectileRoutine(player, sweepRadius, staminaCost)
+                SpectralAxeProjectileRoutine(player, sweepRadius, staminaCost, SpellModeManager.GetCurrentMode(SpellType.SpectralAxe))
             );
         }
 
-        private static IEnumerator SpectralAxeProjectileRoutine(Player player, float radius, float staminaCost)
+        /// <summary>
+        /// Tree-type Destructible of a collider that is not a TreeBase tree: a stump (stub = true) or
+        /// a bush, sapling or old trunk (stub = false); otherwise null.
+        /// </summary>
+        private static Destructible GetTreeDestructible(Collider col, bool stub)
+        {
+            Destructible d = col.GetComponentInParent<Destructible>();
+            if (d == null || d.GetDestructibleType() != DestructibleType.Tree || d.GetComponentInParent<TreeBase>() != null) return null;
+            string name = Utils.GetPrefabName(d.gameObject).ToLowerInvariant();
+            return (StubToTreePrefab.ContainsKey(name) || name.Contains("stub")) == stub ? d : null;
+        }
+
+        private static IEnumerator SpectralAxeProjectileRoutine(Player player, float radius, float staminaCost, int mode)
         {
             Transform camT = GameCamera.instance != null ? GameCamera.instance.transform : player.transform;
             const float travelSpeed = 12f;
@@ -342,7 +354,7 @@ namespace RunescapeMagicValheim
                 currentPos.y = launchGroundY + 1.4f;
 
             float traveled = 0f;
-            HashSet<TreeBase> hitTrees = new HashSet<TreeBase>();
+            HashSet<MonoBehaviour> hitTrees = new HashSet<MonoBehaviour>();
             bool resourcesConsumed = false;
 
             GameObject visualAxe = CreateSpectralAxeVisual(currentPos);
@@ -383,13 +395,17 @@ namespace RunescapeMagicValheim
                 {
                     if (col == null) continue;
 
-                    TreeBase tb = col.GetComponentInParent<TreeBase>();
+                    // Mode 1 (bush cutter) hits bushes, saplings and old trunks instead of trees.
+                    TreeBase tb = mode == 1 ? null : col.GetComponentInParent<TreeBase>();
+                    Destructible brush = mode == 1 ? GetTreeDestructible(col, false) : null;
+                    MonoBehaviour target = tb != null ? tb : (MonoBehaviour)brush;
+                    int tier = tb != null ? tb.m_minToolTier : brush != null ? brush.m_minToolTier : 0;
                     // Each tree is hit at most once per throw, even though the sphere overlaps it
                     // on many frames.
-                    if (tb != null && !hitTrees.Contains(tb))
+                    if (target != null && !hitTrees.Contains(target))
                     {
                         // Skip trees the player's axe can't chop (m_minToolTier).
-                        if (!HasAxe(player, tb.m_minToolTier, out _)) continue;
+                        if (!HasAxe(player, tier, out _)) continue;
 
                         if (!resourcesConsumed)
                         {
@@ -397,7 +413,7 @@ namespace RunescapeMagicValheim
                             RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, 0f);
                         }
 
-                        hitTrees.Add(tb);
+                        hitTrees.Add(target);
 
                         // High raw chop damage to guarantee breaking any tree tier
                         HitData hit = new HitData();
@@ -407,14 +423,14 @@ namespace RunescapeMagicValheim
                         hit.SetAttacker(player);
 
                         // Proportional XP: estimated number of chops with the minimal tool for this tree
-                        float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tb.m_minToolTier);
+                        float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tier);
                         // XP equals the estimated number of hits with the minimum axe for this
                         // tree tier, never less than 1. For example, 200 health at tier 2 (50
                         // damage) gives 4 XP.
-                        float estimatedChops = Mathf.Max(1f, tb.m_health / minRequiredChopDamage);
+                        float estimatedChops = Mathf.Max(1f, (tb != null ? tb.m_health : brush.m_health) / minRequiredChopDamage);
                         float totalWoodCuttingXp = estimatedChops;
 
-                        tb.Damage(hit);
+                        ((IDestructible)target).Damage(hit);
 
                         player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
                     }
@@ -427,7 +443,7 @@ namespace RunescapeMagicValheim
 
             if (hitTrees.Count == 0 && player != null)
             {
-                player.Message(MessageHud.MessageType.Center, "Призрачный топор не поразил ни одного дерева!", 0, null);
+                player.Message(MessageHud.MessageType.Center, mode == 1 ? "Призрачный топор не поразил ни одного куста!" : "Призрачный топор не поразил ни одного дерева!", 0, null);
             }
         }
 
@@ -672,13 +688,23 @@ namespace RunescapeMagicValheim
             // Dynamic radius by level: below Lv 35 (10m), Lv 35 (15m), Lv 90 (25m)
             float logsRadius = skillLvl >= 90f ? 25f : (skillLvl >= 35f ? 15f : 10f);
             float simpleStaminaCost = skillLvl >= 75f ? 15f : 25f;
-            float simpleHealthCost = skillLvl >= 55f ? 0f : 10f;
+            // Mode 1 (aimed) costs no health.
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.Splinter) == 1;
+            float simpleHealthCost = aimed || skillLvl >= 55f ? 0f : 10f;
 
             if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, simpleHealthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
+                // Mode 1: only the log or stump the projectile hit.
+                if (aimed)
+                {
+                    bool consumed = false;
+                    if (hitCol == null || DamageLogsInRadius(player, impactPoint, 0f, simpleStaminaCost, 0f, ref consumed, hitCol) == 0)
+                        player.Message(MessageHud.MessageType.Center, "Под прицелом нет бревна или пня!", 0, null);
+                    return;
+                }
                 RunescapeMagicPlugin.Instance.StartCoroutine(
                     SplinterRoutine(player, impactPoint, logsRadius, simpleStaminaCost, simpleHealthCost)
                 );
@@ -705,22 +731,25 @@ namespace RunescapeMagicValheim
 
         /// <summary>
         /// The charge flag is passed by reference so the cost is taken only once across both waves,
-        /// at the first log the player's axe can chop.
+        /// at the first log the player's axe can chop. With an aimed collider only its log or stump is split.
         /// </summary>
-        private static int DamageLogsInRadius(Player player, Vector3 center, float radius, float staminaCost, float healthCost, ref bool resourcesConsumed)
+        private static int DamageLogsInRadius(Player player, Vector3 center, float radius, float staminaCost, float healthCost, ref bool resourcesConsumed, Collider aimed = null)
         {
-            Collider[] hits = Physics.OverlapSphere(center, radius);
-            HashSet<TreeLog> foundLogs = new HashSet<TreeLog>();
+            Collider[] hits = aimed != null ? new[] { aimed } : Physics.OverlapSphere(center, radius);
+            HashSet<MonoBehaviour> foundLogs = new HashSet<MonoBehaviour>();
 
             foreach (Collider col in hits)
             {
                 if (col == null) continue;
 
                 TreeLog tl = col.GetComponentInParent<TreeLog>();
-                if (tl != null && !foundLogs.Contains(tl))
+                Destructible stub = tl == null && aimed != null ? GetTreeDestructible(col, true) : null;
+                MonoBehaviour target = tl != null ? tl : (MonoBehaviour)stub;
+                int tier = tl != null ? tl.m_minToolTier : stub != null ? stub.m_minToolTier : 0;
+                if (target != null && !foundLogs.Contains(target))
                 {
                     // Skip logs the player's axe can't chop yet.
-                    if (!HasAxe(player, tl.m_minToolTier, out _)) continue;
+                    if (!HasAxe(player, tier, out _)) continue;
 
                     if (!resourcesConsumed)
                     {
@@ -728,7 +757,7 @@ namespace RunescapeMagicValheim
                         RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost);
                     }
 
-                    foundLogs.Add(tl);
+                    foundLogs.Add(target);
 
                     HitData hit = new HitData();
                     hit.m_damage.m_chop = 999f;
@@ -737,14 +766,14 @@ namespace RunescapeMagicValheim
                     hit.SetAttacker(player);
 
                     // Proportional XP calculation for the fallen log chop
-                    float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tl.m_minToolTier);
+                    float minRequiredChopDamage = SpellMechanics.GetMinAxeChopDamage(tier);
                     // XP estimates the number of hits the minimum tool for this log's tier would
                     // need. For example, 120 health at tier 1 (40 damage) gives 3 XP. At least 1
                     // is always given.
-                    float estimatedChops = Mathf.Max(1f, tl.m_health / minRequiredChopDamage);
+                    float estimatedChops = Mathf.Max(1f, (tl != null ? tl.m_health : stub.m_health) / minRequiredChopDamage);
                     float totalWoodCuttingXp = estimatedChops;
 
-                    tl.Damage(hit);
+                    ((IDestructible)target).Damage(hit);
 
                     player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
                 }
@@ -816,6 +845,10 @@ namespace RunescapeMagicValheim
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.Pickaxes);
             float blastRadius = skillLvl >= 75f ? 6f : (skillLvl >= 35f ? 4f : 2f);
             float simpleStaminaCost = skillLvl >= 55f ? 10f : 25f;
+            // Mode 1: half radius and half cost (rounded up); mode 2: only the struck vein (radius 0).
+            int mode = SpellModeManager.GetCurrentMode(SpellType.OreBlast);
+            if (mode == 1) { blastRadius *= 0.5f; simpleStaminaCost = Mathf.Ceil(simpleStaminaCost * 0.5f); }
+            else if (mode == 2) { blastRadius = 0f; simpleStaminaCost = skillLvl >= 55f ? 5f : 15f; }
 
             if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, 0f))
                 return;
@@ -848,7 +881,8 @@ namespace RunescapeMagicValheim
 
         private static IEnumerator OreBlastWaveRoutine(Player player, Vector3 center, float radius, float skillLevel, Collider directHitCol, float staminaCost)
         {
-            Collider[] sphereHits = Physics.OverlapSphere(center, radius);
+            // Radius 0 (pickaxe mode): only the collider the projectile struck.
+            Collider[] sphereHits = radius > 0f ? Physics.OverlapSphere(center, radius) : new Collider[0];
             List<Collider> hitCols = new List<Collider>(sphereHits);
             if (directHitCol != null && !hitCols.Contains(directHitCol)) hitCols.Add(directHitCol);
 
