@@ -1686,17 +1686,35 @@ namespace RunescapeMagicValheim
             if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
                 return;
 
+            // Mode 1: the chest / stand under the aim, or the ally under the aim (repaired on his client).
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.InventoryRepair) == 1;
+            Player ally = null;
+            List<ItemDrop.ItemData> items = aimed ? GetAimedRepairItems(player, out ally) : player.GetInventory().GetAllItems();
+            if (ally != null)
+            {
+                if (!RunescapeMagicPlugin.TryConsumeResources(player, manaCost, healthCost)) return;
+                ZRoutedRpc.instance.InvokeRoutedRPC(ally.m_nview.GetZDO().GetOwner(), "RPC_RunescapeRepairInventory", player.GetPlayerName(), repairPercent);
+                PlayRepairSound(ally.transform.position);
+                player.Message(MessageHud.MessageType.Center, $"Снаряжение союзника {ally.GetPlayerName()} починено (+{(int)(repairPercent * 100)}% прочности)", 0, null);
+                return;
+            }
+            if (items == null)
+            {
+                player.Message(MessageHud.MessageType.Center, "Под прицелом нет сундука, стойки или союзника!", 0, null);
+                return;
+            }
+
             List<ItemDrop.ItemData> toRepair = new List<ItemDrop.ItemData>();
-            foreach (var item in player.GetInventory().GetAllItems())
+            foreach (var item in items)
             {
                 // Only items that use durability and are below maximum are repaired.
-                if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability())
+                if (CanRepairItem(item, skillLvl) && item.m_durability < item.GetMaxDurability())
                     toRepair.Add(item);
             }
 
             if (toRepair.Count == 0)
             {
-                player.Message(MessageHud.MessageType.Center, "Все предметы в инвентаре целы!", 0, null);
+                player.Message(MessageHud.MessageType.Center, aimed ? "Все предметы в цели целы!" : "Все предметы в инвентаре целы!", 0, null);
                 return;
             }
 
@@ -1715,6 +1733,37 @@ namespace RunescapeMagicValheim
             PlayRepairSound(player.transform.position);
             player.RaiseSkill(Skills.SkillType.Crafting, toRepair.Count * 0.75f);
             player.Message(MessageHud.MessageType.Center, $"Починено предметов: {toRepair.Count} (+{(int)(repairPercent * 100)}% прочности)", 0, null);
+        }
+
+        // Items of the chest, armor stand or item stand under the aim; an ally under the aim goes to
+        // `ally` instead. Null when nothing of these is there.
+        private static List<ItemDrop.ItemData> GetAimedRepairItems(Player player, out Player ally)
+        {
+            Vector3 eye = player.GetEyePoint();
+            Vector3 aim = GetAimPoint(player, MaxProjectileRange);
+            Vector3 ray = aim - eye;
+            // Players have no collider for the aim ray: an ally counts when his body is within 1 m of
+            // the aim line before the point it hit.
+            ally = Player.s_players.Find(delegate (Player p)
+            {
+                if (p == null || p == player || p.m_nview == null || !p.m_nview.IsValid()) return false;
+                Vector3 body = (p.transform.position + p.GetEyePoint()) * 0.5f;
+                float t = Vector3.Dot(body - eye, ray) / Mathf.Max(ray.sqrMagnitude, 0.0001f);
+                return t > 0f && t < 1f && Vector3.Distance(eye + ray * t, body) <= 1f;
+            });
+            if (ally != null) return null;
+
+            foreach (Collider col in Physics.OverlapSphere(aim, 0.3f))
+            {
+                if (col == null) continue;
+                Container chest = col.GetComponentInParent<Container>();
+                if (chest != null) return chest.GetInventory().GetAllItems();
+                ArmorStand armorStand = col.GetComponentInParent<ArmorStand>();
+                if (armorStand != null) return armorStand.GetItems();
+                ItemStand itemStand = col.GetComponentInParent<ItemStand>();
+                if (itemStand != null) return itemStand.GetItems();
+            }
+            return null;
         }
 
         private static bool CanRepairItem(ItemDrop.ItemData item, float level)
