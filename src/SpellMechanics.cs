@@ -1781,17 +1781,20 @@ namespace RunescapeMagicValheim
             float pieceRepairRadius = skillLvl >= 80f ? 25f : (skillLvl >= 25f ? 15f : 10f);
             float simpleStaminaCost = skillLvl >= 60f ? 10f : 25f;
             bool ignoreStation = skillLvl >= 40f;
+            // Mode 1 (fortify): pieces up to 150 % of their health, 10 health on top of the stamina.
+            bool fortify = SpellModeManager.GetCurrentMode(SpellType.PieceRepair) == 1;
+            float healthCost = fortify ? 10f : 0f;
 
-            if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, 0f)) return;
+            if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, healthCost)) return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                RepairPiecesAtPoint(player, impactPoint, pieceRepairRadius, ignoreStation, simpleStaminaCost);
+                RepairPiecesAtPoint(player, impactPoint, pieceRepairRadius, ignoreStation, simpleStaminaCost, healthCost, fortify);
             });
         }
 
         // Impact-point applier. Resources consumed only when at least one piece can actually be repaired.
-        private static void RepairPiecesAtPoint(Player player, Vector3 center, float radius, bool ignoreStation, float staminaCost)
+        private static void RepairPiecesAtPoint(Player player, Vector3 center, float radius, bool ignoreStation, float staminaCost, float healthCost, bool fortify)
         {
             Collider[] hits = Physics.OverlapSphere(center, radius);
             HashSet<WearNTear> processedPieces = new HashSet<WearNTear>();
@@ -1804,7 +1807,7 @@ namespace RunescapeMagicValheim
                 if (piece != null && !processedPieces.Contains(piece))
                 {
                     processedPieces.Add(piece);
-                    if (piece.GetHealthPercentage() < 1f)
+                    if (piece.GetHealthPercentage() < (fortify ? 1.5f : 1f))
                     {
                         // Below level 40, a piece that has a crafting station is skipped unless
                         // that station is in build range. From 40 on, the station check is
@@ -1822,20 +1825,20 @@ namespace RunescapeMagicValheim
             if (piecesToRepair.Count > 0)
             {
                 // Only charge the resource pool when at least one piece is actually damaged.
-                if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, 0f)) return;
+                if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost)) return;
 
                 PlayRepairSound(center);
 
                 // Batched processing to prevent frame spikes on large bases
-                RunescapeMagicPlugin.Instance.StartCoroutine(BatchedPieceRepairRoutine(player, piecesToRepair));
+                RunescapeMagicPlugin.Instance.StartCoroutine(BatchedPieceRepairRoutine(player, piecesToRepair, fortify));
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, "В месте попадания нет поврежденных построек!", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? "В месте попадания нет построек для укрепления!" : "В месте попадания нет поврежденных построек!", 0, null);
             }
         }
 
-        private static IEnumerator BatchedPieceRepairRoutine(Player player, List<WearNTear> pieces)
+        private static IEnumerator BatchedPieceRepairRoutine(Player player, List<WearNTear> pieces, bool fortify)
         {
             int repaired = 0;
             int countInBatch = 0;
@@ -1843,7 +1846,15 @@ namespace RunescapeMagicValheim
             {
                 if (p != null)
                 {
-                    if (p.Repair())
+                    if (fortify && p.m_nview != null && p.m_nview.IsValid() && p.GetHealthPercentage() < 1.5f)
+                    {
+                        // Fortify: health straight to 150 % of the piece's own.
+                        p.m_nview.ClaimOwnership();
+                        p.m_nview.GetZDO().Set(ZDOVars.s_health, p.m_health * 1.5f);
+                        repaired++;
+                        countInBatch++;
+                    }
+                    else if (!fortify && p.Repair())
                     {
                         repaired++;
                         countInBatch++;
@@ -1865,7 +1876,7 @@ namespace RunescapeMagicValheim
                 // XP is 0.2 per piece actually repaired. Pieces that fail or were destroyed before
                 // their turn don't count.
                 player.RaiseSkill(Skills.SkillType.Crafting, repaired * 0.2f);
-                player.Message(MessageHud.MessageType.Center, $"Отремонтировано построек: {repaired}", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? $"Укреплено построек: {repaired}" : $"Отремонтировано построек: {repaired}", 0, null);
             }
         }
 
