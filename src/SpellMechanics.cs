@@ -1904,19 +1904,27 @@ namespace RunescapeMagicValheim
             else if (skillLvl >= 45f) maxItemsPerStation = 5;
             else maxItemsPerStation = 3;
 
+            // Mode 1 (aimed): only the station the projectile hit, both costs halved and rounded up.
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.Overdrive) == 1;
+            if (aimed)
+            {
+                manaCost = Mathf.Ceil(manaCost * 0.5f);
+                healthCost = Mathf.Ceil(healthCost * 0.5f);
+            }
+
             if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, manaCost, healthCost);
+                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, manaCost, healthCost, aimed, hitCol);
             });
         }
 
         // Impact-point applier. Resources consumed only when at least one machine actually works.
-        private static void OverdriveAtPoint(Player player, Vector3 center, float radius, int maxItemsPerStation, float staminaCost, float healthCost)
+        private static void OverdriveAtPoint(Player player, Vector3 center, float radius, int maxItemsPerStation, float staminaCost, float healthCost, bool aimed, Collider hitCol)
         {
-            Collider[] hits = Physics.OverlapSphere(center, radius);
+            Collider[] hits = aimed ? new[] { hitCol } : Physics.OverlapSphere(center, radius);
             HashSet<Smelter> processedSmelters = new HashSet<Smelter>();
             HashSet<Fermenter> processedFermenters = new HashSet<Fermenter>();
             int machinesRun = 0;
