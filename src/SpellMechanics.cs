@@ -1720,17 +1720,35 @@ namespace RunescapeMagicValheim
             if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
                 return;
 
+            // Mode 1: the chest / stand under the aim, or the ally under the aim (repaired on his client).
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.InventoryRepair) == 1;
+            Player ally = null;
+            List<ItemDrop.ItemData> items = aimed ? GetAimedRepairItems(player, out ally) : player.GetInventory().GetAllItems();
+            if (ally != null)
+            {
+                if (!RunescapeMagicPlugin.TryConsumeResources(player, manaCost, healthCost)) return;
+                ZRoutedRpc.instance.InvokeRoutedRPC(ally.m_nview.GetZDO().GetOwner(), "RPC_RunescapeRepairInventory", player.GetPlayerName(), repairPercent);
+                PlayRepairSound(ally.transform.position);
+                player.Message(MessageHud.MessageType.Center, $"Снаряжение союзника {ally.GetPlayerName()} починено (+{(int)(repairPercent * 100)}% прочности)", 0, null);
+                return;
+            }
+            if (items == null)
+            {
+                player.Message(MessageHud.MessageType.Center, "Под прицелом нет сундука, стойки или союзника!", 0, null);
+                return;
+            }
+
             List<ItemDrop.ItemData> toRepair = new List<ItemDrop.ItemData>();
-            foreach (var item in player.GetInventory().GetAllItems())
+            foreach (var item in items)
             {
                 // Only items that use durability and are below maximum are repaired.
-                if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability())
+                if (CanRepairItem(item, skillLvl) && item.m_durability < item.GetMaxDurability())
                     toRepair.Add(item);
             }
 
             if (toRepair.Count == 0)
             {
-                player.Message(MessageHud.MessageType.Center, "Все предметы в инвентаре целы!", 0, null);
+                player.Message(MessageHud.MessageType.Center, aimed ? "Все предметы в цели целы!" : "Все предметы в инвентаре целы!", 0, null);
                 return;
             }
 
@@ -1751,6 +1769,37 @@ namespace RunescapeMagicValheim
             player.Message(MessageHud.MessageType.Center, $"Починено предметов: {toRepair.Count} (+{(int)(repairPercent * 100)}% прочности)", 0, null);
         }
 
+        // Items of the chest, armor stand or item stand under the aim; an ally under the aim goes to
+        // `ally` instead. Null when nothing of these is there.
+        private static List<ItemDrop.ItemData> GetAimedRepairItems(Player player, out Player ally)
+        {
+            Vector3 eye = player.GetEyePoint();
+            Vector3 aim = GetAimPoint(player, MaxProjectileRange);
+            Vector3 ray = aim - eye;
+            // Players have no collider for the aim ray: an ally counts when his body is within 1 m of
+            // the aim line before the point it hit.
+            ally = Player.s_players.Find(delegate (Player p)
+            {
+                if (p == null || p == player || p.m_nview == null || !p.m_nview.IsValid()) return false;
+                Vector3 body = (p.transform.position + p.GetEyePoint()) * 0.5f;
+                float t = Vector3.Dot(body - eye, ray) / Mathf.Max(ray.sqrMagnitude, 0.0001f);
+                return t > 0f && t < 1f && Vector3.Distance(eye + ray * t, body) <= 1f;
+            });
+            if (ally != null) return null;
+
+            foreach (Collider col in Physics.OverlapSphere(aim, 0.3f))
+            {
+                if (col == null) continue;
+                Container chest = col.GetComponentInParent<Container>();
+                if (chest != null) return chest.GetInventory().GetAllItems();
+                ArmorStand armorStand = col.GetComponentInParent<ArmorStand>();
+                if (armorStand != null) return armorStand.GetItems();
+                ItemStand itemStand = col.GetComponentInParent<ItemStand>();
+                if (itemStand != null) return itemStand.GetItems();
+            }
+            return null;
+        }
+
         private static bool CanRepairItem(ItemDrop.ItemData item, float level)
         {
             if (item?.m_shared == null) return false;
@@ -1766,17 +1815,20 @@ namespace RunescapeMagicValheim
             float pieceRepairRadius = skillLvl >= 80f ? 25f : (skillLvl >= 25f ? 15f : 10f);
             float simpleStaminaCost = skillLvl >= 60f ? 10f : 25f;
             bool ignoreStation = skillLvl >= 40f;
+            // Mode 1 (fortify): pieces up to 150 % of their health, 10 health on top of the stamina.
+            bool fortify = SpellModeManager.GetCurrentMode(SpellType.PieceRepair) == 1;
+            float healthCost = fortify ? 10f : 0f;
 
-            if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, 0f)) return;
+            if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, healthCost)) return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                RepairPiecesAtPoint(player, impactPoint, pieceRepairRadius, ignoreStation, simpleStaminaCost);
+                RepairPiecesAtPoint(player, impactPoint, pieceRepairRadius, ignoreStation, simpleStaminaCost, healthCost, fortify);
             });
         }
 
         // Impact-point applier. Resources consumed only when at least one piece can actually be repaired.
-        private static void RepairPiecesAtPoint(Player player, Vector3 center, float radius, bool ignoreStation, float staminaCost)
+        private static void RepairPiecesAtPoint(Player player, Vector3 center, float radius, bool ignoreStation, float staminaCost, float healthCost, bool fortify)
         {
             Collider[] hits = Physics.OverlapSphere(center, radius);
             HashSet<WearNTear> processedPieces = new HashSet<WearNTear>();
@@ -1789,7 +1841,7 @@ namespace RunescapeMagicValheim
                 if (piece != null && !processedPieces.Contains(piece))
                 {
                     processedPieces.Add(piece);
-                    if (piece.GetHealthPercentage() < 1f)
+                    if (piece.GetHealthPercentage() < (fortify ? 1.5f : 1f))
                     {
                         // Below level 40, a piece that has a crafting station is skipped unless
                         // that station is in build range. From 40 on, the station check is
@@ -1807,20 +1859,20 @@ namespace RunescapeMagicValheim
             if (piecesToRepair.Count > 0)
             {
                 // Only charge the resource pool when at least one piece is actually damaged.
-                if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, 0f)) return;
+                if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost)) return;
 
                 PlayRepairSound(center);
 
                 // Batched processing to prevent frame spikes on large bases
-                RunescapeMagicPlugin.Instance.StartCoroutine(BatchedPieceRepairRoutine(player, piecesToRepair));
+                RunescapeMagicPlugin.Instance.StartCoroutine(BatchedPieceRepairRoutine(player, piecesToRepair, fortify));
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, "В месте попадания нет поврежденных построек!", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? "В месте попадания нет построек для укрепления!" : "В месте попадания нет поврежденных построек!", 0, null);
             }
         }
 
-        private static IEnumerator BatchedPieceRepairRoutine(Player player, List<WearNTear> pieces)
+        private static IEnumerator BatchedPieceRepairRoutine(Player player, List<WearNTear> pieces, bool fortify)
         {
             int repaired = 0;
             int countInBatch = 0;
@@ -1828,7 +1880,15 @@ namespace RunescapeMagicValheim
             {
                 if (p != null)
                 {
-                    if (p.Repair())
+                    if (fortify && p.m_nview != null && p.m_nview.IsValid() && p.GetHealthPercentage() < 1.5f)
+                    {
+                        // Fortify: health straight to 150 % of the piece's own.
+                        p.m_nview.ClaimOwnership();
+                        p.m_nview.GetZDO().Set(ZDOVars.s_health, p.m_health * 1.5f);
+                        repaired++;
+                        countInBatch++;
+                    }
+                    else if (!fortify && p.Repair())
                     {
                         repaired++;
                         countInBatch++;
@@ -1850,7 +1910,7 @@ namespace RunescapeMagicValheim
                 // XP is 0.2 per piece actually repaired. Pieces that fail or were destroyed before
                 // their turn don't count.
                 player.RaiseSkill(Skills.SkillType.Crafting, repaired * 0.2f);
-                player.Message(MessageHud.MessageType.Center, $"Отремонтировано построек: {repaired}", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? $"Укреплено построек: {repaired}" : $"Отремонтировано построек: {repaired}", 0, null);
             }
         }
 
@@ -1878,19 +1938,27 @@ namespace RunescapeMagicValheim
             else if (skillLvl >= 45f) maxItemsPerStation = 5;
             else maxItemsPerStation = 3;
 
+            // Mode 1 (aimed): only the station the projectile hit, both costs halved and rounded up.
+            bool aimed = SpellModeManager.GetCurrentMode(SpellType.Overdrive) == 1;
+            if (aimed)
+            {
+                manaCost = Mathf.Ceil(manaCost * 0.5f);
+                healthCost = Mathf.Ceil(healthCost * 0.5f);
+            }
+
             if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, manaCost, healthCost);
+                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, manaCost, healthCost, aimed, hitCol);
             });
         }
 
         // Impact-point applier. Resources consumed only when at least one machine actually works.
-        private static void OverdriveAtPoint(Player player, Vector3 center, float radius, int maxItemsPerStation, float staminaCost, float healthCost)
+        private static void OverdriveAtPoint(Player player, Vector3 center, float radius, int maxItemsPerStation, float staminaCost, float healthCost, bool aimed, Collider hitCol)
         {
-            Collider[] hits = Physics.OverlapSphere(center, radius);
+            Collider[] hits = aimed ? new[] { hitCol } : Physics.OverlapSphere(center, radius);
             HashSet<Smelter> processedSmelters = new HashSet<Smelter>();
             HashSet<Fermenter> processedFermenters = new HashSet<Fermenter>();
             int machinesRun = 0;
