@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using Example;
@@ -27,6 +28,8 @@ namespace Tests
             modes.Clear();
             // The cast cooldown counts from the last world's clock, which restarts with each world.
             typeof(WandInputPatches).GetField("_lastCastTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+            // The world is torn down with the plugin unloaded first, so Game.OnDestroy's reset never runs.
+            PlayerRpcPatches.ResetRegistration();
             // The stump index outlives a world in one process; in the game the prefabs do too.
             SpellMechanics.StubToTreePrefab.Clear();
             Player = GameHost.Start();
@@ -43,6 +46,9 @@ namespace Tests
         }
 
         public void SetSkill(Skills.SkillType skill, float level) => Player.GetSkills().GetSkill(skill).m_level = level;
+
+        public static int Dropped(string prefab) =>
+            ItemDrop.s_instances.Where(d => d != null && Utils.GetPrefabName(d.gameObject) == prefab).Sum(d => d.m_itemData.m_stack);
 
         public string LastMessage => Player.m_messages.Count > 0 ? Player.m_messages[Player.m_messages.Count - 1].text : null;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Example;
 using RunescapeMagicValheim;
 using UnityEngine;
@@ -12,13 +11,9 @@ namespace Tests
     {
         private const Skills.SkillType Crafting = Skills.SkillType.Crafting;
 
-        // The cast cooldown and the RPC flag are static, as in one game process; each world starts anew
-        // (Time.time from 0, a new ZRoutedRpc), as a fresh process would.
         private static GameWorld World()
         {
-            PlayerRpcPatches.ResetRegistration();
             var world = new GameWorld();
-            typeof(WandInputPatches).GetField("_lastCastTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             GameHost.HoldWand(world.Player);
             return world;
         }
@@ -47,9 +42,6 @@ namespace Tests
             wall.m_nview.GetZDO().Set(ZDOVars.s_health, health);
             return wall;
         }
-
-        private static int Dropped(string prefab) =>
-            ItemDrop.s_instances.Where(d => Utils.GetPrefabName(d.gameObject) == prefab).Sum(d => d.m_itemData.m_stack);
 
         [Fact]
         public void InventoryRepairOwnItemsByLevelRatio()
@@ -240,7 +232,7 @@ namespace Tests
                 Cast(w, SpellType.Overdrive, 0);
                 Assert.Equal((3, 0f), (low.GetQueueSize(), low.GetFuel()));
                 Assert.Equal((2, 14f), (full.GetQueueSize(), full.GetFuel()));
-                Assert.Equal((2, 3), (Dropped("Copper"), Dropped("Tin")));
+                Assert.Equal((2, 3), (GameWorld.Dropped("Copper"), GameWorld.Dropped("Tin")));
                 Assert.Equal(Fermenter.Status.Ready, fermenter.GetStatus());
                 Assert.Equal("Овердрайв обработал механизмов/ресурсов: 6", w.LastMessage);
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Example;
 using RunescapeMagicValheim;
 using UnityEngine;
@@ -17,8 +16,6 @@ namespace Tests
         private static GameWorld World(Skills.SkillType skill, float level, params string[] tools)
         {
             var world = new GameWorld();
-            // The cast cooldown is static and the clock starts again with each world.
-            typeof(WandInputPatches).GetField("_lastCastTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -10f);
             world.SetSkill(skill, level);
             foreach (string tool in tools) GameHost.Give(world.Player, tool);
             GameHost.HoldWand(world.Player);
@@ -30,9 +27,6 @@ namespace Tests
         private static string[] Near(GameObject go, float r) => Near(go.transform.position, r);
         private static string[] Near(Vector3 p, float r) =>
             Physics.OverlapSphere(p, r).Select(c => Utils.GetPrefabName(c.transform.root.gameObject)).Distinct().ToArray();
-
-        private static int Dropped(string item) =>
-            ItemDrop.s_instances.Where(d => d != null && Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
 
         private static float Cost(GameWorld w, SpellType spell, int mode, bool health = false)
         {
@@ -84,7 +78,7 @@ namespace Tests
 
                 Assert.True(bush == null && trunk == null && sapling == null);
                 Assert.False(tree == null || stub == null);
-                Assert.InRange(Dropped("Wood"), 1 + 3, 1 + 4);
+                Assert.InRange(GameWorld.Dropped("Wood"), 1 + 3, 1 + 4);
                 Assert.Equal(15f, Cost(w, SpellType.SpectralAxe, 1));
                 Assert.Equal(100f - 15f, w.Player.m_stamina);
                 // 20, 80 and 10 health against 20 chop: 1 + 4 + 1.
@@ -124,7 +118,7 @@ namespace Tests
                 Assert.True(aimed == null && beside == null);
                 Assert.False(far == null);
                 // Wave 1 splits each log in two, wave 2 splits the halves into 5 wood each.
-                Assert.Equal(2 * 2 * 5, Dropped("Wood"));
+                Assert.Equal(2 * 2 * 5, GameWorld.Dropped("Wood"));
                 Assert.Equal(25f, Cost(w, SpellType.Splinter, 0));
                 Assert.Equal(10f, Cost(w, SpellType.Splinter, 0, true));
                 Assert.Equal(100f - 25f, w.Player.m_stamina);
@@ -146,7 +140,7 @@ namespace Tests
                 Assert.True(log == null);
                 Assert.False(beside == null || stub == null);
                 Assert.Contains("BeechLogHalf", Near(new Vector3(0f, 0.35f, 8.5f), 0.2f));
-                Assert.Equal(0, Dropped("Wood"));
+                Assert.Equal(0, GameWorld.Dropped("Wood"));
                 Assert.Equal(0f, Cost(w, SpellType.Splinter, 1, true));
                 Assert.Equal(100f - Cost(w, SpellType.Splinter, 1), w.Player.m_stamina);
                 Assert.Equal(5f, w.Player.GetHealth());
@@ -154,7 +148,7 @@ namespace Tests
                 GameHost.AimAt(w.Player, new Vector3(-3f, 0.3f, 6f));
                 w.Cast(SpellType.Splinter, 1);
                 Assert.True(stub == null);
-                Assert.InRange(Dropped("Wood"), 1, 2);
+                Assert.InRange(GameWorld.Dropped("Wood"), 1, 2);
                 Assert.Equal(100f - 2 * 25f, w.Player.m_stamina);
                 Assert.Equal(3f + 2f, w.Player.GetSkills().GetSkill(Wood).m_accumulator);
             }
@@ -197,7 +191,7 @@ namespace Tests
                 Assert.False(far == null || bush == null || greyling == null);
                 Assert.Equal(40f, greyling.GetComponent<Character>().GetHealth());
                 Assert.Equal("Разрушено залежей/камней: 2", w.LastMessage);
-                Assert.InRange(Dropped("CopperOre"), 5, 10);
+                Assert.InRange(GameWorld.Dropped("CopperOre"), 5, 10);
                 Assert.Equal(25f, Cost(w, SpellType.OreBlast, 0));
                 Assert.Equal(100f - 25f, w.Player.m_stamina);
                 // Five areas of 80 health and a rock of 50 against an antler pickaxe's 18.
@@ -235,7 +229,7 @@ namespace Tests
                 Assert.False(vein == null || rock == null);
                 Assert.Equal(new[] { true, false, true, true }, mr.m_hitAreas.Select(a => a.gameObject.activeSelf));
                 Assert.False(mr.m_baseModel.activeSelf);
-                Assert.InRange(Dropped("CopperOre"), 1, 2);
+                Assert.InRange(GameWorld.Dropped("CopperOre"), 1, 2);
                 Assert.Equal(15f, Cost(w, SpellType.OreBlast, 2));
                 Assert.Equal(100f - 15f, w.Player.m_stamina);
                 Assert.Equal("Разрушено залежей/камней: 1", w.LastMessage);
@@ -258,7 +252,7 @@ namespace Tests
                 w.Player.m_messages.Clear();
                 CastRefused(w, SpellType.OreBlast, 0, new Vector3(0f, 30f, 10f), "В этой зоне нет доступной породы или руды!");
                 Assert.False(copper == null || iron == null);
-                Assert.Equal(0, Dropped("CopperOre") + Dropped("IronScrap"));
+                Assert.Equal(0, GameWorld.Dropped("CopperOre") + GameWorld.Dropped("IronScrap"));
             }
         }
     }
