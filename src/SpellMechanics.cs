@@ -1251,27 +1251,34 @@ namespace RunescapeMagicValheim
             float collectRadius = skillLvl >= 75f ? 15f : (skillLvl >= 20f ? 10f : 5f);
             float simpleStaminaCost = skillLvl >= 75f ? 5f : (skillLvl >= 35f ? 10f : 15f);
             bool autoPickup = skillLvl >= 50f; // Lv 50 unlocks auto-pickup during the auto-harvest pass
+            int mode = SpellModeManager.GetCurrentMode(SpellType.AreaHarvest);
 
             if (!RunescapeMagicPlugin.HasResources(player, simpleStaminaCost, 0f)) return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                AreaHarvestAtPoint(player, impactPoint, collectRadius, autoPickup, simpleStaminaCost);
+                AreaHarvestAtPoint(player, impactPoint, collectRadius, autoPickup, simpleStaminaCost, mode, hitCol);
             });
         }
 
         // Impact-point applier; resources consumed only on successful interactions.
-        private static void AreaHarvestAtPoint(Player player, Vector3 center, float radius, bool autoPickup, float staminaCost)
+        // Mode 1 picks nothing (only the drops on the ground); mode 2 takes only the kind under the hit.
+        private static void AreaHarvestAtPoint(Player player, Vector3 center, float radius, bool autoPickup, float staminaCost, int mode, Collider hitCol)
         {
             Collider[] hits = Physics.OverlapSphere(center, radius);
             HashSet<Pickable> processedPickables = new HashSet<Pickable>();
             HashSet<PickableItem> processedPickups = new HashSet<PickableItem>();
             HashSet<GameObject> processedPlants = new HashSet<GameObject>();
             int harvests = 0;
+            string kind = mode == 2 && hitCol != null ? Utils.GetPrefabName(hitCol.transform.root.gameObject) : null;
+            if (mode == 1)
+                harvests = ItemDrop.s_instances.Count(d => d != null && d.m_itemData != null && d.m_nview != null && d.m_nview.IsValid()
+                    && Vector3.Distance(center, d.transform.position) <= radius && player.GetInventory().CanAddItem(d.m_itemData, -1));
 
             foreach (Collider col in hits)
             {
-                if (col == null) continue;
+                if (col == null || mode == 1) continue;
+                if (mode == 2 && Utils.GetPrefabName(col.transform.root.gameObject) != kind) continue;
 
                 // 1. Standard Valheim Pickables (berries, mushrooms, flax, barley, carrots, turnips, onions, dandelion)
                 Pickable pickable = col.GetComponentInParent<Pickable>();
@@ -1298,7 +1305,7 @@ namespace RunescapeMagicValheim
                 // Roots are marked only when a Germination component is found. Other roots may be
                 // scanned again for each of their colliders, which costs time but counts nothing
                 // extra.
-                if (!processedPlants.Contains(rootObj))
+                if (mode == 0 && !processedPlants.Contains(rootObj))
                 {
                     MonoBehaviour[] mbs = rootObj.GetComponentsInChildren<MonoBehaviour>();
                     foreach (MonoBehaviour mb in mbs)
@@ -1337,17 +1344,17 @@ namespace RunescapeMagicValheim
                 player.RaiseSkill(Skills.SkillType.Farming, harvests * 0.5f);
                 player.Message(MessageHud.MessageType.Center, $"Собрано растений/ресурсов: {harvests}", 0, null);
 
-                // Lv 50+: sweep up the dropped items
-                if (autoPickup)
+                // Lv 50+: sweep up the dropped items (mode 1: the ones counted above, within the radius)
+                if (autoPickup || mode == 1)
                 {
                     RunescapeMagicPlugin.Instance.StartCoroutine(
-                        AutoPickupRoutine(player, center, radius + 3f)
+                        AutoPickupRoutine(player, center, mode == 1 ? radius : radius + 3f)
                     );
                 }
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, "В радиусе нет спелых растений для сбора!", 0, null);
+                player.Message(MessageHud.MessageType.Center, mode == 1 ? "В радиусе нет лежащих предметов для подбора!" : "В радиусе нет спелых растений для сбора!", 0, null);
             }
         }
 
@@ -1436,19 +1443,25 @@ namespace RunescapeMagicValheim
             float growRadius = skillLvl >= 90f ? 15f : (skillLvl >= 50f ? 10f : 6f);
             float staminaCost = skillLvl >= 75f ? 15f : 30f;
             float healthCost = skillLvl >= 90f ? 0f : (skillLvl >= 75f ? 5f : 15f);
+            // Modes 1 (half radius) and 2 (one kind) halve both costs, rounded up.
+            int mode = SpellModeManager.GetCurrentMode(SpellType.InstantGrow);
+            if (mode == 1) growRadius *= 0.5f;
+            if (mode != 0) { staminaCost = Mathf.Ceil(staminaCost * 0.5f); healthCost = Mathf.Ceil(healthCost * 0.5f); }
 
             if (!RunescapeMagicPlugin.HasResources(player, staminaCost, healthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                InstantGrowAtPoint(player, impactPoint, growRadius, skillLvl, staminaCost, healthCost);
+                InstantGrowAtPoint(player, impactPoint, growRadius, skillLvl, staminaCost, healthCost, mode, hitCol);
             });
         }
 
-        private static void InstantGrowAtPoint(Player player, Vector3 center, float radius, float skillLvl, float staminaCost, float healthCost)
+        // Mode 2 grows only the plants of the kind under the hit.
+        private static void InstantGrowAtPoint(Player player, Vector3 center, float radius, float skillLvl, float staminaCost, float healthCost, int mode, Collider hitCol)
         {
             Collider[] hits = Physics.OverlapSphere(center, radius);
+            string kind = mode == 2 && hitCol != null ? Utils.GetPrefabName(hitCol.transform.root.gameObject) : null;
             HashSet<GameObject> processedGrowth = new HashSet<GameObject>();
             int instantGrows = 0;
 
@@ -1463,6 +1476,7 @@ namespace RunescapeMagicValheim
 
                 // 1. Native Plant (crops: carrots, turnips, onions, barley, flax, magecaps)
                 Plant plant = col.GetComponentInParent<Plant>();
+                if (mode == 2 && (plant == null || Utils.GetPrefabName(plant.gameObject) != kind)) continue;
                 if (plant != null && plant.m_nview != null && plant.m_nview.IsValid())
                 {
                     string plantName = Utils.GetPrefabName(plant.gameObject).ToLowerInvariant();
