@@ -11,12 +11,8 @@ namespace Tests
     // Area Harvest, Instant Grow and the SeedBed integration, each cast a left click with the wand.
     public class FarmingSpellTests
     {
-        // The stub index and the cast time are static; an earlier test's world would leave its
-        // (destroyed) trees and its later clock in them.
         private static GameWorld Farm(float farming)
         {
-            SpellMechanics.StubToTreePrefab.Clear();
-            typeof(WandInputPatches).GetField("_lastCastTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             var world = new GameWorld();
             world.SetSkill(Skills.SkillType.Farming, farming);
             GameHost.HoldWand(world.Player);
@@ -25,16 +21,11 @@ namespace Tests
 
         private static GameObject At(string prefab, float x, float z) => GameHost.Spawn(prefab, new Vector3(x, 0f, z));
 
-        // Aims at an object, casts, and checks the spell spent what the menu shows (or nothing).
+        // Aims at an object and casts, checking the spell spent what the menu shows (or nothing).
         private static void Cast(GameWorld w, GameObject target, SpellType spell, int mode, bool charged = true)
         {
-            for (int i = 0; i < 3 && SpellModeManager.GetCurrentMode(spell) != mode; i++) SpellModeManager.CycleMode(w.Player, spell, 1);
-            var info = SpellRadialMenu.GetSpellInfo(w.Player, spell);
-            float stamina = w.Player.m_stamina, health = w.Player.GetHealth();
             GameHost.AimAt(w.Player, target.GetComponent<Collider>().bounds.center);
-            w.Cast(spell, mode);
-            Assert.Equal(charged ? info.StaminaCost : 0f, stamina - w.Player.m_stamina, 3);
-            Assert.Equal(charged ? info.HealthCost : 0f, health - w.Player.GetHealth(), 3);
+            w.CastCharged(spell, mode, charged);
         }
 
         private static bool Gone(GameObject go) => go == null;

@@ -38,11 +38,27 @@ namespace Tests
         // A left click with the spell and mode selected, then the frames the spell needs.
         public void Cast(SpellType spell, int mode = 0, float seconds = 3f)
         {
+            SelectMode(spell, mode);
             RunescapeMagicPlugin.CurrentSpell = spell;
-            for (int i = 0; i < 3 && SpellModeManager.GetCurrentMode(spell) != mode; i++) SpellModeManager.CycleMode(Player, spell, 1);
-            Assert.Equal(mode, SpellModeManager.GetCurrentMode(spell));
             GameHost.Click(0);
             Engine.Run(seconds);
+        }
+
+        // Casts and checks that the spell spent exactly what the radial menu shows for it, or nothing.
+        public void CastCharged(SpellType spell, int mode, bool charged = true)
+        {
+            SelectMode(spell, mode);
+            var info = SpellRadialMenu.GetSpellInfo(Player, spell);
+            float stamina = Player.m_stamina, health = Player.GetHealth();
+            Cast(spell, mode);
+            Assert.Equal(charged ? info.StaminaCost : 0f, stamina - Player.m_stamina, 3);
+            Assert.Equal(charged ? info.HealthCost : 0f, health - Player.GetHealth(), 3);
+        }
+
+        public void SelectMode(SpellType spell, int mode)
+        {
+            for (int i = 0; i < 3 && SpellModeManager.GetCurrentMode(spell) != mode; i++) SpellModeManager.CycleMode(Player, spell, 1);
+            Assert.Equal(mode, SpellModeManager.GetCurrentMode(spell));
         }
 
         public void SetSkill(Skills.SkillType skill, float level) => Player.GetSkills().GetSkill(skill).m_level = level;

@@ -23,10 +23,7 @@ namespace Tests
         {
             w.Player.m_stamina = w.Player.m_maxStamina;
             w.Player.SetHealth(w.Player.GetMaxHealth());
-            w.Cast(spell, mode);
-            var info = SpellRadialMenu.GetSpellInfo(w.Player, spell);
-            Assert.Equal(charged ? info.StaminaCost : 0f, w.Player.m_maxStamina - w.Player.m_stamina, 3);
-            Assert.Equal(charged ? info.HealthCost : 0f, w.Player.GetMaxHealth() - w.Player.GetHealth(), 3);
+            w.CastCharged(spell, mode, charged);
         }
 
         private static ItemDrop.ItemData Worn(string prefab, float durability)
