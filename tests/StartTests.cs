@@ -24,7 +24,7 @@ namespace Tests
             }
             string text = output.ToString();
             Assert.Single(Regex.Matches(text, "v1.1.3 успешно загружен!"));
-            Assert.Single(Regex.Matches(text, "New recipe: Волшебная палочка"));
+            Assert.Single(Regex.Matches(text, "Новый рецепт: Волшебная палочка"));
             string near = text.Substring(text.IndexOf("Ошибка: неизвестная команда «fly»"));
             Assert.Contains("Beech_Stub (0, 0, 8)", near);
             Assert.DoesNotContain("Beech1", near);

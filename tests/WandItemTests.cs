@@ -135,7 +135,7 @@ namespace Tests
                 Assert.Equal(expected, wand.GetTooltip());
                 Assert.Equal(expected, ItemDrop.ItemData.GetTooltip(wand, 1, false, 0f));
                 string clubTip = club.GetTooltip();
-                Assert.StartsWith("Club\n", clubTip);
+                Assert.StartsWith("Дубина\n", clubTip);
                 Assert.Equal(clubTip, ItemDrop.ItemData.GetTooltip(club, club.m_quality, false, 0f));
             }
         }

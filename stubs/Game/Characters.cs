@@ -360,7 +360,7 @@ public class Skills
         Skill skill = GetSkill(skillType);
         skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, MaxLevel);
         skill.m_accumulator = 0f;
-        System.Console.WriteLine($"Skill {skillType} = {skill.m_level}");
+        System.Console.WriteLine($"Навык {skillType} = {skill.m_level}");
     }
 }
 

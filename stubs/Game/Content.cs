@@ -20,80 +20,80 @@ public static partial class VanillaContent
     // The world objects (trees, rocks, plants, stations, ...), written in the world files.
     static partial void BuildWorld(List<GameObject> prefabs);
 
-    // Stackable items: prefab, English name, type, weight, max stack, icon colour.
+    // Stackable items: prefab, name, type, weight, max stack, icon colour.
     private static readonly (string prefab, string name, ItemType type, float weight, int stack, Color color)[] s_stackables =
     {
-        ("Wood", "Wood", ItemType.Material, 2f, 50, new Color(0.55f, 0.38f, 0.2f)),
-        ("FineWood", "Fine wood", ItemType.Material, 2f, 50, new Color(0.8f, 0.65f, 0.4f)),
-        ("RoundLog", "Core wood", ItemType.Material, 2f, 50, new Color(0.45f, 0.3f, 0.15f)),
-        ("Resin", "Resin", ItemType.Material, 0.3f, 100, new Color(0.9f, 0.6f, 0.1f)),
-        ("GreydwarfEye", "Greydwarf eye", ItemType.Material, 0.1f, 50, new Color(0.3f, 0.7f, 0.9f)),
-        ("Stone", "Stone", ItemType.Material, 2f, 50, new Color(0.5f, 0.5f, 0.5f)),
-        ("Flint", "Flint", ItemType.Material, 1f, 50, new Color(0.35f, 0.35f, 0.4f)),
-        ("CopperOre", "Copper ore", ItemType.Material, 10f, 30, new Color(0.7f, 0.4f, 0.25f)),
-        ("TinOre", "Tin ore", ItemType.Material, 10f, 30, new Color(0.75f, 0.75f, 0.7f)),
-        ("IronScrap", "Scrap iron", ItemType.Material, 12f, 30, new Color(0.4f, 0.3f, 0.3f)),
-        ("Copper", "Copper", ItemType.Material, 12f, 30, new Color(0.85f, 0.5f, 0.3f)),
-        ("Tin", "Tin", ItemType.Material, 12f, 30, new Color(0.85f, 0.85f, 0.85f)),
-        ("Iron", "Iron", ItemType.Material, 12f, 30, new Color(0.45f, 0.45f, 0.5f)),
-        ("Bronze", "Bronze", ItemType.Material, 12f, 30, new Color(0.8f, 0.55f, 0.2f)),
-        ("Coal", "Coal", ItemType.Material, 2f, 50, new Color(0.1f, 0.1f, 0.1f)),
-        ("SurtlingCore", "Surtling core", ItemType.Material, 5f, 20, new Color(1f, 0.4f, 0.1f)),
-        ("DeerHide", "Deer hide", ItemType.Material, 1f, 50, new Color(0.6f, 0.45f, 0.3f)),
-        ("Raspberries", "Raspberries", ItemType.Consumable, 0.1f, 50, new Color(0.85f, 0.1f, 0.2f)),
-        ("Blueberries", "Blueberries", ItemType.Consumable, 0.1f, 50, new Color(0.2f, 0.25f, 0.8f)),
-        ("Cloudberry", "Cloudberries", ItemType.Consumable, 0.1f, 50, new Color(1f, 0.75f, 0.3f)),
-        ("Mushroom", "Mushroom", ItemType.Consumable, 0.1f, 50, new Color(0.85f, 0.2f, 0.15f)),
-        ("Carrot", "Carrot", ItemType.Consumable, 0.3f, 50, new Color(1f, 0.5f, 0.1f)),
-        ("CarrotSeeds", "Carrot seeds", ItemType.Material, 0.1f, 100, new Color(0.6f, 0.5f, 0.3f)),
-        ("Barley", "Barley", ItemType.Material, 0.5f, 50, new Color(0.9f, 0.8f, 0.4f)),
-        ("Dandelion", "Dandelion", ItemType.Material, 0.1f, 50, new Color(1f, 0.9f, 0.2f)),
+        ("Wood", "Дерево", ItemType.Material, 2f, 50, new Color(0.55f, 0.38f, 0.2f)),
+        ("FineWood", "Мелкая древесина", ItemType.Material, 2f, 50, new Color(0.8f, 0.65f, 0.4f)),
+        ("RoundLog", "Сердцевина", ItemType.Material, 2f, 50, new Color(0.45f, 0.3f, 0.15f)),
+        ("Resin", "Смола", ItemType.Material, 0.3f, 100, new Color(0.9f, 0.6f, 0.1f)),
+        ("GreydwarfEye", "Глаз грейдворфа", ItemType.Material, 0.1f, 50, new Color(0.3f, 0.7f, 0.9f)),
+        ("Stone", "Камень", ItemType.Material, 2f, 50, new Color(0.5f, 0.5f, 0.5f)),
+        ("Flint", "Кремень", ItemType.Material, 1f, 50, new Color(0.35f, 0.35f, 0.4f)),
+        ("CopperOre", "Медная руда", ItemType.Material, 10f, 30, new Color(0.7f, 0.4f, 0.25f)),
+        ("TinOre", "Оловянная руда", ItemType.Material, 10f, 30, new Color(0.75f, 0.75f, 0.7f)),
+        ("IronScrap", "Железный лом", ItemType.Material, 12f, 30, new Color(0.4f, 0.3f, 0.3f)),
+        ("Copper", "Медь", ItemType.Material, 12f, 30, new Color(0.85f, 0.5f, 0.3f)),
+        ("Tin", "Олово", ItemType.Material, 12f, 30, new Color(0.85f, 0.85f, 0.85f)),
+        ("Iron", "Железо", ItemType.Material, 12f, 30, new Color(0.45f, 0.45f, 0.5f)),
+        ("Bronze", "Бронза", ItemType.Material, 12f, 30, new Color(0.8f, 0.55f, 0.2f)),
+        ("Coal", "Уголь", ItemType.Material, 2f, 50, new Color(0.1f, 0.1f, 0.1f)),
+        ("SurtlingCore", "Ядро суртлинга", ItemType.Material, 5f, 20, new Color(1f, 0.4f, 0.1f)),
+        ("DeerHide", "Оленья шкура", ItemType.Material, 1f, 50, new Color(0.6f, 0.45f, 0.3f)),
+        ("Raspberries", "Малина", ItemType.Consumable, 0.1f, 50, new Color(0.85f, 0.1f, 0.2f)),
+        ("Blueberries", "Черника", ItemType.Consumable, 0.1f, 50, new Color(0.2f, 0.25f, 0.8f)),
+        ("Cloudberry", "Морошка", ItemType.Consumable, 0.1f, 50, new Color(1f, 0.75f, 0.3f)),
+        ("Mushroom", "Гриб", ItemType.Consumable, 0.1f, 50, new Color(0.85f, 0.2f, 0.15f)),
+        ("Carrot", "Морковь", ItemType.Consumable, 0.3f, 50, new Color(1f, 0.5f, 0.1f)),
+        ("CarrotSeeds", "Семена моркови", ItemType.Material, 0.1f, 100, new Color(0.6f, 0.5f, 0.3f)),
+        ("Barley", "Ячмень", ItemType.Material, 0.5f, 50, new Color(0.9f, 0.8f, 0.4f)),
+        ("Dandelion", "Одуванчик", ItemType.Material, 0.1f, 50, new Color(1f, 0.9f, 0.2f)),
     };
 
-    // Gear: prefab, English name, type, skill, damage, tool tier, max durability, attack stamina, weight,
+    // Gear: prefab, name, type, skill, damage, tool tier, max durability, attack stamina, weight,
     // model size (a handle along +Z plus a head at its far end; zero head size: no head), colours.
     private static readonly (string prefab, string name, ItemType type, SkillType skill, HitData.DamageTypes damage, int tier,
         float durability, float stamina, float weight, Vector3 handle, Vector3 head, Color handleColor, Color headColor)[] s_gear =
     {
-        ("Club", "Club", ItemType.OneHandedWeapon, SkillType.Clubs, Dmg(blunt: 12f), 0, 100f, 6f, 2f,
+        ("Club", "Дубина", ItemType.OneHandedWeapon, SkillType.Clubs, Dmg(blunt: 12f), 0, 100f, 6f, 2f,
             new Vector3(0.06f, 0.06f, 0.7f), new Vector3(0.14f, 0.14f, 0.3f), new Color(0.5f, 0.33f, 0.18f), new Color(0.3f, 0.2f, 0.1f)),
-        ("Torch", "Torch", ItemType.Torch, SkillType.Clubs, Dmg(blunt: 4f, fire: 15f), 0, 20f, 6f, 1f,
+        ("Torch", "Факел", ItemType.Torch, SkillType.Clubs, Dmg(blunt: 4f, fire: 15f), 0, 20f, 6f, 1f,
             new Vector3(0.05f, 0.05f, 0.6f), new Vector3(0.09f, 0.09f, 0.12f), new Color(0.5f, 0.35f, 0.2f), new Color(1f, 0.6f, 0.1f)),
-        ("Hammer", "Hammer", ItemType.Tool, SkillType.None, default, 0, 100f, 0f, 2f,
+        ("Hammer", "Молот", ItemType.Tool, SkillType.None, default, 0, 100f, 0f, 2f,
             new Vector3(0.05f, 0.05f, 0.5f), new Vector3(0.2f, 0.1f, 0.1f), new Color(0.55f, 0.4f, 0.2f), new Color(0.5f, 0.5f, 0.5f)),
-        ("Cultivator", "Cultivator", ItemType.Tool, SkillType.None, default, 0, 200f, 0f, 2f,
+        ("Cultivator", "Культиватор", ItemType.Tool, SkillType.None, default, 0, 200f, 0f, 2f,
             new Vector3(0.05f, 0.05f, 0.9f), new Vector3(0.2f, 0.04f, 0.1f), new Color(0.55f, 0.4f, 0.2f), new Color(0.7f, 0.45f, 0.25f)),
-        ("AxeStone", "Stone axe", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 10f, chop: 15f), 0, 50f, 8f, 2f,
+        ("AxeStone", "Каменный топор", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 10f, chop: 15f), 0, 50f, 8f, 2f,
             new Vector3(0.05f, 0.05f, 0.6f), new Vector3(0.04f, 0.2f, 0.14f), new Color(0.55f, 0.4f, 0.2f), new Color(0.5f, 0.5f, 0.5f)),
-        ("AxeFlint", "Flint axe", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 15f, chop: 20f), 0, 100f, 8f, 2f,
+        ("AxeFlint", "Кремневый топор", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 15f, chop: 20f), 0, 100f, 8f, 2f,
             new Vector3(0.05f, 0.05f, 0.65f), new Vector3(0.04f, 0.22f, 0.15f), new Color(0.55f, 0.4f, 0.2f), new Color(0.35f, 0.35f, 0.4f)),
-        ("AxeBronze", "Bronze axe", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 25f, chop: 40f), 1, 150f, 8f, 2f,
+        ("AxeBronze", "Бронзовый топор", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 25f, chop: 40f), 1, 150f, 8f, 2f,
             new Vector3(0.05f, 0.05f, 0.7f), new Vector3(0.04f, 0.25f, 0.18f), new Color(0.45f, 0.3f, 0.15f), new Color(0.8f, 0.55f, 0.2f)),
-        ("AxeIron", "Iron axe", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 35f, chop: 60f), 2, 175f, 8f, 2f,
+        ("AxeIron", "Железный топор", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 35f, chop: 60f), 2, 175f, 8f, 2f,
             new Vector3(0.05f, 0.05f, 0.7f), new Vector3(0.04f, 0.26f, 0.2f), new Color(0.45f, 0.3f, 0.15f), new Color(0.45f, 0.45f, 0.5f)),
-        ("AxeBlackMetal", "Black metal axe", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 45f, chop: 80f), 3, 200f, 8f, 2f,
+        ("AxeBlackMetal", "Топор из черного металла", ItemType.OneHandedWeapon, SkillType.Axes, Dmg(slash: 45f, chop: 80f), 3, 200f, 8f, 2f,
             new Vector3(0.05f, 0.05f, 0.75f), new Vector3(0.04f, 0.28f, 0.2f), new Color(0.3f, 0.2f, 0.1f), new Color(0.15f, 0.15f, 0.18f)),
-        ("BattleaxeCrystal", "Crystal battleaxe", ItemType.TwoHandedWeapon, SkillType.Axes, Dmg(slash: 90f, chop: 60f), 3, 200f, 16f, 3.5f,
+        ("BattleaxeCrystal", "Хрустальная секира", ItemType.TwoHandedWeapon, SkillType.Axes, Dmg(slash: 90f, chop: 60f), 3, 200f, 16f, 3.5f,
             new Vector3(0.06f, 0.06f, 1.3f), new Vector3(0.05f, 0.5f, 0.35f), new Color(0.3f, 0.3f, 0.35f), new Color(0.6f, 0.85f, 1f)),
-        ("PickaxeAntler", "Antler pickaxe", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 8f, pickaxe: 18f), 0, 100f, 10f, 2f,
+        ("PickaxeAntler", "Кирка из рога", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 8f, pickaxe: 18f), 0, 100f, 10f, 2f,
             new Vector3(0.05f, 0.05f, 0.8f), new Vector3(0.5f, 0.06f, 0.08f), new Color(0.55f, 0.4f, 0.2f), new Color(0.9f, 0.85f, 0.75f)),
-        ("PickaxeBronze", "Bronze pickaxe", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 12f, pickaxe: 25f), 1, 150f, 10f, 2f,
+        ("PickaxeBronze", "Бронзовая кирка", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 12f, pickaxe: 25f), 1, 150f, 10f, 2f,
             new Vector3(0.05f, 0.05f, 0.8f), new Vector3(0.55f, 0.06f, 0.08f), new Color(0.45f, 0.3f, 0.15f), new Color(0.8f, 0.55f, 0.2f)),
-        ("PickaxeIron", "Iron pickaxe", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 16f, pickaxe: 33f), 2, 175f, 10f, 2f,
+        ("PickaxeIron", "Железная кирка", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 16f, pickaxe: 33f), 2, 175f, 10f, 2f,
             new Vector3(0.05f, 0.05f, 0.85f), new Vector3(0.6f, 0.06f, 0.08f), new Color(0.45f, 0.3f, 0.15f), new Color(0.45f, 0.45f, 0.5f)),
-        ("PickaxeBlackMetal", "Black metal pickaxe", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 20f, pickaxe: 42f), 3, 200f, 10f, 2f,
+        ("PickaxeBlackMetal", "Кирка из черного металла", ItemType.TwoHandedWeapon, SkillType.Pickaxes, Dmg(pierce: 20f, pickaxe: 42f), 3, 200f, 10f, 2f,
             new Vector3(0.05f, 0.05f, 0.85f), new Vector3(0.6f, 0.06f, 0.08f), new Color(0.3f, 0.2f, 0.1f), new Color(0.15f, 0.15f, 0.18f)),
-        ("ArmorLeatherChest", "Leather tunic", ItemType.Chest, SkillType.None, default, 0, 400f, 0f, 5f,
+        ("ArmorLeatherChest", "Кожаная туника", ItemType.Chest, SkillType.None, default, 0, 400f, 0f, 5f,
             new Vector3(0.5f, 0.6f, 0.25f), Vector3.zero, new Color(0.6f, 0.45f, 0.3f), default),
-        ("ArmorIronChest", "Iron scale mail", ItemType.Chest, SkillType.None, default, 0, 1000f, 0f, 15f,
+        ("ArmorIronChest", "Железная чешуйчатая броня", ItemType.Chest, SkillType.None, default, 0, 1000f, 0f, 15f,
             new Vector3(0.5f, 0.6f, 0.25f), Vector3.zero, new Color(0.45f, 0.45f, 0.5f), default),
     };
 
     // The game's own texts that the stand-ins show.
     private static readonly (string key, string text)[] s_texts =
     {
-        ("msg_notenoughstamina", "Not enough stamina"), ("msg_added", "Added"),
-        ("msg_newrecipe", "New recipe"), ("msg_skillup", "Skill improved"),
+        ("msg_notenoughstamina", "Недостаточно выносливости"), ("msg_added", "Получено"),
+        ("msg_newrecipe", "Новый рецепт"), ("msg_skillup", "Навык улучшен"),
     };
 
     private static HitData.DamageTypes Dmg(float blunt = 0f, float slash = 0f, float pierce = 0f, float chop = 0f, float pickaxe = 0f, float fire = 0f) =>
@@ -141,7 +141,7 @@ public static partial class VanillaContent
         ItemDrop drop = go.AddComponent<ItemDrop>();
         string token = "item_" + prefab.ToLowerInvariant();
         Localization.instance.m_translations[token] = name;
-        Localization.instance.m_translations[token + "_description"] = "A " + name.ToLowerInvariant() + ".";
+        Localization.instance.m_translations[token + "_description"] = name + ".";
         var shared = drop.m_itemData.m_shared;
         shared.m_name = "$" + token;
         shared.m_description = "$" + token + "_description";
@@ -192,7 +192,7 @@ public static partial class VanillaContent
         GameObject go = NewPrefab("piece_workbench");
         go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<ZNetView>();
-        Localization.instance.m_translations["piece_workbench"] = "Workbench";
+        Localization.instance.m_translations["piece_workbench"] = "Верстак";
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = "$piece_workbench";
         piece.m_resources = new[] { Requirement("Wood", 10) };

@@ -68,20 +68,20 @@ public class ItemDrop : MonoBehaviour
             sb.Append(L(s.m_name));
             if (!string.IsNullOrEmpty(s.m_description)) sb.Append('\n').Append(L(s.m_description));
             sb.Append('\n');
-            if (s.m_maxQuality > 1) sb.Append($"\nQuality: {qualityLevel}");
-            if (s.m_maxStackSize > 1) sb.Append($"\nStack: {stack}/{s.m_maxStackSize}");
+            if (s.m_maxQuality > 1) sb.Append($"\nКачество: {qualityLevel}");
+            if (s.m_maxStackSize > 1) sb.Append($"\nСтопка: {stack}/{s.m_maxStackSize}");
             if (s.m_useDurability && showDurability)
             {
                 float max = item.GetMaxDurability(qualityLevel);
                 float cur = crafting ? max : item.m_durability;
-                sb.Append($"\nDurability: {(max > 0f ? cur / max * 100f : 0f):0}% ({cur:0}/{max:0})");
+                sb.Append($"\nПрочность: {(max > 0f ? cur / max * 100f : 0f):0}% ({cur:0}/{max:0})");
             }
             // World level raises weapon damage by 50% per level.
             float damage = s.m_damages.GetTotalDamage() + s.m_damages.m_chop + s.m_damages.m_pickaxe;
-            if (damage > 0f) sb.Append($"\nDamage: {damage * (1f + 0.5f * worldLevel):0}");
-            if (s.m_toolTier > 0) sb.Append($"\nTool tier: {s.m_toolTier}");
-            if (s.m_blockPower > 0f) sb.Append($"\nBlock: {s.m_blockPower:0}");
-            sb.Append($"\nWeight: {s.m_weight * Mathf.Max(1, stack):0.0}");
+            if (damage > 0f) sb.Append($"\nУрон: {damage * (1f + 0.5f * worldLevel):0}");
+            if (s.m_toolTier > 0) sb.Append($"\nУровень инструмента: {s.m_toolTier}");
+            if (s.m_blockPower > 0f) sb.Append($"\nБлок: {s.m_blockPower:0}");
+            sb.Append($"\nВес: {s.m_weight * Mathf.Max(1, stack):0.0}");
             return sb.ToString();
         }
 

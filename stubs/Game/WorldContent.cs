@@ -22,9 +22,9 @@ public static partial class VanillaContent
     // Items only the world needs: prefab, name, type, weight, max stack, colour.
     private static readonly (string prefab, string name, ItemType type, float weight, int stack, Color color)[] s_worldItems =
     {
-        ("SilverOre", "Silver ore", ItemType.Material, 10f, 30, new Color(0.8f, 0.8f, 0.9f)),
-        ("MeadBaseTasty", "Tasty mead base", ItemType.Material, 1f, 10, new Color(0.9f, 0.6f, 0.3f)),
-        ("MeadTasty", "Tasty mead", ItemType.Consumable, 1f, 10, new Color(1f, 0.7f, 0.3f)),
+        ("SilverOre", "Серебряная руда", ItemType.Material, 10f, 30, new Color(0.8f, 0.8f, 0.9f)),
+        ("MeadBaseTasty", "Основа вкусной медовухи", ItemType.Material, 1f, 10, new Color(0.9f, 0.6f, 0.3f)),
+        ("MeadTasty", "Вкусная медовуха", ItemType.Consumable, 1f, 10, new Color(1f, 0.7f, 0.3f)),
     };
 
     // Trees: health, axe tier, height, stub, log (length, health; it breaks into two halves that give
