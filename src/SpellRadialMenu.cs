@@ -869,7 +869,7 @@ namespace RunescapeMagicValheim
             return null;
         }
 
-        private static Text CreateText(Transform parent, string name, Vector2 pos, int fontSize, Color color, FontStyle style)
+        internal static Text CreateText(Transform parent, string name, Vector2 pos, int fontSize, Color color, FontStyle style)
         {
             GameObject go = new GameObject(name, typeof(RectTransform), typeof(Text), typeof(Shadow));
             go.transform.SetParent(parent, false);

@@ -24,9 +24,6 @@ namespace RunescapeMagicValheim
 
         private void BuildUI()
         {
-            Text existing = Hud.instance != null ? Hud.instance.GetComponentInChildren<Text>(true) : null;
-            Font font = existing != null ? existing.font : Resources.GetBuiltinResource<Font>("Arial.ttf");
-
             _plateRoot = new GameObject("PlateRoot", typeof(RectTransform), typeof(Image));
             _plateRoot.transform.SetParent(transform, false);
             RectTransform rootRect = _plateRoot.GetComponent<RectTransform>();
@@ -39,19 +36,9 @@ namespace RunescapeMagicValheim
             bgImg.color = new Color(0.06f, 0.05f, 0.04f, 0.75f);
             bgImg.raycastTarget = false;
 
-            GameObject txtGo = new GameObject("PlateText", typeof(RectTransform), typeof(Text), typeof(Shadow));
-            txtGo.transform.SetParent(_plateRoot.transform, false);
-            txtGo.GetComponent<RectTransform>().sizeDelta = new Vector2(420f, 36f);
-            _plateText = txtGo.GetComponent<Text>();
-            _plateText.font = font;
-            _plateText.fontSize = 15;
-            _plateText.fontStyle = FontStyle.Bold;
-            _plateText.alignment = TextAnchor.MiddleCenter;
-            _plateText.color = new Color(1f, 0.84f, 0.38f);
-            _plateText.supportRichText = true;
-            Shadow sh = txtGo.GetComponent<Shadow>();
-            sh.effectColor = new Color(0f, 0f, 0f, 0.95f);
-            sh.effectDistance = new Vector2(1.5f, -1.5f);
+            // The menu's text style and game font; the menu is built first, in the same HUD wake.
+            _plateText = SpellRadialMenu.CreateText(_plateRoot.transform, "PlateText", new Vector2(0f, 0f), 15, new Color(1f, 0.84f, 0.38f), FontStyle.Bold);
+            _plateText.GetComponent<RectTransform>().sizeDelta = new Vector2(420f, 36f);
 
             // Hidden until the local player takes the wand.
             _plateRoot.SetActive(false);
