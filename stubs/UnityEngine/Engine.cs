@@ -16,15 +16,15 @@ namespace UnityEngine
         internal static readonly List<Collider> s_colliders = new List<Collider>();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         internal static readonly List<(Object obj, double at)> s_destroys = new List<(Object, double)>();
-        static readonly Dictionary<(Type, string, int), MethodInfo> s_methods = new Dictionary<(Type, string, int), MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         static bool s_stepping;
 
         // Exceptions thrown by engine-called messages (Awake, Update, coroutines, ...); they are logged
         // and swallowed, as Unity does. Cleared by Reset.
         public static readonly List<Exception> Errors = new List<Exception>();
 
-        // One frame: Time advances; Start (first frame only), then Update on every live behaviour in
-        // creation order; coroutines; LateUpdate; due destroys; then the input edges are cleared.
+        // One frame: Time advances; Update on every live behaviour in creation order; coroutines; due
+        // destroys; then the input edges are cleared.
         public static void Step(float deltaTime = 1f / 60f)
         {
             if (s_stepping) throw new InvalidOperationException("Engine.Step is not reentrant");
@@ -36,11 +36,8 @@ namespace UnityEngine
                 s_colliders.RemoveAll(c => c.u_destroyed);
                 s_behaviours.RemoveAll(b => b.u_destroyed);
                 MonoBehaviour[] snap = s_behaviours.ToArray();
-                foreach (var b in snap)
-                    if (!b.u_started && IsLive(b)) { b.u_started = true; Send(b, "Start"); }
-                foreach (var b in snap) if (b.u_started && IsLive(b)) Send(b, "Update");
+                foreach (var b in snap) if (IsLive(b)) Send(b, "Update");
                 RunCoroutines();
-                foreach (var b in snap) if (b.u_started && IsLive(b)) Send(b, "LateUpdate");
                 for (int i = 0; i < s_destroys.Count; i++)
                 {
                     if (s_destroys[i].at > Time.s_time + 1e-6) continue;
@@ -76,28 +73,25 @@ namespace UnityEngine
             else if (c is Collider col) s_colliders.Add(col);
         }
 
-        static bool IsLive(MonoBehaviour b) => !b.u_destroyed && b.u_awake && b.u_enabled && b.u_go.activeInHierarchy;
+        static bool IsLive(MonoBehaviour b) => !b.u_destroyed && b.u_awake && b.u_go.activeInHierarchy;
 
         // --- messages ---
 
-        // Finds a method by name with any visibility, on the type or its bases (the nearest wins).
-        internal static MethodInfo FindMethod(Type type, string name, int argCount = 0)
+        // Finds a parameterless method by name with any visibility, on the type or its bases (the nearest wins).
+        internal static MethodInfo FindMethod(Type type, string name)
         {
-            if (s_methods.TryGetValue((type, name, argCount), out var m)) return m;
-            for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+            if (s_methods.TryGetValue((type, name), out var m)) return m;
+            for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (var mi in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (mi.Name == name && mi.GetParameters().Length == argCount && !mi.IsGenericMethodDefinition) { m = mi; break; }
-            return s_methods[(type, name, argCount)] = m;
+                    if (mi.Name == name && mi.GetParameters().Length == 0 && !mi.IsGenericMethodDefinition) { m = mi; break; }
+            return s_methods[(type, name)] = m;
         }
 
         internal static void Send(object target, string message)
         {
             var m = FindMethod(target.GetType(), message);
             if (m == null) return;
-            try
-            {
-                if (m.Invoke(target, null) is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
-            }
+            try { m.Invoke(target, null); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e, target, message); }
         }
 
@@ -107,19 +101,10 @@ namespace UnityEngine
             Debug.LogError($"Exception in {where}.{what}: {e}");
         }
 
-        // Awake (once, when active in hierarchy) and the OnEnable/OnDisable edge for a newly added behaviour.
+        // Awake, once, when the behaviour is active in hierarchy.
         internal static void Wake(MonoBehaviour mb)
         {
             if (!mb.u_awake && !mb.u_destroyed && mb.u_go.activeInHierarchy) { mb.u_awake = true; Send(mb, "Awake"); }
-            Refresh(mb);
-        }
-
-        internal static void Refresh(MonoBehaviour mb)
-        {
-            bool want = IsLive(mb);
-            if (want == mb.u_live) return;
-            mb.u_live = want;
-            Send(mb, want ? "OnEnable" : "OnDisable");
         }
 
         static void Collect(GameObject go, List<GameObject> list)
@@ -128,8 +113,8 @@ namespace UnityEngine
             foreach (Transform ch in go.u_transform.u_children) Collect(ch.gameObject, list);
         }
 
-        // After an active flag or a parent changed: wakes what became active, stops the coroutines of
-        // what became inactive, and sends OnEnable/OnDisable.
+        // After an active flag or a parent changed: wakes what became active and stops the coroutines of
+        // what became inactive.
         internal static void Activate(GameObject root)
         {
             var list = new List<GameObject>();
@@ -142,7 +127,7 @@ namespace UnityEngine
                 {
                     if (c is not MonoBehaviour mb || mb.u_destroyed) continue;
                     Wake(mb);
-                    if (!active && s_coroutines.Count > 0) StopRoutines(mb, co => true);
+                    if (!active && s_coroutines.Count > 0) StopRoutines(mb);
                 }
             }
         }
@@ -158,7 +143,6 @@ namespace UnityEngine
                 foreach (GameObject g in list) g.u_dying = true;
                 var mbs = new List<MonoBehaviour>();
                 foreach (GameObject g in list) foreach (Component c in g.u_comps) if (c is MonoBehaviour mb) mbs.Add(mb);
-                foreach (var mb in mbs) if (mb.u_live && !mb.u_destroyed) { mb.u_live = false; Send(mb, "OnDisable"); }
                 foreach (var mb in mbs) if (mb.u_awake && !mb.u_destroyed) Send(mb, "OnDestroy");
                 foreach (GameObject g in list) { g.u_destroyed = true; foreach (Component c in g.u_comps) c.u_destroyed = true; }
                 go.u_transform.u_parent?.u_children.Remove(go.u_transform);
@@ -168,11 +152,7 @@ namespace UnityEngine
                 Debug.LogError($"Destroying the Transform of '{o.name}' is not permitted; destroy the GameObject instead.");
             else if (o is Component c)
             {
-                if (c is MonoBehaviour mb)
-                {
-                    if (mb.u_live) { mb.u_live = false; Send(mb, "OnDisable"); }
-                    if (mb.u_awake) Send(mb, "OnDestroy");
-                }
+                if (c is MonoBehaviour mb && mb.u_awake) Send(mb, "OnDestroy");
                 c.u_destroyed = true;
                 c.u_go?.u_comps.Remove(c);
             }
@@ -190,34 +170,26 @@ namespace UnityEngine
                 return null;
             }
             var co = new Coroutine { u_owner = owner };
-            co.u_stack.Push(routine);
+            co.u_routine = routine;
             s_coroutines.Add(co);
             Advance(co);   // the first part runs at once, as in Unity
             return co;
         }
 
-        internal static void StopRoutines(MonoBehaviour owner, Predicate<Coroutine> which)
+        internal static void StopRoutines(MonoBehaviour owner)
         {
-            foreach (var co in s_coroutines) if (co.u_owner == (object)owner && which(co)) co.u_done = true;
+            foreach (var co in s_coroutines) if (co.u_owner == (object)owner) co.u_done = true;
         }
 
         static void Advance(Coroutine co)
         {
-            while (co.u_stack.Count > 0)
-            {
-                IEnumerator top = co.u_stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { co.u_done = true; Report(e, co.u_owner, "coroutine"); return; }
-                if (!more) { co.u_stack.Pop(); continue; }
-                object y = top.Current;
-                if (y is IEnumerator nested) { co.u_stack.Push(nested); continue; }
-                co.u_wait = y;
-                co.u_frame = Time.frameCount;
-                if (y is WaitForSeconds w) co.u_resumeAt = Time.s_time + w.u_seconds;
-                return;
-            }
-            co.u_done = true;
+            bool more;
+            try { more = co.u_routine.MoveNext(); }
+            catch (Exception e) { co.u_done = true; Report(e, co.u_owner, "coroutine"); return; }
+            if (!more) { co.u_done = true; return; }
+            co.u_wait = co.u_routine.Current;
+            co.u_frame = Time.frameCount;
+            if (co.u_wait is WaitForSeconds w) co.u_resumeAt = Time.s_time + w.u_seconds;
         }
 
         static void RunCoroutines()
@@ -228,13 +200,7 @@ namespace UnityEngine
                 var owner = co.u_owner;
                 if (owner.u_destroyed || !owner.u_go.activeInHierarchy) { co.u_done = true; continue; }
                 if (Time.frameCount <= co.u_frame) continue;
-                bool ready = co.u_wait switch
-                {
-                    WaitForSeconds _ => Time.s_time + 1e-6 >= co.u_resumeAt,
-                    Coroutine other => other.u_done,
-                    _ => true
-                };
-                if (ready) Advance(co);
+                if (co.u_wait is not WaitForSeconds || Time.s_time + 1e-6 >= co.u_resumeAt) Advance(co);
             }
             s_coroutines.RemoveAll(c => c.u_done);
         }

@@ -28,7 +28,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => $"{name} ({GetType().FullName})";
@@ -106,8 +105,7 @@ namespace UnityEngine
             }
             if (typeof(Transform).IsAssignableFrom(componentType)) return u_transform.ReplaceWith(componentType);
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && !req.IsAbstract && GetComponent(req) == null) AddComponent(req);
+                if (rc.m_Type0 != null && !rc.m_Type0.IsAbstract && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (c is MonoBehaviour mb) Engine.Wake(mb);
@@ -169,46 +167,30 @@ namespace UnityEngine
         public Transform transform => u_go?.u_transform;
 
         public T GetComponent<T>() => u_go.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => u_go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => u_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => u_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => u_go.GetComponentInParent<T>(includeInactive);
     }
 
-    public class Behaviour : Component
-    {
-        internal bool u_enabled = true;
-        public bool enabled
-        {
-            get => u_enabled;
-            set { if (u_enabled == value) return; u_enabled = value; if (this is MonoBehaviour mb) Engine.Refresh(mb); }
-        }
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal bool u_awake, u_started, u_live;
+        [NonSerialized] internal bool u_awake;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
         // Runs the named method (any visibility, base classes too) as a coroutine.
-        public Coroutine StartCoroutine(string methodName, object value = null)
+        public Coroutine StartCoroutine(string methodName)
         {
-            var m = Engine.FindMethod(GetType(), methodName, value == null ? 0 : 1);
+            var m = Engine.FindMethod(GetType(), methodName);
             if (m == null) { Debug.LogError($"Coroutine '{methodName}' couldn't be started!"); return null; }
-            return Engine.StartRoutine(this, (IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
+            return Engine.StartRoutine(this, (IEnumerator)m.Invoke(this, null));
         }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            Engine.Send(so, "Awake");
-            Engine.Send(so, "OnEnable");
-            return so;
-        }
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public class YieldInstruction { }
@@ -219,11 +201,11 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { u_seconds = seconds; }
     }
 
-    // A running coroutine; yield it to wait until it finishes.
+    // A running coroutine.
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour u_owner;
-        internal readonly Stack<IEnumerator> u_stack = new Stack<IEnumerator>();
+        internal IEnumerator u_routine;
         internal object u_wait;
         internal double u_resumeAt;
         internal int u_frame;
@@ -233,9 +215,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
 }
