@@ -7,14 +7,8 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+        RightAlt = 307, LeftAlt = 308,
+        Mouse0 = 323, Mouse1, Mouse2
     }
 
     public static class Input
@@ -34,7 +28,7 @@ namespace UnityEngine
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         static KeyCode Mouse(int button) =>
-            button >= 0 && button <= 6 ? KeyCode.Mouse0 + button : throw new ArgumentException("Invalid mouse button index.");
+            button >= 0 && button <= 2 ? KeyCode.Mouse0 + button : throw new ArgumentException("Invalid mouse button index.");
 
         // --- Stand-in only (not Unity API): the host presses keys and moves the mouse between frames.
         // A press or release is seen by GetKeyDown/GetKeyUp (GetMouseButtonDown/Up) during the next Engine.Step only.
@@ -77,7 +71,7 @@ namespace UnityEngine
         internal static void Reset() => SetResolution(1920, 1080, true);
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {

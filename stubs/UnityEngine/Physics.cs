@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        internal virtual bool HasShape => true;
 
         // World AABB of a local box, through the transform's position, rotation and scale.
         internal Bounds WorldBox(Vector3 center, Vector3 size)
@@ -45,30 +44,6 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;   // 0 = X, 1 = Y, 2 = Z
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 size = Vector3.one * (2f * radius);
-                size[direction] = Mathf.Max(height, 2f * radius);
-                return WorldBox(center, size);
-            }
-        }
-    }
-
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh == null ? base.bounds : WorldBox(sharedMesh.bounds.center, sharedMesh.bounds.size);
-        internal override bool HasShape => sharedMesh != null;
-    }
-
     public class Rigidbody : Component { }
 
     public struct RaycastHit
@@ -77,7 +52,6 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -90,7 +64,7 @@ namespace UnityEngine
         {
             var list = new List<Collider>();
             foreach (Collider c in Engine.s_colliders)
-                if (!c.u_destroyed && c.enabled && c.HasShape && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
+                if (!c.u_destroyed && c.enabled && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
                     list.Add(c);
             return list;
         }
@@ -165,7 +139,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(layerName)) return -1;
             return Array.IndexOf(s_names, layerName);
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

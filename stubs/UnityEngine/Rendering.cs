@@ -1,29 +1,27 @@
 // Stand-in for UnityEngine (rendering assets and components, as data holders): Mesh, Material, Shader,
 // Texture2D, Sprite, Font, Renderer/MeshRenderer/SkinnedMeshRenderer/TrailRenderer, MeshFilter, Light,
-// Resources, ImageConversion (PNG size only) and the primitives of GameObject.CreatePrimitive.
+// Resources, ImageConversion (PNG size only) and the sphere of GameObject.CreatePrimitive.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum PrimitiveType { Sphere = 0 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public sealed class Mesh : Object
     {
         Vector3[] u_vertices = new Vector3[0], u_normals = new Vector3[0];
-        Vector2[] u_uv = new Vector2[0];
         int[][] u_subMeshes = { new int[0] };
 
         // The array getters return copies, as Unity does.
         public Vector3[] vertices { get => (Vector3[])u_vertices.Clone(); set => u_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get => (Vector3[])u_normals.Clone(); set { if (Fits(value, "normals")) u_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); } }
-        public Vector2[] uv { get => (Vector2[])u_uv.Clone(); set { if (Fits(value, "uv")) u_uv = (Vector2[])(value ?? new Vector2[0]).Clone(); } }
         public Bounds bounds { get; set; }
 
         // All sub-meshes' triangles; assigning makes a single sub-mesh.
@@ -153,7 +151,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => u_props[name] = value;
         public Color GetColor(string name) => u_props.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
         public void EnableKeyword(string keyword) => u_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => u_keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -182,7 +179,6 @@ namespace UnityEngine
             return true;
         }
         public void SetPixel(int x, int y, Color color) => u_pixels[Idx(x, y)] = color;
-        public Color GetPixel(int x, int y) => u_pixels[Idx(x, y)];
         int Idx(int x, int y) => Mathf.Clamp(y, 0, u_height - 1) * u_width + Mathf.Clamp(x, 0, u_width - 1);
         public void SetPixels(Color[] colors)
         {
@@ -239,7 +235,7 @@ namespace UnityEngine
         static readonly byte[] s_png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
 
         // PNG only: the size is read from the IHDR chunk and the texture takes it; pixels are not decoded.
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (tex == null || data == null || data.Length < 24) return false;
             for (int i = 0; i < 8; i++) if (data[i] != s_png[i]) return false;
@@ -249,7 +245,6 @@ namespace UnityEngine
             if (w <= 0 || h <= 0) return false;
             return tex.Reinitialize(w, h);
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
     }
 
     public class Renderer : Component
@@ -307,18 +302,7 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh u_mesh;
-        [NonSerialized] bool u_ownsMesh;
-        public Mesh sharedMesh { get => u_mesh; set { u_mesh = value; u_ownsMesh = false; } }
-        // Reading mesh gives this filter its own copy (once), as in Unity.
-        public Mesh mesh
-        {
-            get
-            {
-                if (u_mesh != null && !u_ownsMesh) { u_mesh = Instantiate(u_mesh); u_ownsMesh = true; }
-                return u_mesh;
-            }
-            set { u_mesh = value; u_ownsMesh = true; }
-        }
+        public Mesh sharedMesh { get => u_mesh; set => u_mesh = value; }
     }
 
     public sealed class Light : Behaviour
@@ -342,64 +326,27 @@ namespace UnityEngine
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             s_material ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
             go.AddComponent<MeshRenderer>().sharedMaterial = s_material;
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
+            go.AddComponent<SphereCollider>();
             return go;
         }
 
-        // Shared meshes, like Unity's built-in ones: sphere/capsule radius 0.5, capsule/cylinder height 2,
-        // cube 1, plane 10x10 facing up, quad 1x1 facing -Z.
+        // Shared meshes, like Unity's built-in ones: sphere radius 0.5.
         static Mesh MeshOf(PrimitiveType type)
         {
             if (s_meshes.TryGetValue(type, out Mesh m)) return m;
             var v = new List<Vector3>();
             var tri = new List<int>();
-            switch (type)
+            var prof = new List<Vector2>();
+            for (int k = 0; k <= 8; k++)
             {
-                case PrimitiveType.Sphere:
-                case PrimitiveType.Capsule:
-                    var prof = new List<Vector2>();
-                    for (int k = 0; k <= 8; k++)
-                    {
-                        float phi = -Mathf.PI / 2f + Mathf.PI * k / 8f;
-                        float y = 0.5f * Mathf.Sin(phi);
-                        if (type == PrimitiveType.Capsule) { y += k < 4 ? -0.5f : 0.5f; if (k == 4) prof.Add(new Vector2(0.5f, -0.5f)); }
-                        prof.Add(new Vector2(0.5f * Mathf.Cos(phi), y));
-                    }
-                    Lathe(prof, v, tri);
-                    break;
-                case PrimitiveType.Cylinder:
-                    Lathe(new List<Vector2> { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) }, v, tri);
-                    break;
-                case PrimitiveType.Cube:
-                    foreach (Vector3 n in new[] { Vector3.right, -Vector3.right, Vector3.up, -Vector3.up, Vector3.forward, -Vector3.forward })
-                    {
-                        Vector3 t1 = Mathf.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up;
-                        Quad(n * 0.5f, t1, Vector3.Cross(n, t1), v, tri);
-                    }
-                    break;
-                case PrimitiveType.Plane: Quad(Vector3.zero, Vector3.forward * 10f, Vector3.right * 10f, v, tri); break;
-                default: Quad(Vector3.zero, Vector3.up, Vector3.right, v, tri); break;
+                float phi = -Mathf.PI / 2f + Mathf.PI * k / 8f;
+                prof.Add(new Vector2(0.5f * Mathf.Cos(phi), 0.5f * Mathf.Sin(phi)));
             }
+            Lathe(prof, v, tri);
             m = new Mesh { name = type.ToString(), vertices = v.ToArray() };
             m.triangles = tri.ToArray();
             m.RecalculateNormals();
             return s_meshes[type] = m;
-        }
-
-        // A quad centred on c, spanning t1 and t2, facing Cross(t1, t2).
-        static void Quad(Vector3 c, Vector3 t1, Vector3 t2, List<Vector3> v, List<int> tri)
-        {
-            int i = v.Count;
-            Vector3 o = c - t1 * 0.5f - t2 * 0.5f;
-            v.Add(o); v.Add(o + t1); v.Add(o + t2); v.Add(o + t1 + t2);
-            tri.AddRange(new[] { i, i + 1, i + 2, i + 1, i + 3, i + 2 });
         }
 
         // Revolves a (radius, y) profile, bottom to top, around the Y axis.

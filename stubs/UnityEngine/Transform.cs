@@ -20,7 +20,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => u_localPosition; set => u_localPosition = value; }
         public Quaternion localRotation { get => u_localRotation; set => u_localRotation = value; }
         public Vector3 localScale { get => u_localScale; set => u_localScale = value; }
-        public Vector3 localEulerAngles { get => u_localRotation.eulerAngles; set => u_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -32,7 +31,6 @@ namespace UnityEngine
             get => u_parent == null ? u_localRotation : u_parent.rotation * u_localRotation;
             set => u_localRotation = u_parent == null ? value : Quaternion.Inverse(u_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => u_parent == null ? u_localScale : Vector3.Scale(u_parent.lossyScale, u_localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -49,7 +47,6 @@ namespace UnityEngine
             Vector3 local = u_parent == null ? p : u_parent.InverseTransformPoint(p);
             return DivScale(Quaternion.Inverse(u_localRotation) * (local - u_localPosition), u_localScale);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         static Vector3 DivScale(Vector3 v, Vector3 s) =>
             new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
 
@@ -61,7 +58,6 @@ namespace UnityEngine
 
         public Transform parent { get => u_parent; set => SetParent(value, true); }
         public int childCount => u_children.Count;
-        public Transform GetChild(int index) => u_children[index];
         public Transform root { get { Transform t = this; while (t.u_parent != null) t = t.u_parent; return t; } }
 
         // Direct children by name; "a/b" walks down the path. Inactive children are found too.
@@ -78,7 +74,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is not null && p.u_destroyed) p = null;

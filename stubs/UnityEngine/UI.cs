@@ -1,12 +1,12 @@
-// Stand-in for UnityEngine.UI (uGUI, as data holders): Graphic, Image, Text, Shadow, Outline, and the
+// Stand-in for UnityEngine.UI (uGUI, as data holders): Graphic, Image, Text, Shadow and the
 // UnityEngine text enums. Adding a Graphic swaps the GameObject's Transform for a RectTransform.
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
+    public enum FontStyle { Normal, Bold }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Overflow = 1 }
 }
 
 namespace UnityEngine.UI
@@ -20,7 +20,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Sliced = 1 }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
@@ -47,6 +47,4 @@ namespace UnityEngine.UI
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
-
-    public class Outline : Shadow { }
 }
