@@ -63,7 +63,6 @@ public class Humanoid : Character
     public bool m_currentAttackIsSecondary;
     protected Inventory m_inventory;
     protected ItemDrop.ItemData m_rightItem;
-    protected ItemDrop.ItemData m_leftItem;
 
     protected override void Awake()
     {
@@ -79,28 +78,18 @@ public class Humanoid : Character
     // The weapon in the right hand; null when unarmed.
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
-    // Weapons, tools and torches go to the right hand (two-handed ones free the left), shields to the
-    // left; other gear (armor) is worn, one item per type.
+    // Weapons, tools and torches go to the right hand; other gear (armor) is worn, one item per type.
     public bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
             case ItemDrop.ItemData.ItemType.Tool:
             case ItemDrop.ItemData.ItemType.Torch:
                 UnequipItem(m_rightItem);
                 m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                UnequipItem(m_rightItem);
-                UnequipItem(m_leftItem);
-                m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.Shield:
-                if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_rightItem);
-                UnequipItem(m_leftItem);
-                m_leftItem = item;
                 break;
             default:
                 foreach (var other in m_inventory.GetAllItems())
@@ -115,7 +104,6 @@ public class Humanoid : Character
     {
         if (item == null) return;
         if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
         item.m_equipped = false;
     }
 
@@ -123,7 +111,6 @@ public class Humanoid : Character
     private void OnInventoryChanged()
     {
         if (m_rightItem != null && !m_inventory.ContainsItem(m_rightItem)) UnequipItem(m_rightItem);
-        if (m_leftItem != null && !m_inventory.ContainsItem(m_leftItem)) UnequipItem(m_leftItem);
     }
 
     // Starts the attack of the current weapon (unarmed: a free attack), paying its stamina.
@@ -146,16 +133,15 @@ public class Humanoid : Character
     public virtual bool IsBlocking()
     {
         if (!m_blocking) return false;
-        bool shield = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
-        return shield || GetCurrentWeapon() != null;
+        return GetCurrentWeapon() != null;
     }
 
-    // A block takes off up to the block power of the shield (else the weapon).
+    // A block takes off up to the block power of the weapon.
     public override void Damage(HitData hit)
     {
         if (IsBlocking())
         {
-            ItemDrop.ItemData blocker = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
+            ItemDrop.ItemData blocker = GetCurrentWeapon();
             float total = hit.m_damage.GetTotalDamage();
             if (total > 0f)
             {
@@ -279,13 +265,6 @@ public class Player : Humanoid
     public override void UseStamina(float stamina) => m_stamina = Mathf.Clamp(m_stamina - stamina, 0f, m_maxStamina);
 
     public string GetPlayerName() => m_playerName;
-
-    // The client that owns this player's ZDO.
-    public long GetPlayerID()
-    {
-        if (m_nview == null) m_nview = GetComponent<ZNetView>();
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
-    }
 
     // Shows a message: printed to the console and kept in m_messages.
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)

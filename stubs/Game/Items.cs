@@ -38,7 +38,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Shield, Helmet, Chest, Legs, Torch, Tool, Trophy, Misc }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Chest, Torch, Tool, Misc }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;

@@ -61,8 +61,6 @@ public class Localization
 
 public class ZDO
 {
-    private static long s_nextId = 1;
-    public readonly long m_uid = s_nextId++;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
     private long m_owner;
 
@@ -74,22 +72,17 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), (object)value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), (object)value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), (object)value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), (object)value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), (object)value);
     public void Set(int hash, bool value) => Set(hash, (object)value);
     public void Set(int hash, float value) => Set(hash, (object)value);
-    public void Set(int hash, int value) => Set(hash, (object)value);
     public void Set(int hash, long value) => Set(hash, (object)value);
     public void Set(int hash, string value) => Set(hash, (object)value);
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
@@ -119,7 +112,6 @@ public class ZNet : MonoBehaviour
 
     public long GetUID() => m_uid;
     public DateTime GetTime() => s_worldStart.AddSeconds(Time.time);
-    public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
 }
 
 public class ZNetView : MonoBehaviour
@@ -180,7 +172,6 @@ public class ZRoutedRpc
     public ZRoutedRpc(bool server) { instance = this; }
 
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions.Add(name.GetStableHashCode(), f);
-    public void Register<T>(string name, Action<long, T> f) => m_functions.Add(name.GetStableHashCode(), f);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -193,8 +184,6 @@ public class ZRoutedRpc
         if (targetPeerID == Everybody) m_sentToOthers.Add((targetPeerID, methodName, parameters));
         HandleRoutedRPC(self, methodName, parameters);
     }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 
     // Runs the handler of this client, as when a routed call arrives from `sender`.
     public void HandleRoutedRPC(long sender, string methodName, object[] parameters)
@@ -210,7 +199,6 @@ public class ZRoutedRpc
 [Flags]
 public enum DestructibleType
 {
-    None = 0,
     Default = 1,
     Tree = 2,
     Character = 4
@@ -224,7 +212,7 @@ public interface IDestructible
 
 public class HitData
 {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, Immune, Ignore }
 
     [Serializable]
     public struct DamageTypes
@@ -246,10 +234,6 @@ public class HitData
             {
                 case DamageModifier.Immune:
                 case DamageModifier.Ignore: return 0f;
-                case DamageModifier.Resistant: return damage * 0.5f;
-                case DamageModifier.VeryResistant: return damage * 0.25f;
-                case DamageModifier.Weak: return damage * 1.5f;
-                case DamageModifier.VeryWeak: return damage * 2f;
                 default: return damage;
             }
         }
@@ -262,7 +246,6 @@ public class HitData
     private Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
-    public Character GetAttacker() => m_attacker;
 }
 
 [Serializable]

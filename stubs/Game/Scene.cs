@@ -144,7 +144,6 @@ public static class ZCursor
 
     public static void Show() => Cursor.visible = true;
     public static void Hide() => Cursor.visible = false;
-    public static bool IsVisible() => Cursor.visible;
 }
 
 // A third-person camera behind the local player's look, m_distance away from the eye. The scroll wheel

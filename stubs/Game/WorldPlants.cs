@@ -69,10 +69,10 @@ public class PickableItem : MonoBehaviour
     }
 }
 
-// A sapling: planted time in the ZDO; a healthy one grows into one of m_grownPrefabs after m_growTime.
+// A sapling: planted time in the ZDO; it grows into one of m_grownPrefabs after m_growTime.
 public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public enum Status { Healthy }
 
     public ZNetView m_nview;
     public string m_name = "";
@@ -90,13 +90,13 @@ public class Plant : MonoBehaviour
     private void Update()
     {
         ZDO zdo = WorldUtil.Zdo(m_nview);
-        if (zdo != null && m_status == Status.Healthy && WorldUtil.SecondsSince(zdo.GetLong(ZDOVars.s_plantTime)) >= m_growTime) Grow();
+        if (zdo != null && WorldUtil.SecondsSince(zdo.GetLong(ZDOVars.s_plantTime)) >= m_growTime) Grow();
     }
 
     // Replaces the sapling with a grown prefab at its place (same rotation and scale); null if it can't.
     public GameObject Grow()
     {
-        if (m_status != Status.Healthy || m_grownPrefabs == null || m_grownPrefabs.Length == 0) return null;
+        if (m_grownPrefabs == null || m_grownPrefabs.Length == 0) return null;
         GameObject prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
         if (prefab == null) return null;
         GameObject grown = Object.Instantiate(prefab, transform.position, transform.rotation);

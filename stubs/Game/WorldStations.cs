@@ -113,7 +113,7 @@ public class Smelter : MonoBehaviour
 // after it was filled.
 public class Fermenter : MonoBehaviour
 {
-    public enum Status { Empty, Fermenting, Exposed, Ready }
+    public enum Status { Empty, Fermenting, Ready }
 
     [Serializable]
     public class ItemConversion
