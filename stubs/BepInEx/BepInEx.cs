@@ -14,14 +14,10 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; protected set; }
         public string Name { get; protected set; }
-        public Version Version { get; protected set; }
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
         }
     }
 
@@ -40,8 +36,8 @@ namespace BepInEx
 
     public static class Paths
     {
-        // Stand-in: the host may set it (BepInEx sets it at start-up). Default: <app folder>/BepInEx/plugins.
-        public static string PluginPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
+        // <app folder>/BepInEx/plugins (BepInEx sets it at start-up).
+        public static string PluginPath { get; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
     }
 }
 
@@ -80,7 +76,7 @@ namespace BepInEx.Configuration
         internal ConfigFile() { }
 
         // The same section and key give the same entry; a new one starts at defaultValue.
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue)
         {
             if (!u_entries.TryGetValue((section, key), out object e)) u_entries[(section, key)] = e = new ConfigEntry<T>(defaultValue);
             return (ConfigEntry<T>)e;

@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
-    public string m_name = "";
     // Maximum health; the current health starts there.
     public float m_health = 100f;
     public float m_eyeHeight = 1.6f;
@@ -40,7 +39,7 @@ public class Character : MonoBehaviour, IDestructible
         float damage = hit.m_damage.GetTotalDamage();
         if (damage <= 0f) return;
         SetHealth(GetHealth() - damage);
-        if (DamageText.instance != null) DamageText.instance.ShowText(HitData.DamageModifier.Normal, hit.m_point, damage, IsPlayer());
+        if (DamageText.instance != null) DamageText.instance.ShowText(HitData.DamageModifier.Normal, hit.m_point, damage);
         // A dead creature is removed; a dead player stays (IsDead).
         if (IsDead() && !IsPlayer())
         {
@@ -69,7 +68,7 @@ public class Humanoid : Character
         base.Awake();
         m_zanim = GetComponent<ZSyncAnimation>();
         if (m_zanim == null) m_zanim = gameObject.AddComponent<ZSyncAnimation>();
-        m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_inventory = new Inventory(8, 4);
         m_inventory.m_onChanged = OnInventoryChanged;
     }
 
@@ -275,11 +274,8 @@ public class Player : Humanoid
         System.Console.WriteLine($"[{m_playerName}] {type}: {text}");
     }
 
-    public void ShowPickupMessage(ItemDrop.ItemData item, int amount)
-    {
-        Sprite icon = item.m_shared.m_icons != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
-        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, icon);
-    }
+    public void ShowPickupMessage(ItemDrop.ItemData item, int amount) =>
+        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount);
 
     // Known recipes are kept by the crafted item's name.
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);

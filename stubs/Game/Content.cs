@@ -193,9 +193,7 @@ public static partial class VanillaContent
         go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<ZNetView>();
         Localization.instance.m_translations["piece_workbench"] = "Верстак";
-        Piece piece = go.AddComponent<Piece>();
-        piece.m_name = "$piece_workbench";
-        piece.m_resources = new[] { Requirement("Wood", 10) };
+        go.AddComponent<Piece>();
         CraftingStation station = go.AddComponent<CraftingStation>();
         station.m_name = "$piece_workbench";
         station.m_rangeBuild = 20f;

@@ -113,15 +113,13 @@ public class ItemDrop : MonoBehaviour
 // A grid of width x height slots; a slot holds one item or a stack up to its max stack size.
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public Action m_onChanged;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, Sprite bkg, int w, int h)
+    public Inventory(int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -219,10 +217,8 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     // The station that must be in range to build (and, for repairs, to repair) this piece.
     public CraftingStation m_craftingStation;
-    public Requirement[] m_resources = new Requirement[0];
 
     [Serializable]
     public class Requirement

@@ -82,10 +82,10 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
+    public int GetInt(string name) => Get(name.GetStableHashCode(), 0);
+    public long GetLong(int hash) => Get(hash, 0L);
+    public string GetString(string name) => Get(name.GetStableHashCode(), "");
+    public string GetString(int hash) => Get(hash, "");
 }
 
 // Hashes of the ZDO keys the plugin and the stand-ins share.
@@ -263,14 +263,13 @@ public class DropTable
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1;
     public int m_dropMax = 1;
-    public float m_dropChance = 1f;
     public bool m_oneOfEach;
 
     // The prefabs to spawn, one entry per item (a stack of 3 lists its prefab three times).
     public List<GameObject> GetDropList()
     {
         var result = new List<GameObject>();
-        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return result;
+        if (m_drops.Count == 0) return result;
         var pool = new List<DropData>(m_drops);
         int rolls = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
         for (int i = 0; i < rolls && pool.Count > 0; i++)
@@ -296,18 +295,17 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot)
     {
         var made = new List<GameObject>();
         foreach (var e in m_effectPrefabs)
         {
-            if (e == null || !e.m_enabled || e.m_prefab == null) continue;
-            GameObject go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent);
+            if (e == null || e.m_prefab == null) continue;
+            GameObject go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
             made.Add(go);
         }
         return made.ToArray();
@@ -323,7 +321,7 @@ public class DamageText : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false) => m_shown.Add((type, pos, dmg));
+    public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg) => m_shown.Add((type, pos, dmg));
 }
 
 public class ZoneSystem : MonoBehaviour

@@ -80,7 +80,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damageModifiers;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
-    public DropTable m_dropWhenDestroyed = new DropTable();
     // Seconds a freshly grown tree takes to reach its full size.
     public float m_growTime = 3f;
     [NonSerialized] public bool m_growing;
@@ -110,7 +109,6 @@ public class TreeBase : MonoBehaviour, IDestructible
         if (m_stubPrefab != null) Object.Instantiate(m_stubPrefab, pos, rot);
         // The log lies on the ground in front of the trunk.
         if (m_logPrefab != null) Object.Instantiate(m_logPrefab, pos + rot * new Vector3(0f, 0f, 4f), rot);
-        WorldUtil.Drop(m_dropWhenDestroyed, pos + Vector3.up);
         WorldUtil.Remove(m_nview, gameObject);
     }
 
@@ -175,7 +173,6 @@ public class Destructible : MonoBehaviour, IDestructible
     public float m_health = 10f;
     public int m_minToolTier;
     public HitData.DamageModifiers m_damages;
-    public GameObject m_spawnWhenDestroyed;
     public DropTable m_dropWhenDestroyed = new DropTable();
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -194,7 +191,6 @@ public class Destructible : MonoBehaviour, IDestructible
         zdo.Set(ZDOVars.s_health, health);
         WorldUtil.ShowHit(hit.m_point, damage);
         if (health > 0f) return;
-        if (m_spawnWhenDestroyed != null) Object.Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
         WorldUtil.Drop(m_dropWhenDestroyed, transform.position + Vector3.up * 0.5f);
         WorldUtil.Remove(m_nview, gameObject);
     }
@@ -209,7 +205,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
     public class BoundData
     {
         public Vector3 m_pos;      // centre, relative to the rock's position
-        public Quaternion m_rot;
         public Vector3 m_size;
     }
 
@@ -243,7 +238,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
             {
                 m_collider = col,
                 m_health = m_health,
-                m_bound = new BoundData { m_pos = b.center - transform.position, m_rot = col.transform.rotation, m_size = b.size },
+                m_bound = new BoundData { m_pos = b.center - transform.position, m_size = b.size },
             });
         }
         if (m_nview != null) m_nview.Register<int, float>("RPC_SetAreaHealth", RPC_SetAreaHealth);

@@ -121,7 +121,7 @@ public static partial class VanillaContent
         foreach (var p in s_plants)
         {
             Plant plant = Box(WorldPrefab(prefabs, p.name, "Default"), new Vector3(0.4f, 0.6f, 0.4f), s_leaf).AddComponent<Plant>();
-            (plant.m_name, plant.m_grownPrefabs, plant.m_growTime) = ("$" + p.name.ToLowerInvariant(), new[] { Find(p.grown) }, p.growTime);
+            (plant.m_grownPrefabs, plant.m_growTime) = (new[] { Find(p.grown) }, p.growTime);
             // A sapling breaks like vegetation (Tree type).
             plant.gameObject.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         }
@@ -155,31 +155,30 @@ public static partial class VanillaContent
             rock.m_destroyedEffect = Effect("vfx_rock_destroyed");
         }
 
-        Smelter smelter = Station(prefabs, "smelter", new Vector3(2f, 3f, 2f), "$piece_smelter", 10, 20, 2, 30f, ("CopperOre", "Copper"), ("TinOre", "Tin"));
+        Smelter smelter = Station(prefabs, "smelter", new Vector3(2f, 3f, 2f), 10, 20, 2, 30f, ("CopperOre", "Copper"), ("TinOre", "Tin"));
         smelter.m_fuelItem = Find("Coal").GetComponent<ItemDrop>();
-        Station(prefabs, "charcoal_kiln", new Vector3(2f, 2.5f, 2f), "$piece_charcoalkiln", 25, 0, 0, 15f, ("Wood", "Coal"));
+        Station(prefabs, "charcoal_kiln", new Vector3(2f, 2.5f, 2f), 25, 0, 0, 15f, ("Wood", "Coal"));
 
         Fermenter fermenter = Box(WorldPrefab(prefabs, "fermenter", "piece"), new Vector3(1.5f, 1.2f, 1.5f), s_plank).AddComponent<Fermenter>();
-        fermenter.m_name = "$piece_fermenter";
         fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBaseTasty"), m_to = Item("MeadTasty"), m_producedItems = 6 });
 
         Container chest = Box(WorldPrefab(prefabs, "piece_chest", "piece"), new Vector3(1.2f, 0.8f, 0.8f), s_plank).AddComponent<Container>();
-        (chest.m_name, chest.m_width, chest.m_height) = ("$piece_chest", 5, 2);
+        (chest.m_width, chest.m_height) = (5, 2);
         ArmorStand stand = Box(WorldPrefab(prefabs, "ArmorStand", "piece"), new Vector3(0.8f, 2f, 0.6f), s_plank).AddComponent<ArmorStand>();
         for (int i = 0; i < 6; i++) stand.m_slots.Add(new ArmorStand.ArmorStandSlot());
         Box(WorldPrefab(prefabs, "itemstand", "piece"), new Vector3(0.6f, 0.6f, 0.2f), s_plank).AddComponent<ItemStand>();
 
         CraftingStation workbench = Find("piece_workbench").GetComponent<CraftingStation>();
-        Wall(prefabs, "wood_wall", "$piece_woodwall", new Vector3(2f, 2f, 0.2f), s_plank, 200f, workbench, Requirement("Wood", 2));
-        Wall(prefabs, "stone_wall", "$piece_stonewall", new Vector3(2f, 2f, 1f), s_rock, 1500f, null, Requirement("Stone", 6));
+        Wall(prefabs, "wood_wall", new Vector3(2f, 2f, 0.2f), s_plank, 200f, workbench);
+        Wall(prefabs, "stone_wall", new Vector3(2f, 2f, 1f), s_rock, 1500f, null);
 
         GameObject bed = Box(WorldPrefab(prefabs, "SeedBed", "piece"), new Vector3(1.5f, 0.4f, 1.5f), s_plank);
         Part(bed, "seed", new Vector3(0f, 0.45f, 0f), new Vector3(0.3f, 0.1f, 0.3f), s_bark, false).SetActive(false);
         Part(bed, "sprout", new Vector3(0f, 0.6f, 0f), new Vector3(0.3f, 0.4f, 0.3f), s_leaf, false).SetActive(false);
         bed.AddComponent<Germination>();
 
-        Creature(prefabs, "Greyling", "$enemy_greyling", 40f, new Vector3(0.8f, 1.3f, 0.8f)).AddComponent<MonsterAI>();
-        GameObject boar = Creature(prefabs, "Boar", "$enemy_boar", 10f, new Vector3(0.8f, 0.8f, 1.4f));
+        Creature(prefabs, "Greyling", 40f, new Vector3(0.8f, 1.3f, 0.8f)).AddComponent<MonsterAI>();
+        GameObject boar = Creature(prefabs, "Boar", 10f, new Vector3(0.8f, 0.8f, 1.4f));
         boar.AddComponent<AnimalAI>();
         boar.AddComponent<Tameable>();
     }
@@ -237,12 +236,12 @@ public static partial class VanillaContent
         return log;
     }
 
-    private static Smelter Station(List<GameObject> prefabs, string name, Vector3 size, string title, int maxOre, int maxFuel, int fuelPer, float sec,
+    private static Smelter Station(List<GameObject> prefabs, string name, Vector3 size, int maxOre, int maxFuel, int fuelPer, float sec,
         params (string from, string to)[] conversions)
     {
         GameObject go = Box(WorldPrefab(prefabs, name, "piece"), size, s_rock);
         Smelter s = go.AddComponent<Smelter>();
-        (s.m_name, s.m_maxOre, s.m_maxFuel, s.m_fuelPerProduct, s.m_secPerProduct) = (title, maxOre, maxFuel, fuelPer, sec);
+        (s.m_maxOre, s.m_maxFuel, s.m_fuelPerProduct, s.m_secPerProduct) = (maxOre, maxFuel, fuelPer, sec);
         foreach (var (from, to) in conversions) s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item(from), m_to = Item(to) });
         GameObject output = new GameObject("output");
         output.transform.SetParent(go.transform, false);
@@ -251,19 +250,18 @@ public static partial class VanillaContent
         return s;
     }
 
-    private static void Wall(List<GameObject> prefabs, string name, string title, Vector3 size, Color color, float health, CraftingStation station, Piece.Requirement cost)
+    private static void Wall(List<GameObject> prefabs, string name, Vector3 size, Color color, float health, CraftingStation station)
     {
         GameObject go = Box(WorldPrefab(prefabs, name, "piece"), size, color);
-        Piece piece = go.AddComponent<Piece>();
-        (piece.m_name, piece.m_craftingStation, piece.m_resources) = (title, station, new[] { cost });
+        go.AddComponent<Piece>().m_craftingStation = station;
         go.AddComponent<WearNTear>().m_health = health;
     }
 
-    private static GameObject Creature(List<GameObject> prefabs, string name, string title, float health, Vector3 size)
+    private static GameObject Creature(List<GameObject> prefabs, string name, float health, Vector3 size)
     {
         GameObject go = Box(WorldPrefab(prefabs, name, "character"), size, s_fur);
         Character c = go.AddComponent<Character>();
-        (c.m_name, c.m_health, c.m_eyeHeight) = (title, health, size.y * 0.8f);
+        (c.m_health, c.m_eyeHeight) = (health, size.y * 0.8f);
         return go;
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Valheim's growing things: Pickable (crops, berry bushes), PickableItem (items lying
 // about) and Plant (saplings that grow into their grown prefab).
-using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -75,7 +74,6 @@ public class Plant : MonoBehaviour
     public enum Status { Healthy }
 
     public ZNetView m_nview;
-    public string m_name = "";
     public Status m_status;
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_growTime = 3000f;

@@ -17,7 +17,6 @@ public class Smelter : MonoBehaviour
     }
 
     public ZNetView m_nview;
-    public string m_name = "";
     public int m_maxOre = 10;
     public int m_maxFuel = 20;
     public int m_fuelPerProduct = 2;
@@ -124,7 +123,6 @@ public class Fermenter : MonoBehaviour
     }
 
     public ZNetView m_nview;
-    public string m_name = "";
     public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 
@@ -172,7 +170,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public ZNetView m_nview;
     public Piece m_piece;
     public float m_health = 100f;
-    public HitData.DamageModifiers m_damages;
 
     private void Awake()
     {
@@ -198,7 +195,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public void Damage(HitData hit)
     {
         ZDO zdo = WorldUtil.Zdo(m_nview);
-        float damage = WorldUtil.Total(hit, m_damages, true);
+        float damage = WorldUtil.Total(hit, default, true);
         if (zdo == null || damage <= 0f) return;
         float health = GetHealth() - damage;
         zdo.Set(ZDOVars.s_health, health);
@@ -210,12 +207,11 @@ public class WearNTear : MonoBehaviour, IDestructible
 // A chest: an inventory of m_width x m_height slots.
 public class Container : MonoBehaviour
 {
-    public string m_name = "";
     public int m_width = 5;
     public int m_height = 2;
     [NonSerialized] public Inventory m_inventory;
 
-    private void Awake() { m_inventory = new Inventory(m_name, null, m_width, m_height); }
+    private void Awake() { m_inventory = new Inventory(m_width, m_height); }
 
     public Inventory GetInventory() => m_inventory;
 }

@@ -14,7 +14,7 @@ namespace SeedBed
 
         private void Awake()
         {
-            _germinationDuration = Config.Bind("General", "GerminationDuration", 4000f, "Seconds a seed takes to germinate.");
+            _germinationDuration = Config.Bind("General", "GerminationDuration", 4000f);
         }
     }
 }

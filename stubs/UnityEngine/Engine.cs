@@ -57,13 +57,13 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) Step(dt);
         }
 
-        // Destroys every GameObject (OnDisable/OnDestroy run) and resets Time, Input, Screen and Cursor.
+        // Destroys every GameObject (OnDestroy runs) and resets Time, Input and Cursor.
         public static void Reset()
         {
             foreach (var go in s_objects.ToArray())
                 if (!go.u_destroyed && go.u_transform.u_parent == null) DestroyNow(go);
             s_objects.Clear(); s_behaviours.Clear(); s_colliders.Clear(); s_coroutines.Clear(); s_destroys.Clear(); Errors.Clear();
-            Time.Reset(); Input.Reset(); Screen.Reset();
+            Time.Reset(); Input.Reset();
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         }
 

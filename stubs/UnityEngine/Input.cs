@@ -62,13 +62,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width; Screen.height = height;
-        }
-        internal static void Reset() => SetResolution(1920, 1080, true);
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public enum CursorLockMode { None = 0, Locked = 1 }

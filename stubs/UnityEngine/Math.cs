@@ -28,11 +28,7 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-        public float this[int i]
-        {
-            get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException("Invalid Vector3 index!");
-            set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException("Invalid Vector3 index!"); }
-        }
+        public float this[int i] => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException("Invalid Vector3 index!");
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -195,8 +191,8 @@ namespace UnityEngine
     {
         Vector3 u_center, u_extents;
         public Bounds(Vector3 center, Vector3 size) { u_center = center; u_extents = size * 0.5f; }
-        public Vector3 center { get => u_center; set => u_center = value; }
-        public Vector3 size { get => u_extents * 2f; set => u_extents = value * 0.5f; }
+        public Vector3 center => u_center;
+        public Vector3 size => u_extents * 2f;
         public Vector3 min => u_center - u_extents;
         public Vector3 max => u_center + u_extents;
         public void SetMinMax(Vector3 min, Vector3 max) { u_extents = (max - min) * 0.5f; u_center = min + u_extents; }

@@ -36,8 +36,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, false, position, rotation);
 
         // Takes effect at the end of the frame (or t seconds later), as in Unity.
         public static void Destroy(Object obj, float t = 0f)
@@ -45,7 +43,7 @@ namespace UnityEngine
             if (obj is null) return;
             Engine.s_destroys.Add((obj, Time.s_time + t));
         }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Engine.DestroyNow(obj);
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         // There are no scene loads in the stand-in, so nothing to keep.
         public static void DontDestroyOnLoad(Object target) { }
     }
@@ -147,11 +145,11 @@ namespace UnityEngine
             foreach (Component c in u_comps) if (c is T t) list.Add(t);
             foreach (Transform ch in u_transform.u_children) ch.gameObject.CollectInChildren(list, includeInactive);
         }
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = u_transform; t != null; t = t.u_parent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                if (!t.gameObject.activeInHierarchy) continue;
                 foreach (Component c in t.gameObject.u_comps) if (c is T r) return r;
             }
             return default;
@@ -169,7 +167,7 @@ namespace UnityEngine
         public T GetComponent<T>() => u_go.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => u_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => u_go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => u_go.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => u_go.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component { }

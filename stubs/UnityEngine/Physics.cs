@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine (physics): colliders, Rigidbody (a marker; no simulation), Physics queries,
-// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active, enabled colliders.
+// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active colliders.
 using System;
 using System.Collections.Generic;
 
@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         // World AABB of a local box, through the transform's position, rotation and scale.
@@ -49,7 +48,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
     }
@@ -64,15 +62,15 @@ namespace UnityEngine
         {
             var list = new List<Collider>();
             foreach (Collider c in Engine.s_colliders)
-                if (!c.u_destroyed && c.enabled && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
+                if (!c.u_destroyed && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
                     list.Add(c);
             return list;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers)
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
         {
             var hits = new List<Collider>();
-            foreach (Collider c in Live(layerMask))
+            foreach (Collider c in Live(AllLayers))
                 if (c.bounds.SqrDistance(position) <= radius * radius) hits.Add(c);
             return hits.ToArray();
         }
@@ -83,8 +81,8 @@ namespace UnityEngine
             Vector3 dir = direction.normalized;
             if (dir.sqrMagnitude == 0f) return hits.ToArray();
             foreach (Collider c in Live(layerMask))
-                if (RayBox(c.bounds, origin, dir, out float t, out Vector3 n) && t <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + dir * t, normal = n, distance = t, collider = c });
+                if (RayBox(c.bounds, origin, dir, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + dir * t, distance = t, collider = c });
             return hits.ToArray();
         }
 
@@ -98,11 +96,10 @@ namespace UnityEngine
         }
 
         // Slab test. A ray that starts inside a box does not hit it, as in Unity.
-        static bool RayBox(Bounds b, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        static bool RayBox(Bounds b, Vector3 o, Vector3 d, out float t)
         {
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
             Vector3 lo = b.min, hi = b.max;
-            normal = Vector3.zero;
             t = 0f;
             for (int i = 0; i < 3; i++)
             {
@@ -113,7 +110,7 @@ namespace UnityEngine
                 }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > tmin) { tmin = t1; normal = Vector3.zero; normal[i] = d[i] > 0f ? -1f : 1f; }
+                if (t1 > tmin) tmin = t1;
                 tmax = MathF.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }

@@ -36,7 +36,7 @@ namespace UnityEngine
             set { int old = u_subMeshes.Length; Array.Resize(ref u_subMeshes, Math.Max(0, value)); for (int i = old; i < value; i++) u_subMeshes[i] = new int[0]; }
         }
         // Setting triangles recalculates the bounds, as in Unity.
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
+        public void SetTriangles(int[] triangles, int submesh)
         {
             triangles ??= new int[0];
             if (submesh < 0 || submesh >= u_subMeshes.Length || triangles.Length % 3 != 0 || Array.Exists(triangles, i => i < 0 || i >= u_vertices.Length))
@@ -45,7 +45,7 @@ namespace UnityEngine
                 return;
             }
             u_subMeshes[submesh] = (int[])triangles.Clone();
-            if (calculateBounds) RecalculateBounds();
+            RecalculateBounds();
         }
 
         bool Fits(Array a, string what)
@@ -187,13 +187,12 @@ namespace UnityEngine
             u_pixels = (Color[])colors.Clone();
         }
         // Uploads to the GPU in Unity; the pixels here are already where they are read.
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply() { }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         // Returns null when the rect does not fit in the texture, as Unity does.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
@@ -204,7 +203,7 @@ namespace UnityEngine
                 Debug.LogError($"Could not create sprite ({rect.x}, {rect.y}, {rect.width}, {rect.height}) from a texture of {texture?.width}x{texture?.height}.");
                 return null;
             }
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 

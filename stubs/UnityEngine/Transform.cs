@@ -34,8 +34,6 @@ namespace UnityEngine
         public Vector3 lossyScale => u_parent == null ? u_localScale : Vector3.Scale(u_parent.lossyScale, u_localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -56,7 +54,7 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
-        public Transform parent { get => u_parent; set => SetParent(value, true); }
+        public Transform parent => u_parent;
         public int childCount => u_children.Count;
         public Transform root { get { Transform t = this; while (t.u_parent != null) t = t.u_parent; return t; } }
 
