@@ -218,16 +218,16 @@ namespace UnityEngine
         static readonly Dictionary<Type, List<FieldInfo>> s_fields = new Dictionary<Type, List<FieldInfo>>();
         static readonly Dictionary<Type, bool> s_plain = new Dictionary<Type, bool>();
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion rot)
+        internal static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion rot)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            GameObject src = original as GameObject ?? (original as Component)?.u_go;
+            GameObject src = original as GameObject;
             if (src == null)
             {
-                Object copy = original is Material m ? new Material(m) : (Object)New(original.GetType());
+                Object copy = (Object)New(original.GetType());
                 map[original] = copy;
-                if (!(original is Material)) CopyFields(original, copy, map);
+                CopyFields(original, copy, map);
                 copy.u_name = original.u_name + "(Clone)";
                 return copy;
             }
@@ -238,9 +238,9 @@ namespace UnityEngine
             Transform rt = root.u_transform, st = src.u_transform;
             if (parent != null) { rt.u_parent = parent; parent.u_children.Add(rt); }
             if (pos.HasValue) { rt.position = pos.Value; rt.rotation = rot; }
-            else if (parent == null || worldStays) { rt.position = st.position; rt.rotation = st.rotation; }
+            else if (parent == null) { rt.position = st.position; rt.rotation = st.rotation; }
             Engine.Activate(root);
-            return original is Component c ? (Object)map[c] : root;
+            return root;
         }
 
         static GameObject Make(GameObject s, Dictionary<object, object> map, List<(Component, Component)> pairs)

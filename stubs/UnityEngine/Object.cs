@@ -32,10 +32,10 @@ namespace UnityEngine
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => $"{name} ({GetType().FullName})";
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, default);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, default);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Cloner.Clone(original, null, false, position, rotation);
+            (T)Cloner.Clone(original, null, position, rotation);
 
         // Takes effect at the end of the frame (or t seconds later), as in Unity.
         public static void Destroy(Object obj, float t = 0f)
