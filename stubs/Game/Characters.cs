@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
-    public string m_name = "";
     // Maximum health; the current health starts there.
     public float m_health = 100f;
     public float m_eyeHeight = 1.6f;
@@ -40,7 +39,7 @@ public class Character : MonoBehaviour, IDestructible
         float damage = hit.m_damage.GetTotalDamage();
         if (damage <= 0f) return;
         SetHealth(GetHealth() - damage);
-        if (DamageText.instance != null) DamageText.instance.ShowText(HitData.DamageModifier.Normal, hit.m_point, damage, IsPlayer());
+        if (DamageText.instance != null) DamageText.instance.ShowText(HitData.DamageModifier.Normal, hit.m_point, damage);
         // A dead creature is removed; a dead player stays (IsDead).
         if (IsDead() && !IsPlayer())
         {
@@ -63,14 +62,13 @@ public class Humanoid : Character
     public bool m_currentAttackIsSecondary;
     protected Inventory m_inventory;
     protected ItemDrop.ItemData m_rightItem;
-    protected ItemDrop.ItemData m_leftItem;
 
     protected override void Awake()
     {
         base.Awake();
         m_zanim = GetComponent<ZSyncAnimation>();
         if (m_zanim == null) m_zanim = gameObject.AddComponent<ZSyncAnimation>();
-        m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_inventory = new Inventory(8, 4);
         m_inventory.m_onChanged = OnInventoryChanged;
     }
 
@@ -79,28 +77,18 @@ public class Humanoid : Character
     // The weapon in the right hand; null when unarmed.
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
-    // Weapons, tools and torches go to the right hand (two-handed ones free the left), shields to the
-    // left; other gear (armor) is worn, one item per type.
+    // Weapons, tools and torches go to the right hand; other gear (armor) is worn, one item per type.
     public bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
             case ItemDrop.ItemData.ItemType.Tool:
             case ItemDrop.ItemData.ItemType.Torch:
                 UnequipItem(m_rightItem);
                 m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                UnequipItem(m_rightItem);
-                UnequipItem(m_leftItem);
-                m_rightItem = item;
-                break;
-            case ItemDrop.ItemData.ItemType.Shield:
-                if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) UnequipItem(m_rightItem);
-                UnequipItem(m_leftItem);
-                m_leftItem = item;
                 break;
             default:
                 foreach (var other in m_inventory.GetAllItems())
@@ -115,7 +103,6 @@ public class Humanoid : Character
     {
         if (item == null) return;
         if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
         item.m_equipped = false;
     }
 
@@ -123,7 +110,6 @@ public class Humanoid : Character
     private void OnInventoryChanged()
     {
         if (m_rightItem != null && !m_inventory.ContainsItem(m_rightItem)) UnequipItem(m_rightItem);
-        if (m_leftItem != null && !m_inventory.ContainsItem(m_leftItem)) UnequipItem(m_leftItem);
     }
 
     // Starts the attack of the current weapon (unarmed: a free attack), paying its stamina.
@@ -146,16 +132,15 @@ public class Humanoid : Character
     public virtual bool IsBlocking()
     {
         if (!m_blocking) return false;
-        bool shield = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield;
-        return shield || GetCurrentWeapon() != null;
+        return GetCurrentWeapon() != null;
     }
 
-    // A block takes off up to the block power of the shield (else the weapon).
+    // A block takes off up to the block power of the weapon.
     public override void Damage(HitData hit)
     {
         if (IsBlocking())
         {
-            ItemDrop.ItemData blocker = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
+            ItemDrop.ItemData blocker = GetCurrentWeapon();
             float total = hit.m_damage.GetTotalDamage();
             if (total > 0f)
             {
@@ -280,13 +265,6 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
-    // The client that owns this player's ZDO.
-    public long GetPlayerID()
-    {
-        if (m_nview == null) m_nview = GetComponent<ZNetView>();
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
-    }
-
     // Shows a message: printed to the console and kept in m_messages.
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -296,11 +274,8 @@ public class Player : Humanoid
         System.Console.WriteLine($"[{m_playerName}] {type}: {text}");
     }
 
-    public void ShowPickupMessage(ItemDrop.ItemData item, int amount)
-    {
-        Sprite icon = item.m_shared.m_icons != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
-        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, icon);
-    }
+    public void ShowPickupMessage(ItemDrop.ItemData item, int amount) =>
+        Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount);
 
     // Known recipes are kept by the crafted item's name.
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);

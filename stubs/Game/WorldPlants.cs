@@ -1,6 +1,5 @@
 // Stand-in for Valheim's growing things: Pickable (crops, berry bushes), PickableItem (items lying
 // about) and Plant (saplings that grow into their grown prefab).
-using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -69,13 +68,12 @@ public class PickableItem : MonoBehaviour
     }
 }
 
-// A sapling: planted time in the ZDO; a healthy one grows into one of m_grownPrefabs after m_growTime.
+// A sapling: planted time in the ZDO; it grows into one of m_grownPrefabs after m_growTime.
 public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
+    public enum Status { Healthy }
 
     public ZNetView m_nview;
-    public string m_name = "";
     public Status m_status;
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_growTime = 3000f;
@@ -90,13 +88,13 @@ public class Plant : MonoBehaviour
     private void Update()
     {
         ZDO zdo = WorldUtil.Zdo(m_nview);
-        if (zdo != null && m_status == Status.Healthy && WorldUtil.SecondsSince(zdo.GetLong(ZDOVars.s_plantTime)) >= m_growTime) Grow();
+        if (zdo != null && WorldUtil.SecondsSince(zdo.GetLong(ZDOVars.s_plantTime)) >= m_growTime) Grow();
     }
 
     // Replaces the sapling with a grown prefab at its place (same rotation and scale); null if it can't.
     public GameObject Grow()
     {
-        if (m_status != Status.Healthy || m_grownPrefabs == null || m_grownPrefabs.Length == 0) return null;
+        if (m_grownPrefabs == null || m_grownPrefabs.Length == 0) return null;
         GameObject prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
         if (prefab == null) return null;
         GameObject grown = Object.Instantiate(prefab, transform.position, transform.rotation);

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine (physics): colliders, Rigidbody (a marker; no simulation), Physics queries,
-// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active, enabled colliders.
+// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active colliders.
 using System;
 using System.Collections.Generic;
 
@@ -7,9 +7,7 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        internal virtual bool HasShape => true;
 
         // World AABB of a local box, through the transform's position, rotation and scale.
         internal Bounds WorldBox(Vector3 center, Vector3 size)
@@ -45,39 +43,13 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;   // 0 = X, 1 = Y, 2 = Z
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 size = Vector3.one * (2f * radius);
-                size[direction] = Mathf.Max(height, 2f * radius);
-                return WorldBox(center, size);
-            }
-        }
-    }
-
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh == null ? base.bounds : WorldBox(sharedMesh.bounds.center, sharedMesh.bounds.size);
-        internal override bool HasShape => sharedMesh != null;
-    }
-
     public class Rigidbody : Component { }
 
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -90,15 +62,15 @@ namespace UnityEngine
         {
             var list = new List<Collider>();
             foreach (Collider c in Engine.s_colliders)
-                if (!c.u_destroyed && c.enabled && c.HasShape && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
+                if (!c.u_destroyed && c.u_go.activeInHierarchy && (layerMask & (1 << c.u_go.u_layer)) != 0)
                     list.Add(c);
             return list;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers)
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
         {
             var hits = new List<Collider>();
-            foreach (Collider c in Live(layerMask))
+            foreach (Collider c in Live(AllLayers))
                 if (c.bounds.SqrDistance(position) <= radius * radius) hits.Add(c);
             return hits.ToArray();
         }
@@ -109,8 +81,8 @@ namespace UnityEngine
             Vector3 dir = direction.normalized;
             if (dir.sqrMagnitude == 0f) return hits.ToArray();
             foreach (Collider c in Live(layerMask))
-                if (RayBox(c.bounds, origin, dir, out float t, out Vector3 n) && t <= maxDistance)
-                    hits.Add(new RaycastHit { point = origin + dir * t, normal = n, distance = t, collider = c });
+                if (RayBox(c.bounds, origin, dir, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + dir * t, distance = t, collider = c });
             return hits.ToArray();
         }
 
@@ -124,11 +96,10 @@ namespace UnityEngine
         }
 
         // Slab test. A ray that starts inside a box does not hit it, as in Unity.
-        static bool RayBox(Bounds b, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        static bool RayBox(Bounds b, Vector3 o, Vector3 d, out float t)
         {
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
             Vector3 lo = b.min, hi = b.max;
-            normal = Vector3.zero;
             t = 0f;
             for (int i = 0; i < 3; i++)
             {
@@ -139,7 +110,7 @@ namespace UnityEngine
                 }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > tmin) { tmin = t1; normal = Vector3.zero; normal[i] = d[i] > 0f ? -1f : 1f; }
+                if (t1 > tmin) tmin = t1;
                 tmax = MathF.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
@@ -165,7 +136,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(layerName)) return -1;
             return Array.IndexOf(s_names, layerName);
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
