@@ -20,6 +20,11 @@ namespace Example
             main.AddComponent<ZNet>();
             new ZRoutedRpc(false);
             main.AddComponent<ZoneSystem>();
+            // The terrain: flat ground whose top is the zone system's ground height, so a spell aimed
+            // at the ground lands there.
+            GameObject ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 10f, 2000f);
+            ground.transform.position = new Vector3(0f, ZoneSystem.instance.m_groundHeight - 5f, 0f);
             main.AddComponent<DamageText>();
             main.AddComponent<ZNetScene>();
             main.AddComponent<ObjectDB>();
