@@ -42,11 +42,30 @@ namespace Example
         {
             GameObject go = new GameObject("Player");
             go.transform.position = position;
-            go.AddComponent<ZNetView>();
+            ZNetView view = go.AddComponent<ZNetView>();
+            // Another player is another client's: his ZDO is owned by that client's peer id.
+            if (Player.m_localPlayer != null) view.GetZDO().SetOwner(Player.s_players.Count + 1);
             Player player = go.AddComponent<Player>();
             player.m_playerName = name;
             player.OnSpawned();
             return player;
+        }
+
+        // Routed calls sent to another player's client run there, where he is the local player.
+        public static void DeliverToOtherClients(ref int delivered)
+        {
+            var sent = ZRoutedRpc.instance.m_sentToOthers;
+            for (; delivered < sent.Count; delivered++)
+            {
+                Player local = Player.m_localPlayer;
+                foreach (Player other in Player.s_players.ToArray())
+                {
+                    if (other == local || sent[delivered].target != other.m_nview.GetZDO().GetOwner()) continue;
+                    Player.m_localPlayer = other;
+                    try { ZRoutedRpc.instance.HandleRoutedRPC(ZNet.instance.GetUID(), sent[delivered].method, sent[delivered].parameters); }
+                    finally { Player.m_localPlayer = local; }
+                }
+            }
         }
 
         public static GameObject Spawn(string prefab, Vector3 position)

@@ -19,7 +19,7 @@ namespace Example
 @"spawn <префаб> <x> <y> <z> [кол-во]   создать объект (Player — ещё один игрок)
 raiseskill <навык> <уровень>          WoodCutting, Farming, Crafting, Pickaxes, Axes, Clubs
 bonus <навык> <прибавка>              статус-эффект, прибавляющий к навыку
-give <предмет> [кол-во] [прочность%]  выдать предмет (можно изношенным)
+give <предмет> [кол-во] [прочность%] [игрок]  выдать предмет (можно изношенным; игрок: 2 — «Викинг 2»)
 equip [предмет] | unequip             взять в руку (без имени — палочку) | убрать из руки
 aim <x> <y> <z>                       навести камеру на точку
 down|up <left|right|middle|alt>       нажать | отпустить
@@ -31,9 +31,11 @@ hit <x> <y> <z> <урон>                ударить объект в точ�
 use <x> <y> <z> [предмет] [кол-во]    действие с объектом в точке (или положить в него предмет)
 inventory                             открыть/закрыть окно инвентаря
 heal                                  восстановить здоровье и выносливость
-show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   показать состояние";
+show [player [игрок]|near <x> <y> <z> [радиус]|menu|item <предмет>]   показать состояние";
 
         static Player s_player;
+        // Routed calls already handed to the other players' clients.
+        static int s_delivered;
 
         public static void Main()
         {
@@ -53,6 +55,7 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
                 if (Console.IsInputRedirected) Console.WriteLine("> " + string.Join(" ", a));
                 try { Run(a); }
                 catch (FormatException e) { Console.WriteLine("Ошибка: " + e.Message); }
+                GameHost.DeliverToOtherClients(ref s_delivered);
             }
         }
 
@@ -73,7 +76,7 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
                     s_player.GetSEMan().AddStatusEffect(se);
                     Console.WriteLine($"Бонус к навыку {se.m_skillLevel}: {se.m_skillLevelModifier:+0;-0}");
                     break;
-                case "give": Give(Arg(a, 1), a.Length > 2 ? (int)Num(a, 2) : 1, a.Length > 3 ? Num(a, 3) : -1f); break;
+                case "give": Give(Arg(a, 1), a.Length > 2 ? (int)Num(a, 2) : 1, a.Length > 3 ? Num(a, 3) : -1f, a.Length > 4 ? PlayerArg(a, 4) : s_player); break;
                 case "equip":
                     if (a.Length < 2) GameHost.HoldWand(s_player);
                     else s_player.EquipItem(Item(a[1]));
@@ -126,6 +129,10 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             Enum.TryParse(Arg(a, i), true, out Skills.SkillType s) && s != Skills.SkillType.None && Enum.IsDefined(s) ? s
                 : throw new FormatException($"нет такого навыка: «{a[i]}»");
 
+        // A player by number: 1 is the local one, 2 the first spawned («Викинг 2»), …
+        static Player PlayerArg(string[] a, int i) => (int)Num(a, i) is int n && n >= 1 && n <= Player.s_players.Count ? Player.s_players[n - 1]
+            : throw new FormatException($"нет игрока {a[i]}");
+
         static int Button(string name) => Array.IndexOf(new[] { "left", "right", "middle" }, name) is int b && b >= 0 ? b
             : throw new FormatException($"нет такой кнопки: «{name}»");
 
@@ -150,11 +157,11 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             Console.WriteLine("Создано: " + Describe(go));
         }
 
-        static void Give(string prefab, int amount, float durabilityPercent)
+        static void Give(string prefab, int amount, float durabilityPercent, Player player)
         {
-            ItemDrop.ItemData item = GameHost.Give(s_player, prefab, amount) ?? throw new FormatException($"не удалось выдать «{prefab}»");
+            ItemDrop.ItemData item = GameHost.Give(player, prefab, amount) ?? throw new FormatException($"не удалось выдать «{prefab}»");
             if (durabilityPercent >= 0f) item.m_durability = item.GetMaxDurability() * Mathf.Clamp01(durabilityPercent / 100f);
-            s_player.ShowPickupMessage(item, amount);
+            player.ShowPickupMessage(item, amount);
         }
 
         static void Hit(Vector3 point, float damage)
@@ -235,7 +242,7 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             else if (what == "item") Console.WriteLine(Item(Arg(a, 2)).GetTooltip());
             else if (what == "player")
             {
-                Player p = s_player;
+                Player p = a.Length > 2 ? PlayerArg(a, 2) : s_player;
                 Console.WriteLine($"{p.GetPlayerName()}: здоровье {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, выносливость {p.GetStamina():0.#}/{p.m_maxStamina:0.#}");
                 var skills = new List<string>();
                 foreach (Skills.SkillType t in Enum.GetValues<Skills.SkillType>())
