@@ -385,6 +385,8 @@ namespace RunescapeMagicValheim
             }
 
             _menuRoot.SetActive(false);
+            // The plate goes back from the hovered spell to the current one (also after a refusal).
+            if (TopModePlateUI.Instance != null) TopModePlateUI.Instance.OnModeChanged();
 
             // The cursor is re-locked only when a game camera exists. Otherwise it is left as it
             // was.

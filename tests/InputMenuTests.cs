@@ -144,6 +144,7 @@ namespace Tests
                 Button(1, false);
                 Assert.Equal("Это заклинание еще не открыто!", world.LastMessage);
                 Assert.Equal(SpellType.AreaHarvest, RunescapeMagicPlugin.CurrentSpell);
+                Assert.Contains("Сбор в радиусе", PlateText);
             }
         }
 
