@@ -49,8 +49,11 @@ namespace UnityEngine
         {
             s_axes["Mouse X"] = GetAxis("Mouse X") + (p.x - mousePosition.x) * 0.1f;
             s_axes["Mouse Y"] = GetAxis("Mouse Y") + (p.y - mousePosition.y) * 0.1f;
-            mousePosition = p;
+            mousePosition = Cursor.lockState == CursorLockMode.Locked ? Centre : p;
         }
+        static Vector3 Centre => new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        // A locked cursor sits in the screen centre; moving the mouse then only turns "Mouse X"/"Mouse Y".
+        internal static void Lock() => mousePosition = Centre;
         // "Mouse ScrollWheel", "Mouse X" and "Mouse Y" last one frame; other axes keep their value.
         public static void SetAxis(string axis, float value) => s_axes[axis] = value;
 
@@ -81,7 +84,12 @@ namespace UnityEngine
 
     public static class Cursor
     {
-        public static CursorLockMode lockState { get; set; }
+        static CursorLockMode s_lockState;
+        public static CursorLockMode lockState
+        {
+            get => s_lockState;
+            set { s_lockState = value; if (value == CursorLockMode.Locked) Input.Lock(); }
+        }
         public static bool visible { get; set; } = true;
     }
 
