@@ -238,8 +238,13 @@ show [player [игрок]|near <x> <y> <z> [радиус]|menu|item <предм�
                 Console.WriteLine($"Камера: дистанция {GameCamera.instance.m_distance:0.##}, взгляд {s_player.m_lookYaw:0}°/{s_player.m_lookPitch:0}°; курсор {Cursor.lockState}");
                 Console.WriteLine("Плашка: " + Texts(TopModePlateUI.Instance));
                 Console.WriteLine(SpellRadialMenu.IsVisible ? "Меню:\n  " + Texts(SpellRadialMenu.Instance).Replace("\n", "\n  ") : "Меню закрыто");
+                // The wheel's pictures: a PNG's file name, an item icon's prefab, or drawn / none.
+                if (SpellRadialMenu.IsVisible)
+                    Console.WriteLine("Значки: " + string.Join(", ", SpellRadialMenu.Instance.GetComponentsInChildren<Image>()
+                        .Where(i => i.name != "LockOverlay" && i.transform.parent.name != "UpgradesPanel" && i.name != "Divider")
+                        .Select(i => (i.name == "Icon" || i.name == "SlotFrame" ? i.transform.parent.name + "/" : "") + i.name + " " + Sprite(i.sprite))));
             }
-            else if (what == "item") Console.WriteLine(Item(Arg(a, 2)).GetTooltip());
+            else if (what == "item") Console.WriteLine(Item(Arg(a, 2)).GetTooltip() + "\nЗначок: " + Sprite(Item(a[2]).m_shared.m_icons?.FirstOrDefault()));
             else if (what == "player")
             {
                 Player p = a.Length > 2 ? PlayerArg(a, 2) : s_player;
@@ -296,6 +301,8 @@ show [player [игрок]|near <x> <y> <z> [радиус]|menu|item <предм�
             $"{Name(i)} x{i.m_stack}" + (i.m_shared.m_useDurability ? $" ({i.m_durability:0.#}/{i.GetMaxDurability():0.#})" : "")));
 
         static string Name(ItemDrop.ItemData item) => item == null ? "ничего" : Localization.instance.Localize(item.m_shared.m_name);
+
+        static string Sprite(Sprite sprite) => sprite == null ? "нет" : string.IsNullOrEmpty(sprite.name) ? "нарисован" : sprite.name;
 
         static string Pos(Vector3 p) => $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
 
