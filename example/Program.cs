@@ -12,7 +12,7 @@ namespace Example
 {
     // The game's console: one command a line from standard input until it ends. Player messages
     // and the BepInEx log print themselves (Player.Message, ManualLogSource); each input command
-    // is followed by one frame.
+    // (not spawn, give, skills, heal, show) is followed by one frame.
     public static class Program
     {
         const string Help =
