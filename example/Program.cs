@@ -41,10 +41,9 @@ show [player [игрок]|near <x> <y> <z> [радиус]|menu|item <предм�
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             s_player = GameHost.Start();
-            // The cursor starts in the screen centre, as the locked cursor; placing it turns no look.
-            Input.SetMousePosition(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
-            Input.SetAxis("Mouse X", 0f);
-            Input.SetAxis("Mouse Y", 0f);
+            // In play the cursor is locked (in the screen centre), as after the menu closes.
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
             Console.WriteLine("Игра запущена. Список команд: help");
             string line;
             while ((line = Console.ReadLine()) != null)
