@@ -61,7 +61,7 @@ public static partial class VanillaContent
     private static readonly (string name, string grown, float growTime)[] s_plants =
     {
         ("sapling_carrot", "Pickable_Carrot", 4000f), ("sapling_barley", "Pickable_Barley", 4000f),
-        ("Beech_Sapling", "Beech1", 3000f), ("VineAsh_sapling", "VineAsh", 5000f),
+        ("Beech_Sapling", "Beech1", 3000f), ("Oak_Sapling", "Oak1", 6000f), ("VineAsh_sapling", "VineAsh", 5000f),
     };
 
     // Rocks of five hit areas (MineRock5): drop per area, pickaxe tier, health per area.
