@@ -1534,6 +1534,8 @@ namespace RunescapeMagicValheim
                         }
                         continue;
                     }
+                    // Below its level the plant stays; the stump branch must not regrow it as a tree.
+                    continue;
                 }
 
 

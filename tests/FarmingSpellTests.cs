@@ -171,18 +171,19 @@ namespace Tests
             using (var w = Farm(24))
             {
                 GameObject carrot = At("sapling_carrot", 0f, 5f), beech = At("Beech_Sapling", 1.5f, 5f);
-                GameObject barley = At("sapling_barley", -1.5f, 5f), vine = At("VineAsh_sapling", 0f, 6.5f);
+                GameObject barley = At("sapling_barley", -1.5f, 5f), vine = At("VineAsh_sapling", 0f, 6.5f), oak = At("Oak_Sapling", 1.5f, 6.5f);
                 Cast(w, carrot, SpellType.InstantGrow, 0, charged: false);
                 Assert.Equal("Требуется 25 ур. Земледелия (текущий: 24)", w.LastMessage);
                 Assert.False(Gone(carrot));
 
                 w.SetSkill(Skills.SkillType.Farming, 25);
                 Cast(w, carrot, SpellType.InstantGrow, 0);
-                Assert.True(Gone(carrot) && Gone(beech) && !Gone(barley) && !Gone(vine));
+                // A sapling below its level is not taken for a stump of its tree either.
+                Assert.True(Gone(carrot) && Gone(beech) && !Gone(barley) && !Gone(vine) && !Gone(oak));
 
                 w.SetSkill(Skills.SkillType.Farming, 59);
                 Cast(w, barley, SpellType.InstantGrow, 0);
-                Assert.True(Gone(barley) && !Gone(vine));
+                Assert.True(Gone(barley) && Gone(oak) && !Gone(vine));
 
                 w.SetSkill(Skills.SkillType.Farming, 60);
                 Cast(w, vine, SpellType.InstantGrow, 0);
