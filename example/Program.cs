@@ -12,14 +12,14 @@ namespace Example
 {
     // The game's console: one command a line from standard input until it ends. Player messages
     // and the BepInEx log print themselves (Player.Message, ManualLogSource); each input command
-    // is followed by one frame.
+    // (not spawn, give, skills, heal, show) is followed by one frame.
     public static class Program
     {
         const string Help =
 @"spawn <префаб> <x> <y> <z> [кол-во]   создать объект (Player — ещё один игрок)
 raiseskill <навык> <уровень>          WoodCutting, Farming, Crafting, Pickaxes, Axes, Clubs
 bonus <навык> <прибавка>              статус-эффект, прибавляющий к навыку
-give <предмет> [кол-во] [прочность%]  выдать предмет (можно изношенным)
+give <предмет> [кол-во] [прочность%] [игрок]  выдать предмет (можно изношенным; игрок: 2 — «Викинг 2»)
 equip [предмет] | unequip             взять в руку (без имени — палочку) | убрать из руки
 aim <x> <y> <z>                       навести камеру на точку
 down|up <left|right|middle|alt>       нажать | отпустить
@@ -31,18 +31,19 @@ hit <x> <y> <z> <урон>                ударить объект в точ�
 use <x> <y> <z> [предмет] [кол-во]    действие с объектом в точке (или положить в него предмет)
 inventory                             открыть/закрыть окно инвентаря
 heal                                  восстановить здоровье и выносливость
-show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   показать состояние";
+show [player [игрок]|near <x> <y> <z> [радиус]|menu|item <предмет>]   показать состояние";
 
         static Player s_player;
+        // Routed calls already handed to the other players' clients.
+        static int s_delivered;
 
         public static void Main()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             s_player = GameHost.Start();
-            // The cursor starts in the screen centre, as the locked cursor; placing it turns no look.
-            Input.SetMousePosition(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
-            Input.SetAxis("Mouse X", 0f);
-            Input.SetAxis("Mouse Y", 0f);
+            // In play the cursor is locked (in the screen centre), as after the menu closes.
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
             Console.WriteLine("Игра запущена. Список команд: help");
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -53,6 +54,7 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
                 if (Console.IsInputRedirected) Console.WriteLine("> " + string.Join(" ", a));
                 try { Run(a); }
                 catch (FormatException e) { Console.WriteLine("Ошибка: " + e.Message); }
+                GameHost.DeliverToOtherClients(ref s_delivered);
             }
         }
 
@@ -73,7 +75,7 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
                     s_player.GetSEMan().AddStatusEffect(se);
                     Console.WriteLine($"Бонус к навыку {se.m_skillLevel}: {se.m_skillLevelModifier:+0;-0}");
                     break;
-                case "give": Give(Arg(a, 1), a.Length > 2 ? (int)Num(a, 2) : 1, a.Length > 3 ? Num(a, 3) : -1f); break;
+                case "give": Give(Arg(a, 1), a.Length > 2 ? (int)Num(a, 2) : 1, a.Length > 3 ? Num(a, 3) : -1f, a.Length > 4 ? PlayerArg(a, 4) : s_player); break;
                 case "equip":
                     if (a.Length < 2) GameHost.HoldWand(s_player);
                     else s_player.EquipItem(Item(a[1]));
@@ -126,6 +128,10 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             Enum.TryParse(Arg(a, i), true, out Skills.SkillType s) && s != Skills.SkillType.None && Enum.IsDefined(s) ? s
                 : throw new FormatException($"нет такого навыка: «{a[i]}»");
 
+        // A player by number: 1 is the local one, 2 the first spawned («Викинг 2»), …
+        static Player PlayerArg(string[] a, int i) => (int)Num(a, i) is int n && n >= 1 && n <= Player.s_players.Count ? Player.s_players[n - 1]
+            : throw new FormatException($"нет игрока {a[i]}");
+
         static int Button(string name) => Array.IndexOf(new[] { "left", "right", "middle" }, name) is int b && b >= 0 ? b
             : throw new FormatException($"нет такой кнопки: «{name}»");
 
@@ -150,11 +156,11 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             Console.WriteLine("Создано: " + Describe(go));
         }
 
-        static void Give(string prefab, int amount, float durabilityPercent)
+        static void Give(string prefab, int amount, float durabilityPercent, Player player)
         {
-            ItemDrop.ItemData item = GameHost.Give(s_player, prefab, amount) ?? throw new FormatException($"не удалось выдать «{prefab}»");
+            ItemDrop.ItemData item = GameHost.Give(player, prefab, amount) ?? throw new FormatException($"не удалось выдать «{prefab}»");
             if (durabilityPercent >= 0f) item.m_durability = item.GetMaxDurability() * Mathf.Clamp01(durabilityPercent / 100f);
-            s_player.ShowPickupMessage(item, amount);
+            player.ShowPickupMessage(item, amount);
         }
 
         static void Hit(Vector3 point, float damage)
@@ -231,11 +237,16 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
                 Console.WriteLine($"Камера: дистанция {GameCamera.instance.m_distance:0.##}, взгляд {s_player.m_lookYaw:0}°/{s_player.m_lookPitch:0}°; курсор {Cursor.lockState}");
                 Console.WriteLine("Плашка: " + Texts(TopModePlateUI.Instance));
                 Console.WriteLine(SpellRadialMenu.IsVisible ? "Меню:\n  " + Texts(SpellRadialMenu.Instance).Replace("\n", "\n  ") : "Меню закрыто");
+                // The wheel's pictures: a PNG's file name, an item icon's prefab, or drawn / none.
+                if (SpellRadialMenu.IsVisible)
+                    Console.WriteLine("Значки: " + string.Join(", ", SpellRadialMenu.Instance.GetComponentsInChildren<Image>()
+                        .Where(i => i.name != "LockOverlay" && i.transform.parent.name != "UpgradesPanel" && i.name != "Divider")
+                        .Select(i => (i.name == "Icon" || i.name == "SlotFrame" ? i.transform.parent.name + "/" : "") + i.name + " " + Sprite(i.sprite))));
             }
-            else if (what == "item") Console.WriteLine(Item(Arg(a, 2)).GetTooltip());
+            else if (what == "item") Console.WriteLine(Item(Arg(a, 2)).GetTooltip() + "\nЗначок: " + Sprite(Item(a[2]).m_shared.m_icons?.FirstOrDefault()));
             else if (what == "player")
             {
-                Player p = s_player;
+                Player p = a.Length > 2 ? PlayerArg(a, 2) : s_player;
                 Console.WriteLine($"{p.GetPlayerName()}: здоровье {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, выносливость {p.GetStamina():0.#}/{p.m_maxStamina:0.#}");
                 var skills = new List<string>();
                 foreach (Skills.SkillType t in Enum.GetValues<Skills.SkillType>())
@@ -289,6 +300,8 @@ show [player|near <x> <y> <z> [радиус]|menu|item <предмет>]   по�
             $"{Name(i)} x{i.m_stack}" + (i.m_shared.m_useDurability ? $" ({i.m_durability:0.#}/{i.GetMaxDurability():0.#})" : "")));
 
         static string Name(ItemDrop.ItemData item) => item == null ? "ничего" : Localization.instance.Localize(item.m_shared.m_name);
+
+        static string Sprite(Sprite sprite) => sprite == null ? "нет" : string.IsNullOrEmpty(sprite.name) ? "нарисован" : sprite.name;
 
         static string Pos(Vector3 p) => $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
 
