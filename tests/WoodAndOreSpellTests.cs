@@ -248,7 +248,7 @@ namespace Tests
                 CastRefused(w, SpellType.OreBlast, 0, atCopper, "Требуется 10 ур. Шахтера для меди и олова");
                 Assert.Equal("В этой зоне нет доступной породы или руды!", w.LastMessage);
                 w.SetSkill(Mining, 20f);
-                CastRefused(w, SpellType.OreBlast, 2, atIron, "Требуется Железная кирка или лучше (в инвентаре: Кирка из рога)");
+                CastRefused(w, SpellType.OreBlast, 2, atIron, "Требуется Бронзовая кирка или лучше (в инвентаре: Кирка из рога)");
                 w.Player.m_messages.Clear();
                 CastRefused(w, SpellType.OreBlast, 0, new Vector3(0f, 30f, 10f), "В этой зоне нет доступной породы или руды!");
                 Assert.False(copper == null || iron == null);

@@ -68,7 +68,7 @@ public static partial class VanillaContent
     private static readonly (string name, string ore, int tier, float health)[] s_rocks5 =
     {
         ("Rock_3", "Stone", 0, 50f), ("rock_copper", "CopperOre", 0, 80f), ("rock_tin", "TinOre", 0, 60f),
-        ("mudpile", "IronScrap", 2, 80f), ("rock_iron", "IronScrap", 2, 100f), ("silvervein", "SilverOre", 2, 120f),
+        ("mudpile", "IronScrap", 1, 80f), ("rock_iron", "IronScrap", 1, 100f), ("silvervein", "SilverOre", 2, 120f),
     };
 
     static partial void BuildWorld(List<GameObject> prefabs)
