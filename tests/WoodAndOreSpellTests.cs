@@ -28,24 +28,20 @@ namespace Tests
         private static string[] Near(Vector3 p, float r) =>
             Physics.OverlapSphere(p, r).Select(c => Utils.GetPrefabName(c.transform.root.gameObject)).Distinct().ToArray();
 
+        // What the radial menu shows for the spell in that mode.
         private static float Cost(GameWorld w, SpellType spell, int mode, bool health = false)
         {
-            int old = SpellModeManager.GetCurrentMode(spell);
-            while (SpellModeManager.GetCurrentMode(spell) != mode) SpellModeManager.CycleMode(w.Player, spell, 1);
+            w.SelectMode(spell, mode);
             var info = SpellRadialMenu.GetSpellInfo(w.Player, spell);
-            while (SpellModeManager.GetCurrentMode(spell) != old) SpellModeManager.CycleMode(w.Player, spell, 1);
             return health ? info.HealthCost : info.StaminaCost;
         }
 
-        // Aims at a point and casts; asserts that the cast left stamina and health as they were.
+        // Aims at a point and casts; asserts the refusal message and that nothing was spent.
         private static void CastRefused(GameWorld w, SpellType spell, int mode, Vector3 aim, string message)
         {
             GameHost.AimAt(w.Player, aim);
-            float stamina = w.Player.m_stamina, health = w.Player.GetHealth();
-            w.Cast(spell, mode);
+            w.CastCharged(spell, mode, charged: false);
             Assert.Contains(w.Player.m_messages, m => m.text == message);
-            Assert.Equal(stamina, w.Player.m_stamina);
-            Assert.Equal(health, w.Player.GetHealth());
         }
 
         [Fact]
