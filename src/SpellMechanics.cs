@@ -1296,7 +1296,8 @@ namespace RunescapeMagicValheim
         }
 
         // Impact-point applier; resources consumed only on successful interactions.
-        // Mode 1 picks nothing (only the drops on the ground); mode 2 takes only the kind under the hit.
+        // Mode 1 picks nothing (only the drops on the ground); mode 2 takes only the kind under the hit
+        // (a lying item under the hit: its stacks, as mode 1 does).
         private static void AreaHarvestAtPoint(Player player, Vector3 center, float radius, bool autoPickup, float staminaCost, int mode, Collider hitCol)
         {
             Collider[] hits = Physics.OverlapSphere(center, radius);
@@ -1305,13 +1306,16 @@ namespace RunescapeMagicValheim
             HashSet<GameObject> processedPlants = new HashSet<GameObject>();
             int harvests = 0;
             string kind = mode == 2 && hitCol != null ? Utils.GetPrefabName(hitCol.transform.root.gameObject) : null;
-            if (mode == 1)
-                harvests = ItemDrop.s_instances.Count(d => d != null && d.m_itemData != null && d.m_nview != null && d.m_nview.IsValid()
+            bool pickupOnly = mode == 1 || (kind != null && hitCol.GetComponentInParent<ItemDrop>() != null);
+            // Mode 2: drops of other kinds, already lying, are not swept up.
+            HashSet<ItemDrop> otherDrops = new HashSet<ItemDrop>(ItemDrop.s_instances.Where(d => d != null && kind != null && Utils.GetPrefabName(d.gameObject) != kind));
+            if (pickupOnly)
+                harvests = ItemDrop.s_instances.Count(d => d != null && !otherDrops.Contains(d) && d.m_itemData != null && d.m_nview != null && d.m_nview.IsValid()
                     && Vector3.Distance(center, d.transform.position) <= radius && player.GetInventory().CanAddItem(d.m_itemData, -1));
 
             foreach (Collider col in hits)
             {
-                if (col == null || mode == 1) continue;
+                if (col == null || pickupOnly) continue;
                 if (mode == 2 && Utils.GetPrefabName(col.transform.root.gameObject) != kind) continue;
 
                 // 1. Standard Valheim Pickables (berries, mushrooms, flax, barley, carrots, turnips, onions, dandelion)
@@ -1339,7 +1343,7 @@ namespace RunescapeMagicValheim
                 // Roots are marked only when a Germination component is found. Other roots may be
                 // scanned again for each of their colliders, which costs time but counts nothing
                 // extra.
-                if (mode == 0 && !processedPlants.Contains(rootObj))
+                if (!processedPlants.Contains(rootObj))
                 {
                     MonoBehaviour[] mbs = rootObj.GetComponentsInChildren<MonoBehaviour>();
                     foreach (MonoBehaviour mb in mbs)
@@ -1378,23 +1382,22 @@ namespace RunescapeMagicValheim
                 player.RaiseSkill(Skills.SkillType.Farming, harvests * 0.5f);
                 player.Message(MessageHud.MessageType.Center, $"Собрано растений/ресурсов: {harvests}", 0, null);
 
-                // Lv 50+: sweep up the dropped items (mode 1: the ones counted above, within the radius)
-                if (autoPickup || mode == 1)
+                // Lv 50+: sweep up the dropped items (pickup only: the ones counted above, within the radius)
+                if (autoPickup || pickupOnly)
                 {
                     RunescapeMagicPlugin.Instance.StartCoroutine(
-                        AutoPickupRoutine(player, center, mode == 1 ? radius : radius + 3f)
+                        AutoPickupRoutine(player, center, pickupOnly ? radius : radius + 3f, otherDrops)
                     );
                 }
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, mode == 1 ? "В радиусе нет лежащих предметов для подбора!" : "В радиусе нет спелых растений для сбора!", 0, null);
+                player.Message(MessageHud.MessageType.Center, pickupOnly ? "В радиусе нет лежащих предметов для подбора!" : "В радиусе нет спелых растений для сбора!", 0, null);
             }
         }
 
-        private static IEnumerator AutoPickupRoutine(Player player, Vector3 center, float radius)
+        private static IEnumerator AutoPickupRoutine(Player player, Vector3 center, float radius, HashSet<ItemDrop> collectedDrops)
         {
-            HashSet<ItemDrop> collectedDrops = new HashSet<ItemDrop>();
             int sweepPasses = 0;
             // Eight passes 0.35 s apart give about 2.8 s of sweeping, so drops that spawn a little
             // after the harvest are still caught.
@@ -1793,14 +1796,14 @@ namespace RunescapeMagicValheim
             Vector3 aim = GetAimPoint(player, MaxProjectileRange);
             Vector3 ray = aim - eye;
             // Players have no collider for the aim ray: an ally counts when his body is within 1 m of
-            // the aim line before the point it hit.
-            ally = Player.s_players.Find(delegate (Player p)
+            // the aim line before the point it hit; the nearest such ally is taken.
+            ally = Player.s_players.Where(delegate (Player p)
             {
                 if (p == null || p == player || p.m_nview == null || !p.m_nview.IsValid()) return false;
                 Vector3 body = (p.transform.position + p.GetEyePoint()) * 0.5f;
                 float t = Vector3.Dot(body - eye, ray) / Mathf.Max(ray.sqrMagnitude, 0.0001f);
                 return t > 0f && t < 1f && Vector3.Distance(eye + ray * t, body) <= 1f;
-            });
+            }).OrderBy(p => Vector3.Distance(eye, p.transform.position)).FirstOrDefault();
             if (ally != null) return null;
 
             foreach (Collider col in Physics.OverlapSphere(aim, 0.3f))

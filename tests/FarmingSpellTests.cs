@@ -123,7 +123,7 @@ namespace Tests
             {
                 GameObject a = At("RaspberryBush", 0f, 6f), b = At("RaspberryBush", 3f, 6f), blue = At("BlueberryBush", -2f, 6f);
                 GameObject carrot = At("Pickable_Carrot", 1.5f, 7f), mushroom = At("Pickable_Mushroom", -1f, 7.5f);
-                Germination bed = Bed(2f, 8.5f, ready: true);
+                Germination bed = Bed(5f, 6f, ready: true);
                 Cast(w, a, SpellType.AreaHarvest, 2);
 
                 Assert.Contains(w.Player.m_messages, m => m.text == "Собрано растений/ресурсов: 2");
@@ -131,10 +131,40 @@ namespace Tests
                 Assert.True(Ripe(blue) && Ripe(carrot) && !Gone(mushroom));
                 Assert.Equal(Germination.Status.Ready, bed.GetStatus());
 
+                // A ready bed under the hit is harvested like a crop.
+                Cast(w, bed.gameObject, SpellType.AreaHarvest, 2);
+                Assert.Equal(Germination.Status.Empty, bed.GetStatus());
+                Assert.True(Ripe(blue) && Ripe(carrot));
+
                 // A rock under the hit: nothing of its kind to harvest.
                 GameObject rock = At("rock1", 0f, 3.5f);
                 Cast(w, rock, SpellType.AreaHarvest, 2, charged: false);
                 Assert.Equal("В радиусе нет спелых растений для сбора!", w.LastMessage);
+            }
+        }
+
+        [Fact]
+        public void AimedHarvestSweepsOnlyItsKindAndPicksUpAimedLyingItems()
+        {
+            using (var w = Farm(50))
+            {
+                GameObject carrot = At("Pickable_Carrot", 0f, 6f);
+                At("Pickable_Carrot", 2f, 6f);
+                At("Stone", 1f, 5f);
+                Cast(w, carrot, SpellType.AreaHarvest, 2);
+                Assert.Equal(2, Count(w, "Carrot"));
+                Assert.Equal(0, Count(w, "Stone"));
+
+                // Aimed at a lying item, at any level: the stacks of that item within the radius go into the inventory.
+                w.SetSkill(Skills.SkillType.Farming, 0);
+                GameObject wood = At("Wood", -1f, 6f);
+                At("Wood", -2f, 7f);
+                At("Wood", 1f, 16f);
+                Cast(w, wood, SpellType.AreaHarvest, 2);
+                Assert.Contains(w.Player.m_messages, m => m.text == "Собрано растений/ресурсов: 2");
+                Assert.Equal(2, Count(w, "Wood"));
+                Assert.Equal(1, Lying("Stone", new Vector3(1f, 0f, 5f), 1f));
+                Assert.Equal(1, Lying("Wood", new Vector3(1f, 0f, 16f), 1f));
             }
         }
 

@@ -120,7 +120,9 @@ namespace Tests
                 w.SetSkill(Crafting, 40);
                 var own = GameHost.Give(w.Player, "Club");
                 own.m_durability = 10f;
-                // The ally's client is client 2; his Awake must not register the handler twice.
+                // The ally's client is client 2; his Awake must not register the handler twice. Another
+                // player stands behind him on the aim line.
+                GameHost.SpawnPlayer("Дальний", new Vector3(0f, 0f, 11f)).m_nview.GetZDO().SetOwner(3L);
                 Player ally = GameHost.SpawnPlayer("Союзник", new Vector3(0f, 0f, 6f));
                 ally.m_nview.GetZDO().SetOwner(2L);
                 var allyClub = GameHost.Give(ally, "Club");
