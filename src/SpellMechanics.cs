@@ -1308,7 +1308,8 @@ namespace RunescapeMagicValheim
             string kind = mode == 2 && hitCol != null ? Utils.GetPrefabName(hitCol.transform.root.gameObject) : null;
             bool pickupOnly = mode == 1 || (kind != null && hitCol.GetComponentInParent<ItemDrop>() != null);
             // Mode 2: drops of other kinds, already lying, are not swept up.
-            HashSet<ItemDrop> otherDrops = new HashSet<ItemDrop>(ItemDrop.s_instances.Where(d => d != null && kind != null && Utils.GetPrefabName(d.gameObject) != kind));
+            HashSet<ItemDrop> otherDrops = kind == null ? new HashSet<ItemDrop>()
+                : new HashSet<ItemDrop>(ItemDrop.s_instances.Where(d => d != null && Utils.GetPrefabName(d.gameObject) != kind));
             if (pickupOnly)
                 harvests = ItemDrop.s_instances.Count(d => d != null && !otherDrops.Contains(d) && d.m_itemData != null && d.m_nview != null && d.m_nview.IsValid()
                     && Vector3.Distance(center, d.transform.position) <= radius && player.GetInventory().CanAddItem(d.m_itemData, -1));
