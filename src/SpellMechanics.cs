@@ -1633,11 +1633,11 @@ namespace RunescapeMagicValheim
                         if (mGetStatus != null)
                         {
                             object statusObj = mGetStatus.Invoke(mb, null);
-                            int statusInt = statusObj != null ? System.Convert.ToInt32(statusObj) : -1;
+                            int statusInt = statusObj != null && !(statusObj is string) ? System.Convert.ToInt32(statusObj) : -1;
                             // The status is accepted either as the integer 1 or as the name
                             // "Germinating". This covers an enum read through Convert.ToInt32 as
                             // well as a plain string. Convert.ToInt32 is only reached when
-                            // GetStatus returned a value.
+                            // GetStatus returned a value that is not a string.
                             if (statusInt == 1 || (statusObj != null && statusObj.ToString() == "Germinating"))
                             {
                                 ZNetView f = mb.GetComponent<ZNetView>() ?? rootObj.GetComponent<ZNetView>();
