@@ -229,6 +229,15 @@ namespace Tests
                 Assert.Equal(15f, Cost(w, SpellType.OreBlast, 2));
                 Assert.Equal(100f - 15f, w.Player.m_stamina);
                 Assert.Equal("Разрушено залежей/камней: 1", w.LastMessage);
+
+                // The full blast then breaks the three areas left, not the broken one again.
+                float areaXp = w.Player.GetSkills().GetSkill(Mining).m_accumulator;
+                w.Player.m_stamina = 100f;
+                GameHost.AimAt(w.Player, new Vector3(-1.1f, 1f, 7.5f));
+                w.Cast(SpellType.OreBlast);
+                Assert.True(vein == null);
+                Assert.False(rock == null);
+                Assert.Equal(4 * areaXp, w.Player.GetSkills().GetSkill(Mining).m_accumulator, 3);
             }
         }
 

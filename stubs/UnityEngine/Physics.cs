@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine (physics): colliders, Rigidbody (a marker; no simulation), Physics queries,
-// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active colliders.
+// RaycastHit and LayerMask. Queries test the world AABB (Collider.bounds) of active colliders; an
+// inactive collider's bounds are empty, as in Unity.
 using System;
 using System.Collections.Generic;
 
@@ -25,7 +26,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => WorldBox(center, size);
+        public override Bounds bounds => gameObject.activeInHierarchy ? WorldBox(center, size) : default;
     }
 
     public class SphereCollider : Collider
@@ -36,6 +37,7 @@ namespace UnityEngine
         {
             get
             {
+                if (!gameObject.activeInHierarchy) return default;
                 Vector3 s = transform.lossyScale;
                 float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
                 return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r));
