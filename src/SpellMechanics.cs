@@ -1335,8 +1335,7 @@ namespace RunescapeMagicValheim
                 if (pickupItem != null && !processedPickups.Contains(pickupItem))
                 {
                     processedPickups.Add(pickupItem);
-                    pickupItem.Interact(player, repeat: false, alt: false);
-                    harvests++;
+                    if (pickupItem.Interact(player, repeat: false, alt: false)) harvests++;
                 }
 
                 // 3. Modded growth components, looked up by type name (Germination)

@@ -91,6 +91,14 @@ namespace Tests
                 // Nothing ripe left (the picked bush doesn't count): a message and nothing spent.
                 Cast(w, picked, SpellType.AreaHarvest, 0, charged: false);
                 Assert.Equal("В радиусе нет спелых растений для сбора!", w.LastMessage);
+
+                // A mushroom that a full inventory can't take is no harvest either.
+                GameHost.Give(w.Player, "Mushroom", 49);
+                for (int i = 0; i < 40; i++) GameHost.Give(w.Player, "AxeStone");
+                GameObject kept = At("Pickable_Mushroom", 0f, 7f);
+                Cast(w, picked, SpellType.AreaHarvest, 0, charged: false);
+                Assert.Equal("В радиусе нет спелых растений для сбора!", w.LastMessage);
+                Assert.False(Gone(kept));
             }
         }
 
