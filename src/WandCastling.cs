@@ -36,7 +36,7 @@ namespace RunescapeMagicValheim
             return false;
         }
 
-        // 3. Запрещаем механику блокирования щитом при ПКМ на палочке
+        // Запрещаем механику блокирования щитом при ПКМ на палочке
         [HarmonyPatch(typeof(Humanoid), "IsBlocking")]
         [HarmonyPrefix]
         public static bool OnIsBlockingPrefix(Humanoid __instance, ref bool __result)
@@ -51,7 +51,7 @@ namespace RunescapeMagicValheim
             return true;
         }
 
-        // 1. Перехватываем основную атаку (ЛКМ)
+        // Перехватываем основную атаку (ЛКМ)
         [HarmonyPatch(typeof(Humanoid), "StartAttack")]
         [HarmonyPrefix]
         public static bool OnPrimaryAttackPrefix(Humanoid __instance, Character target, bool secondaryAttack, ref bool __result)
@@ -98,7 +98,7 @@ namespace RunescapeMagicValheim
             return false;
         }
 
-        // 2. Обработка ПКМ для меню заклинаний
+        // Обработка ПКМ для меню заклинаний
         [HarmonyPatch(typeof(Player), "Update")]
         [HarmonyPostfix]
         public static void OnPlayerUpdatePostfix(Player __instance)
@@ -192,7 +192,7 @@ namespace RunescapeMagicValheim
         }
     }
 
-    // 4. Блокировка изменения дистанции камеры при удержании Alt
+    // Блокировка изменения дистанции камеры при удержании Alt
     [HarmonyPatch(typeof(GameCamera), "UpdateCamera")]
     public static class GameCameraScrollPatch
     {
@@ -220,7 +220,7 @@ namespace RunescapeMagicValheim
         }
     }
 
-    // 5. Сетевые RPC хэндлеры
+    // Сетевые RPC хэндлеры
     [HarmonyPatch(typeof(Player), "Awake")]
     public static class PlayerRpcPatches
     {
