@@ -413,10 +413,10 @@ namespace RunescapeMagicValheim
             {
                 // Borrows the workbench from any existing recipe crafted there. The hammer's piece
                 // table is the fallback.
-                Recipe vanillaWoodArmorRecipe = odb.m_recipes?.Find(r => r != null && r.m_craftingStation != null && r.m_craftingStation.name == "piece_workbench");
-                if (vanillaWoodArmorRecipe != null)
+                Recipe workbenchRecipe = odb.m_recipes?.Find(r => r != null && r.m_craftingStation != null && r.m_craftingStation.name == "piece_workbench");
+                if (workbenchRecipe != null)
                 {
-                    recipe.m_craftingStation = vanillaWoodArmorRecipe.m_craftingStation;
+                    recipe.m_craftingStation = workbenchRecipe.m_craftingStation;
                 }
                 else
                 {

@@ -571,15 +571,15 @@ namespace RunescapeMagicValheim
                     else if (depthAxis == 1) unscaledOffset.y = pivotDepth;
                     else unscaledOffset.z = pivotDepth;
 
-                    Vector3 lengthAxisVec = Vector3.zero;
-                    if (widthAxis == 0) lengthAxisVec = Vector3.right;
-                    else if (widthAxis == 1) lengthAxisVec = Vector3.up;
-                    else lengthAxisVec = Vector3.forward;
+                    Vector3 widthAxisVec = Vector3.zero;
+                    if (widthAxis == 0) widthAxisVec = Vector3.right;
+                    else if (widthAxis == 1) widthAxisVec = Vector3.up;
+                    else widthAxisVec = Vector3.forward;
 
                     // The thickness axis is turned to world up, so the axe lies flat and spins
                     // like a disc around Vector3.up. The offset is scaled before rotating to match
                     // the 2.5× scale of the model.
-                    Quaternion rot = Quaternion.FromToRotation(lengthAxisVec, Vector3.up);
+                    Quaternion rot = Quaternion.FromToRotation(widthAxisVec, Vector3.up);
                     modelHolder.transform.localRotation = rot;
                     modelHolder.transform.localPosition = -(rot * (unscaledOffset * standaloneScale));
 
@@ -589,16 +589,16 @@ namespace RunescapeMagicValheim
                     axeModel.transform.localScale = Vector3.one * standaloneScale;
 
                     // Find blade trail local position
-                    float maxDep = 0f;
+                    float maxDist = 0f;
                     Vector3 bladeLocalPos = unscaledOffset;
                     for (int i = 0; i < allVerts.Count; i++)
                     {
                         // The vertex farthest from the pivot is taken as the blade tip, where the
                         // trail is attached.
                         float dist = (allVerts[i] - unscaledOffset).sqrMagnitude;
-                        if (dist > maxDep)
+                        if (dist > maxDist)
                         {
-                            maxDep = dist;
+                            maxDist = dist;
                             bladeLocalPos = allVerts[i];
                         }
                     }
@@ -1723,7 +1723,7 @@ namespace RunescapeMagicValheim
             }
 
             // Stamina cost: Lv 65 (15) / below (30)
-            float manaCost = skillLvl >= 65f ? 15f : 30f;
+            float staminaCost = skillLvl >= 65f ? 15f : 30f;
 
             // HP cost: Lv 85 (0) / Lv 65 (10) / below (20)
             float healthCost = skillLvl >= 85f ? 0f : (skillLvl >= 65f ? 10f : 20f);
@@ -1736,7 +1736,7 @@ namespace RunescapeMagicValheim
             else if (skillLvl >= 20f) repairPercent = 0.4f;
             else repairPercent = 0.2f;
 
-            if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
+            if (!RunescapeMagicPlugin.HasResources(player, staminaCost, healthCost))
                 return;
 
             // Mode 1: the chest / stand under the aim, or the ally under the aim (repaired on his client).
@@ -1745,7 +1745,7 @@ namespace RunescapeMagicValheim
             List<ItemDrop.ItemData> items = aimed ? GetAimedRepairItems(player, out ally) : player.GetInventory().GetAllItems();
             if (ally != null)
             {
-                if (!RunescapeMagicPlugin.TryConsumeResources(player, manaCost, healthCost)) return;
+                if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost)) return;
                 ZRoutedRpc.instance.InvokeRoutedRPC(ally.m_nview.GetZDO().GetOwner(), "RPC_RunescapeRepairInventory", player.GetPlayerName(), repairPercent);
                 PlayRepairSound(ally.transform.position);
                 player.Message(MessageHud.MessageType.Center, $"Снаряжение союзника {ally.GetPlayerName()} починено (+{(int)(repairPercent * 100)}% прочности)", 0, null);
@@ -1772,7 +1772,7 @@ namespace RunescapeMagicValheim
             }
 
             // Consume once immediately before batching repairs
-            if (!RunescapeMagicPlugin.TryConsumeResources(player, manaCost, healthCost))
+            if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost))
                 return;
 
             foreach (var item in toRepair)
@@ -1946,7 +1946,7 @@ namespace RunescapeMagicValheim
             }
 
             // Stamina: Lv 75 (20), below (40). HP: Lv 90 (0), Lv 75 (10), below (25)
-            float manaCost = skillLvl >= 75f ? 20f : 40f;
+            float staminaCost = skillLvl >= 75f ? 20f : 40f;
             float healthCost = skillLvl >= 90f ? 0f : (skillLvl >= 75f ? 10f : 25f);
 
             // Radius: Lv 60 (15m), below (10m). Limit: 3/5/10/9999 items per station.
@@ -1961,16 +1961,16 @@ namespace RunescapeMagicValheim
             bool aimed = SpellModeManager.GetCurrentMode(SpellType.Overdrive) == 1;
             if (aimed)
             {
-                manaCost = Mathf.Ceil(manaCost * 0.5f);
+                staminaCost = Mathf.Ceil(staminaCost * 0.5f);
                 healthCost = Mathf.Ceil(healthCost * 0.5f);
             }
 
-            if (!RunescapeMagicPlugin.HasResources(player, manaCost, healthCost))
+            if (!RunescapeMagicPlugin.HasResources(player, staminaCost, healthCost))
                 return;
 
             LaunchMagicProjectile(player, MaxProjectileRange, delegate (Vector3 impactPoint, Collider hitCol)
             {
-                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, manaCost, healthCost, aimed, hitCol);
+                OverdriveAtPoint(player, impactPoint, overdriveRadius, maxItemsPerStation, staminaCost, healthCost, aimed, hitCol);
             });
         }
 

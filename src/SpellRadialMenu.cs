@@ -676,8 +676,8 @@ namespace RunescapeMagicValheim
                     // SpectralAxe milestones text.
                     info.StaminaCost = info.EffectiveLevel >= 75f ? 5f : info.EffectiveLevel >= 35f ? 15f : 25f;
                     info.HealthCost = 0f;
-                    float axeCapacity = info.EffectiveLevel >= 55f ? 10f : 5f;
-                    info.ExtraStats = activeMode == 1 ? $"Кусторез | Дальность: 20м | Радиус: {axeCapacity}м" : $"Лесоруб | Дальность: 20м | Радиус: {axeCapacity}м";
+                    float axeRadius = info.EffectiveLevel >= 55f ? 10f : 5f;
+                    info.ExtraStats = activeMode == 1 ? $"Кусторез | Дальность: 20м | Радиус: {axeRadius}м" : $"Лесоруб | Дальность: 20м | Радиус: {axeRadius}м";
                     break;
 
                 case SpellType.Splinter:
@@ -689,8 +689,8 @@ namespace RunescapeMagicValheim
                     info.StaminaCost = info.EffectiveLevel >= 75f ? 15f : 25f;
                     // Mode 1 never costs health. Other modes cost 10 until level 55.
                     info.HealthCost = (activeMode == 1 || info.EffectiveLevel >= 55f) ? 0f : 10f;
-                    float capSplinter = info.EffectiveLevel >= 90f ? 25f : info.EffectiveLevel >= 35f ? 15f : 10f;
-                    info.ExtraStats = activeMode == 1 ? "Точечное расщепление (дерево / пенёк)" : $"Радиус расщепления: {capSplinter}м";
+                    float splinterRadius = info.EffectiveLevel >= 90f ? 25f : info.EffectiveLevel >= 35f ? 15f : 10f;
+                    info.ExtraStats = activeMode == 1 ? "Точечное расщепление (дерево / пенёк)" : $"Радиус расщепления: {splinterRadius}м";
                     break;
 
                 case SpellType.OreBlast:
