@@ -59,22 +59,22 @@ namespace RunescapeMagicValheim
                 // patched only if it is found.
                 if (t == null) return;
 
-                var m1 = AccessTools.Method(t, "GetGerminationTime");
-                if (m1 != null)
+                var getGerminationTime = AccessTools.Method(t, "GetGerminationTime");
+                if (getGerminationTime != null)
                 {
-                    harmony.Patch(m1, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.GetGerminationTimePrefix))));
+                    harmony.Patch(getGerminationTime, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.GetGerminationTimePrefix))));
                 }
 
-                var m2 = AccessTools.Method(t, "RPC_Tap");
-                if (m2 != null)
+                var rpcTap = AccessTools.Method(t, "RPC_Tap");
+                if (rpcTap != null)
                 {
-                    harmony.Patch(m2, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.RpcTapPrefix))));
+                    harmony.Patch(rpcTap, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.RpcTapPrefix))));
                 }
 
-                var m3 = AccessTools.Method(t, "RPC_AddItem");
-                if (m3 != null)
+                var rpcAddItem = AccessTools.Method(t, "RPC_AddItem");
+                if (rpcAddItem != null)
                 {
-                    harmony.Patch(m3, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.RpcAddItemPrefix))));
+                    harmony.Patch(rpcAddItem, prefix: new HarmonyMethod(AccessTools.Method(typeof(SeedBedDynamicPatches), nameof(SeedBedDynamicPatches.RpcAddItemPrefix))));
                 }
 
                 Log.LogInfo("[RunescapeMagic] Интеграция с модом SeedBed успешно подключена.");

@@ -1123,20 +1123,20 @@ namespace RunescapeMagicValheim
                 }
 
                 // Any other Destructible — safe damage
-                if (dest is Destructible d7 && !processedDestructible.Contains(d7))
+                if (dest is Destructible destructible && !processedDestructible.Contains(destructible))
                 {
                     // Skip pickaxe-immune — damaging them is a no-op but would still count as a hit rock
-                    if (d7.m_damages.m_pickaxe == HitData.DamageModifier.Ignore ||
-                        d7.m_damages.m_pickaxe == HitData.DamageModifier.Immune) continue;
+                    if (destructible.m_damages.m_pickaxe == HitData.DamageModifier.Ignore ||
+                        destructible.m_damages.m_pickaxe == HitData.DamageModifier.Immune) continue;
 
-                    processedDestructible.Add(d7);
+                    processedDestructible.Add(destructible);
                     rocksCount++;
 
                     float dist = Vector3.Distance(center, col.bounds.center);
                     // When m_health is 0, 40 is used as the XP base. For example, 40 health at
                     // tier 0 (18 damage) gives about 2.2 XP.
-                    float targetHealth = d7.m_health > 0f ? d7.m_health : 40f;
-                    float miningXpForChunk = Mathf.Max(1f, targetHealth / SpellMechanics.GetMinPickaxeDamage(d7.m_minToolTier));
+                    float targetHealth = destructible.m_health > 0f ? destructible.m_health : 40f;
+                    float miningXpForChunk = Mathf.Max(1f, targetHealth / SpellMechanics.GetMinPickaxeDamage(destructible.m_minToolTier));
 
                     chosenChunks.Add(new BlastChunk
                     {
@@ -1144,15 +1144,15 @@ namespace RunescapeMagicValheim
                         XpGain = miningXpForChunk,
                         DestroyAction = delegate ()
                         {
-                            if (d7 == null) return;
-                            if (d7.m_nview != null && d7.m_nview.IsValid()) d7.m_nview.ClaimOwnership();
+                            if (destructible == null) return;
+                            if (destructible.m_nview != null && destructible.m_nview.IsValid()) destructible.m_nview.ClaimOwnership();
                             HitData hit = new HitData();
                             hit.m_damage.m_pickaxe = 9999f;
                             hit.m_point = col.bounds.center;
                             hit.m_hitCollider = col;
                             hit.m_toolTier = 10;
                             hit.SetAttacker(player);
-                            d7.Damage(hit);
+                            destructible.Damage(hit);
                         }
                     });
                 }
@@ -1216,9 +1216,9 @@ namespace RunescapeMagicValheim
             {
                 requiredToolTier = Mathf.Max(requiredToolTier, mr5.m_minToolTier);
             }
-            else if (destructible is MineRock mr4)
+            else if (destructible is MineRock mineRock)
             {
-                requiredToolTier = Mathf.Max(requiredToolTier, mr4.m_minToolTier);
+                requiredToolTier = Mathf.Max(requiredToolTier, mineRock.m_minToolTier);
             }
             else if (destructible is Destructible d)
             {
@@ -1639,11 +1639,11 @@ namespace RunescapeMagicValheim
                             // GetStatus returned a value that is not a string.
                             if (statusInt == 1 || (statusObj != null && statusObj.ToString() == "Germinating"))
                             {
-                                ZNetView f = mb.GetComponent<ZNetView>() ?? rootObj.GetComponent<ZNetView>();
-                                if (f != null && f.IsValid())
+                                ZNetView germinationNv = mb.GetComponent<ZNetView>() ?? rootObj.GetComponent<ZNetView>();
+                                if (germinationNv != null && germinationNv.IsValid())
                                 {
-                                    f.ClaimOwnership();
-                                    f.GetZDO().Set("RSM_InstantGrown", true);
+                                    germinationNv.ClaimOwnership();
+                                    germinationNv.GetZDO().Set("RSM_InstantGrown", true);
                                     // Back-date the "StartTime" key so the germination counts as finished.
                                     long nowTicks = ZNet.instance.GetTime().Ticks;
                                     // The start time is moved back by the fixed one-hour offset
@@ -1651,7 +1651,7 @@ namespace RunescapeMagicValheim
                                     // Germination also has its in-memory duration set to zero
                                     // below, so the HUD agrees with the ZDO.
                                     long backdated = Math.Max(1L, nowTicks - GerminationInstantGrowOffsetTicks);
-                                    f.GetZDO().Set(ZDOVars.s_startTime, backdated);
+                                    germinationNv.GetZDO().Set(ZDOVars.s_startTime, backdated);
                                 }
 
                                 // Shorten in-memory duration so the remaining-seconds HUD also reflects the growth

@@ -1153,10 +1153,10 @@ namespace RunescapeMagicValheim
                 if (!string.IsNullOrEmpty(dllLoc))
                 {
                     string dir = Path.GetDirectoryName(dllLoc);
-                    string eNestedDll = Path.Combine(dir, "UI", fileName);
-                    if (File.Exists(eNestedDll)) return eNestedDll;
-                    string eNestedRoot = Path.Combine(dir, fileName);
-                    if (File.Exists(eNestedRoot)) return eNestedRoot;
+                    string uiPath = Path.Combine(dir, "UI", fileName);
+                    if (File.Exists(uiPath)) return uiPath;
+                    string besideDllPath = Path.Combine(dir, fileName);
+                    if (File.Exists(besideDllPath)) return besideDllPath;
                 }
             }
             catch { }
