@@ -298,14 +298,14 @@ namespace RunescapeMagicValheim
         {
             if (!HasAxe(player, 0, out var axeFailReason))
             {
-                player.Message(MessageHud.MessageType.Center, axeFailReason, 0, null);
+                player.Message(MessageHud.MessageType.Center, axeFailReason);
                 return;
             }
 
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.WoodCutting);
             if (skillLvl < 10f)
             {
-                player.Message(MessageHud.MessageType.Center, $"Требуется 10 ур. Рубки леса (текущий: {skillLvl})", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Требуется 10 ур. Рубки леса (текущий: {skillLvl})");
                 return;
             }
 
@@ -428,11 +428,10 @@ namespace RunescapeMagicValheim
                         // tree tier, never less than 1. For example, 200 health at tier 2 (50
                         // damage) gives 4 XP.
                         float estimatedChops = Mathf.Max(1f, (tb != null ? tb.m_health : brush.m_health) / minRequiredChopDamage);
-                        float totalWoodCuttingXp = estimatedChops;
 
                         ((IDestructible)target).Damage(hit);
 
-                        player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
+                        player.RaiseSkill(Skills.SkillType.WoodCutting, estimatedChops);
                     }
                 }
 
@@ -443,7 +442,7 @@ namespace RunescapeMagicValheim
 
             if (hitTrees.Count == 0 && player != null)
             {
-                player.Message(MessageHud.MessageType.Center, mode == 1 ? "Призрачный топор не поразил ни одного куста!" : "Призрачный топор не поразил ни одного дерева!", 0, null);
+                player.Message(MessageHud.MessageType.Center, mode == 1 ? "Призрачный топор не поразил ни одного куста!" : "Призрачный топор не поразил ни одного дерева!");
             }
         }
 
@@ -674,14 +673,14 @@ namespace RunescapeMagicValheim
         {
             if (!HasAxe(player, 0, out var axeFailReason))
             {
-                player.Message(MessageHud.MessageType.Center, axeFailReason, 0, null);
+                player.Message(MessageHud.MessageType.Center, axeFailReason);
                 return;
             }
 
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.WoodCutting);
             if (skillLvl < 25f)
             {
-                player.Message(MessageHud.MessageType.Center, $"Требуется 25 ур. Рубки леса (текущий: {skillLvl})", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Требуется 25 ур. Рубки леса (текущий: {skillLvl})");
                 return;
             }
 
@@ -702,7 +701,7 @@ namespace RunescapeMagicValheim
                 {
                     bool consumed = false;
                     if (hitCol == null || DamageLogsInRadius(player, impactPoint, 0f, simpleStaminaCost, 0f, ref consumed, hitCol) == 0)
-                        player.Message(MessageHud.MessageType.Center, "Под прицелом нет бревна или пня!", 0, null);
+                        player.Message(MessageHud.MessageType.Center, "Под прицелом нет бревна или пня!");
                     return;
                 }
                 RunescapeMagicPlugin.Instance.StartCoroutine(
@@ -725,7 +724,7 @@ namespace RunescapeMagicValheim
 
             if (logsHit == 0 && !resourcesConsumed && player != null)
             {
-                player.Message(MessageHud.MessageType.Center, "В выбранной зоне нет упавших бревен!", 0, null);
+                player.Message(MessageHud.MessageType.Center, "В выбранной зоне нет упавших бревен!");
             }
         }
 
@@ -771,11 +770,10 @@ namespace RunescapeMagicValheim
                     // need. For example, 120 health at tier 1 (40 damage) gives 3 XP. At least 1
                     // is always given.
                     float estimatedChops = Mathf.Max(1f, (tl != null ? tl.m_health : stub.m_health) / minRequiredChopDamage);
-                    float totalWoodCuttingXp = estimatedChops;
 
                     ((IDestructible)target).Damage(hit);
 
-                    player.RaiseSkill(Skills.SkillType.WoodCutting, totalWoodCuttingXp);
+                    player.RaiseSkill(Skills.SkillType.WoodCutting, estimatedChops);
                 }
             }
 
@@ -838,7 +836,7 @@ namespace RunescapeMagicValheim
         {
             if (!HasPickaxe(player, 0, out var pickFailReason))
             {
-                player.Message(MessageHud.MessageType.Center, pickFailReason, 0, null);
+                player.Message(MessageHud.MessageType.Center, pickFailReason);
                 return;
             }
 
@@ -926,7 +924,7 @@ namespace RunescapeMagicValheim
                     // Blocked rocks elsewhere in the radius are skipped quietly instead of
                     // flooding the HUD.
                     if (col == directHitCol && !string.IsNullOrEmpty(blockReason))
-                        player.Message(MessageHud.MessageType.Center, blockReason, 0, null);
+                        player.Message(MessageHud.MessageType.Center, blockReason);
                     continue;
                 }
 
@@ -1161,7 +1159,7 @@ namespace RunescapeMagicValheim
             if (chosenChunks.Count == 0)
             {
                 if (player != null)
-                    player.Message(MessageHud.MessageType.Center, "В этой зоне нет доступной породы или руды!", 0, null);
+                    player.Message(MessageHud.MessageType.Center, "В этой зоне нет доступной породы или руды!");
                 yield break;
             }
 
@@ -1201,7 +1199,7 @@ namespace RunescapeMagicValheim
             if (rocksCount > 0 && totalMiningXp > 0f)
             {
                 player.RaiseSkill(Skills.SkillType.Pickaxes, totalMiningXp);
-                player.Message(MessageHud.MessageType.Center, $"Разрушено залежей/камней: {rocksCount}", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Разрушено залежей/камней: {rocksCount}");
             }
         }
 
@@ -1312,7 +1310,7 @@ namespace RunescapeMagicValheim
                 : new HashSet<ItemDrop>(ItemDrop.s_instances.Where(d => d != null && Utils.GetPrefabName(d.gameObject) != kind));
             if (pickupOnly)
                 harvests = ItemDrop.s_instances.Count(d => d != null && !otherDrops.Contains(d) && d.m_itemData != null && d.m_nview != null && d.m_nview.IsValid()
-                    && Vector3.Distance(center, d.transform.position) <= radius && player.GetInventory().CanAddItem(d.m_itemData, -1));
+                    && Vector3.Distance(center, d.transform.position) <= radius && player.GetInventory().CanAddItem(d.m_itemData));
 
             foreach (Collider col in hits)
             {
@@ -1380,7 +1378,7 @@ namespace RunescapeMagicValheim
                 RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, 0f);
                 // Farming XP is half a point per harvest. For example, 6 pickables give 3 XP.
                 player.RaiseSkill(Skills.SkillType.Farming, harvests * 0.5f);
-                player.Message(MessageHud.MessageType.Center, $"Собрано растений/ресурсов: {harvests}", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Собрано растений/ресурсов: {harvests}");
 
                 // Lv 50+: sweep up the dropped items (pickup only: the ones counted above, within the radius)
                 if (autoPickup || pickupOnly)
@@ -1392,7 +1390,7 @@ namespace RunescapeMagicValheim
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, pickupOnly ? "В радиусе нет лежащих предметов для подбора!" : "В радиусе нет спелых растений для сбора!", 0, null);
+                player.Message(MessageHud.MessageType.Center, pickupOnly ? "В радиусе нет лежащих предметов для подбора!" : "В радиусе нет спелых растений для сбора!");
             }
         }
 
@@ -1419,7 +1417,7 @@ namespace RunescapeMagicValheim
                         if (drop.m_itemData == null || drop.m_nview == null || !drop.m_nview.IsValid()) continue;
 
                         ItemDrop.ItemData itemData = drop.m_itemData;
-                        if (!player.GetInventory().CanAddItem(itemData, -1)) continue;
+                        if (!player.GetInventory().CanAddItem(itemData)) continue;
 
                         // A drop is marked collected before AddItem. A drop that couldn't be added
                         // is not retried in later passes.
@@ -1444,7 +1442,7 @@ namespace RunescapeMagicValheim
                     if (drop.m_itemData == null || drop.m_nview == null || !drop.m_nview.IsValid()) continue;
 
                     ItemDrop.ItemData itemData = drop.m_itemData;
-                    if (!player.GetInventory().CanAddItem(itemData, -1)) continue;
+                    if (!player.GetInventory().CanAddItem(itemData)) continue;
 
                     collectedDrops.Add(drop);
                     int stack = itemData.m_stack;
@@ -1473,7 +1471,7 @@ namespace RunescapeMagicValheim
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.Farming);
             if (skillLvl < 25f)
             {
-                player.Message(MessageHud.MessageType.Center, $"Требуется 25 ур. Земледелия (текущий: {skillLvl})", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Требуется 25 ур. Земледелия (текущий: {skillLvl})");
                 return;
             }
 
@@ -1688,12 +1686,12 @@ namespace RunescapeMagicValheim
             if (instantGrows > 0)
             {
                 RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost);
-                player.RaiseSkill(Skills.SkillType.Farming, instantGrows * 1.0f);
-                player.Message(MessageHud.MessageType.Center, $"Выращено культур/растений: {instantGrows}", 0, null);
+                player.RaiseSkill(Skills.SkillType.Farming, instantGrows);
+                player.Message(MessageHud.MessageType.Center, $"Выращено культур/растений: {instantGrows}");
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, "В радиусе действия нет растущих культур, пней или рассадниц!", 0, null);
+                player.Message(MessageHud.MessageType.Center, "В радиусе действия нет растущих культур, пней или рассадниц!");
             }
         }
 
@@ -1718,7 +1716,7 @@ namespace RunescapeMagicValheim
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.Crafting);
             if (skillLvl < 10f)
             {
-                player.Message(MessageHud.MessageType.Center, $"Требуется 10 ур. Ремесла (текущий: {skillLvl})", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Требуется 10 ур. Ремесла (текущий: {skillLvl})");
                 return;
             }
 
@@ -1748,12 +1746,12 @@ namespace RunescapeMagicValheim
                 if (!RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost)) return;
                 ZRoutedRpc.instance.InvokeRoutedRPC(ally.m_nview.GetZDO().GetOwner(), "RPC_RunescapeRepairInventory", player.GetPlayerName(), repairPercent);
                 PlayRepairSound(ally.transform.position);
-                player.Message(MessageHud.MessageType.Center, $"Снаряжение союзника {ally.GetPlayerName()} починено (+{(int)(repairPercent * 100)}% прочности)", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Снаряжение союзника {ally.GetPlayerName()} починено (+{(int)(repairPercent * 100)}% прочности)");
                 return;
             }
             if (items == null)
             {
-                player.Message(MessageHud.MessageType.Center, "Под прицелом нет сундука, стойки или союзника!", 0, null);
+                player.Message(MessageHud.MessageType.Center, "Под прицелом нет сундука, стойки или союзника!");
                 return;
             }
 
@@ -1767,7 +1765,7 @@ namespace RunescapeMagicValheim
 
             if (toRepair.Count == 0)
             {
-                player.Message(MessageHud.MessageType.Center, aimed ? "Все предметы в цели целы!" : "Все предметы в инвентаре целы!", 0, null);
+                player.Message(MessageHud.MessageType.Center, aimed ? "Все предметы в цели целы!" : "Все предметы в инвентаре целы!");
                 return;
             }
 
@@ -1785,7 +1783,7 @@ namespace RunescapeMagicValheim
 
             PlayRepairSound(player.transform.position);
             player.RaiseSkill(Skills.SkillType.Crafting, toRepair.Count * 0.75f);
-            player.Message(MessageHud.MessageType.Center, $"Починено предметов: {toRepair.Count} (+{(int)(repairPercent * 100)}% прочности)", 0, null);
+            player.Message(MessageHud.MessageType.Center, $"Починено предметов: {toRepair.Count} (+{(int)(repairPercent * 100)}% прочности)");
         }
 
         // Items of the chest, armor stand or item stand under the aim; an ally under the aim goes to
@@ -1887,7 +1885,7 @@ namespace RunescapeMagicValheim
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, fortify ? "В месте попадания нет построек для укрепления!" : "В месте попадания нет поврежденных построек!", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? "В месте попадания нет построек для укрепления!" : "В месте попадания нет поврежденных построек!");
             }
         }
 
@@ -1929,7 +1927,7 @@ namespace RunescapeMagicValheim
                 // XP is 0.2 per piece actually repaired. Pieces that fail or were destroyed before
                 // their turn don't count.
                 player.RaiseSkill(Skills.SkillType.Crafting, repaired * 0.2f);
-                player.Message(MessageHud.MessageType.Center, fortify ? $"Укреплено построек: {repaired}" : $"Отремонтировано построек: {repaired}", 0, null);
+                player.Message(MessageHud.MessageType.Center, fortify ? $"Укреплено построек: {repaired}" : $"Отремонтировано построек: {repaired}");
             }
         }
 
@@ -1941,7 +1939,7 @@ namespace RunescapeMagicValheim
             float skillLvl = RunescapeMagicPlugin.GetEffectiveSkillLevel(player, Skills.SkillType.Crafting);
             if (skillLvl < 30f)
             {
-                player.Message(MessageHud.MessageType.Center, $"Требуется 30 ур. Ремесла (текущий: {skillLvl})", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Требуется 30 ур. Ремесла (текущий: {skillLvl})");
                 return;
             }
 
@@ -2066,15 +2064,15 @@ namespace RunescapeMagicValheim
             {
                 RunescapeMagicPlugin.TryConsumeResources(player, staminaCost, healthCost);
                 player.RaiseSkill(Skills.SkillType.Crafting, machinesRun * 0.5f);
-                player.Message(MessageHud.MessageType.Center, $"Овердрайв обработал механизмов/ресурсов: {machinesRun}", 0, null);
+                player.Message(MessageHud.MessageType.Center, $"Овердрайв обработал механизмов/ресурсов: {machinesRun}");
             }
             else if (noFuel)
             {
-                player.Message(MessageHud.MessageType.Center, "В печах нет угля/топлива для переплавки!", 0, null);
+                player.Message(MessageHud.MessageType.Center, "В печах нет угля/топлива для переплавки!");
             }
             else
             {
-                player.Message(MessageHud.MessageType.Center, "В радиусе действия нет загруженных механизмов или бочек!", 0, null);
+                player.Message(MessageHud.MessageType.Center, "В радиусе действия нет загруженных механизмов или бочек!");
             }
         }
 

@@ -425,7 +425,7 @@ namespace RunescapeMagicValheim
             }
 
             Vector2 screenCenter = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
-            Vector2 mousePos = (Vector2)Input.mousePosition;
+            Vector2 mousePos = Input.mousePosition;
             Vector2 dir2d = mousePos - screenCenter;
 
             // The 35 px dead zone around the screen centre avoids jitter, since direction is
