@@ -128,7 +128,7 @@ namespace RunescapeMagicValheim
             }
 
             GameObject wand = GameObject.Instantiate(baseItem, _prefabContainer.transform);
-            wand.name = "RunescapeMagicWand";
+            wand.name = RunescapeMagicPlugin.WandPrefabName;
 
             Material baseMat = null;
             MeshRenderer baseMr = wand.GetComponentInChildren<MeshRenderer>(true);
@@ -372,7 +372,7 @@ namespace RunescapeMagicValheim
             if (odb == null || odb.m_items == null || odb.m_items.Count == 0 || _wandPrefab == null) return;
 
             // 1. Регистрируем сам префаб в базе данных Валхейма
-            if (odb.GetItemPrefab("RunescapeMagicWand") == null)
+            if (odb.GetItemPrefab(RunescapeMagicPlugin.WandPrefabName) == null)
             {
                 odb.m_items.Add(_wandPrefab);
                 if (odb.m_itemByHash != null)
@@ -477,7 +477,7 @@ namespace RunescapeMagicValheim
             {
                 // Replaces the whole vanilla tooltip, matched by display name or by drop prefab
                 // name.
-                if (__instance.m_shared.m_name == "Волшебная палочка" || __instance.m_dropPrefab?.name == "RunescapeMagicWand")
+                if (__instance.m_shared.m_name == "Волшебная палочка" || __instance.m_dropPrefab?.name == RunescapeMagicPlugin.WandPrefabName)
                 {
                     __result = $"<color=#ffd700>Бытовая магия</color>\n\n<color=#ffffff>ПКМ</color> — выбор заклинания\n<color=#ffffff>ЛКМ</color> — сотворение магии\n\nВес: {__instance.m_shared.m_weight:0.0}";
                 }
@@ -491,7 +491,7 @@ namespace RunescapeMagicValheim
         {
             if (item != null && item.m_shared != null)
             {
-                if (item.m_shared.m_name == "Волшебная палочка" || item.m_dropPrefab?.name == "RunescapeMagicWand")
+                if (item.m_shared.m_name == "Волшебная палочка" || item.m_dropPrefab?.name == RunescapeMagicPlugin.WandPrefabName)
                 {
                     // Same text as the instance overload, so every tooltip path shows the wand the
                     // same way.

@@ -2242,7 +2242,7 @@ namespace RunescapeMagicValheim
         #region Private Reflection Members
 
         // Germination back-dating offset: one hour in ticks.
-        private const long GerminationInstantGrowOffsetTicks = 36000000000L;
+        private const long GerminationInstantGrowOffsetTicks = TimeSpan.TicksPerHour;
 
         // Cached reflection, avoids per-call lookup.
         private static readonly MethodInfo _mr5UpdateMeshMethod = typeof(MineRock5).GetMethod(
